@@ -6,6 +6,7 @@
  * CreateInstance as often as needed; the delegate is its only state.
  */
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace Document_Import
@@ -22,6 +23,34 @@ namespace Document_Import
             Invoice = 4,
             GoodsReceivedVoucher = 3
         }
+
+        /// <summary>
+        /// The file's fields in layout order (01 to 56 of the file specification); LoadFile adds a
+        /// column for each, and the rows' fields are assigned to them by position.
+        /// </summary>
+        private static readonly string[] _csvFieldColumnNames =
+        {
+            "Document Type", "Document State", "Generate", "Document Number", "Account Code", "Account Name",
+            "Description", "Document Date", "Tax Inclusive",
+            "Address Line 1", "Address Line 2", "Address Line 3", "Address Line 4", "Address Line 5", "Address Line 6",
+            "Postal Address Line 1", "Postal Address Line 2", "Postal Address Line 3", "Postal Address Line 4",
+            "Postal Address Line 5", "Postal Address Line 6", "Sales Rep Code", "Project Code", "Order Number",
+            "External Order Number", "Document Total Excl", "Document Total Tax", "Document Total Incl", "Tax Number",
+            "Warehouse Code", "Item Code", "Item Description", "Quantity", "Unit Selling Price", "Line Discount Percent",
+            "Tax Rate Code", "Job Code", "Line Note", "Unit Cost Price", "User Defined Fields", "Module", "LotNo",
+            "Serial Numbers", "Line UDFs", "Branch Code", "Exchange Rate", "Foreign Unit Cost", "Requested By",
+            "Incident Type", "Escalation Group", "Agent", "Order Status", "Supplier Invoice No", "Line Rep Code",
+            "Line Project Code", "cReference2"
+        };
+
+        /// <summary>
+        /// The columns the file specification marks as required, by their column names in dtMain.
+        /// </summary>
+        private static readonly HashSet<string> _requiredColumns = new HashSet<string>
+        {
+            "Document Type", "Document State", "Generate", "Document Number", "Account Code", "Document Date",
+            "Tax Inclusive", "Item Code", "Quantity", "Line Discount Percent", "Tax Rate Code", "Module"
+        };
 
         /// <summary>
         /// Holds one document's header values, mostly as text; only the five date fields are typed
@@ -68,6 +97,9 @@ namespace Document_Import
 
         private partial class RowCellStyleEventArgs
         {
+            public int RowHandle { get; }
+            public ColumnInfo Column { get; }
+
             /// <summary>
             /// The appearance object is created with each instance and the property has no setter,
             /// so callers change its colours rather than replacing it.

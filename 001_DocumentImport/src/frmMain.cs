@@ -87,6 +87,7 @@ namespace Document_Import
         /// </summary>
         private bool PostRepsPerLine;
         private bool PostProjectsPerLine;
+        private int CurrentBranchID;
         /// <summary>
         /// Document numbers already found posted in InvNum. CheckDocumentNumber consults this list
         /// first, so a repeated number is reported without running the database query again.

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -42,12 +43,13 @@ namespace TalneZo
         [STAThread]
         static void Main()
         {
-            // The handler must be registered before Form1 is created, so types from embedded
+            // The handler must be registered before the main form is created, so types from embedded
             // libraries can be resolved when first used.
             Initialize();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Form1());
+            Application.Run(new Document_Import.frmMain(ConfigurationManager.ConnectionStrings["Evolution"]?.ConnectionString,
+                ConfigurationManager.ConnectionStrings["Common"]?.ConnectionString));
         }
     }
 }
