@@ -48,8 +48,12 @@ namespace TalneZo
             Initialize();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new Document_Import.frmMain(ConfigurationManager.ConnectionStrings["Evolution"]?.ConnectionString,
-                ConfigurationManager.ConnectionStrings["Common"]?.ConnectionString));
+            var form = new Document_Import.frmMain(ConfigurationManager.ConnectionStrings["Evolution"]?.ConnectionString,
+                ConfigurationManager.ConnectionStrings["Common"]?.ConnectionString);
+            // Under Mono a message box shown after Application.Exit (as Form1_Load does when Connect
+            // fails) drops the exit request, so the closed form's message loop would wait for ever.
+            form.Shown += (sender, args) => { if (form.IsDisposed) Environment.Exit(0); };
+            Application.Run(form);
         }
     }
 }

@@ -99,9 +99,15 @@ namespace ThymeTech
     {
         public static class String
         {
-            /// <summary>HTTP GET; returns the body as text.</summary>
+            /// <summary>
+            /// HTTP GET; returns the body as text. The maker's update server cannot be had: when the
+            /// application setting "UpdateServer" is set, the URL's scheme and host are replaced by it.
+            /// </summary>
             public static string GetString(string url)
             {
+                string server = System.Configuration.ConfigurationManager.AppSettings["UpdateServer"];
+                if (!string.IsNullOrEmpty(server))
+                    url = server.TrimEnd('/') + new Uri(url).PathAndQuery;
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 using (var wc = new WebClient { Encoding = Encoding.UTF8 })
                     return wc.DownloadString(url);

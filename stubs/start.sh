@@ -1,0 +1,13 @@
+#!/bin/sh
+# Starts the program under Mono on Xvfb: creates the stand-in databases beside the exe when they are
+# missing, starts the stand-in update server (the sample file's download) and puts the Notepad
+# stand-in on PATH. Arguments are passed on to xvfb-run's program, e.g. none.
+set -e
+root=$(cd "$(dirname "$0")/.." && pwd)
+out=$root/bin/Debug/net48
+[ -f "$out/EvoDemo.db" ] || sh "$root/stubs/db/create-db.sh" "$out"
+python3 -m http.server 8765 --bind 127.0.0.1 --directory "$root/stubs/update-server" >/dev/null 2>&1 &
+server=$!
+trap 'kill $server' EXIT
+cd "$out"
+PATH="$root/stubs/bin:$PATH" MONO_IOMAP=all xvfb-run -a -s "-screen 0 1600x1000x24" mono TalneZo.exe
