@@ -1,0 +1,129 @@
+// Test helpers: a fresh copy of the stand-in databases, the main form as Program creates it, a pump
+// for the form's message loop, and an answerer for the dialogs the program opens.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Document_Import;
+using Pastel.Evolution;
+
+namespace TalneZo.Tests
+{
+    internal static class Harness
+    {
+        public static readonly string Root = FindRoot();
+        public static readonly string StartupPath = Application.StartupPath;
+        private static string template;
+
+        /// <summary>Texts of the message boxes shown so far.</summary>
+        public static readonly List<string> Messages = new List<string>();
+
+        /// <summary>Answers a dialog the program opens; returns false to leave it to the default.</summary>
+        public static Func<Form, bool> OnDialog = f => false;
+
+        private static readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 50 };
+
+        static Harness()
+        {
+            answerer.Tick += (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!form.Visible || !form.Modal || OnDialog(form))
+                        continue;
+                    if (form.GetType().Name == "MessageBoxForm")
+                    {
+                        Messages.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
+                        form.DialogResult = DialogResult.OK;
+                    }
+                }
+            };
+            answerer.Start();
+        }
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "TalneZo.csproj")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        /// <summary>A new copy of the seed company and common databases; returns their connection strings.</summary>
+        public static (string evolution, string common) NewCompany()
+        {
+            if (template == null)
+            {
+                template = Path.Combine(Path.GetTempPath(), "talnezo-template-" + Process.GetCurrentProcess().Id);
+                var p = Process.Start(new ProcessStartInfo("sh", $"\"{Root}/stubs/db/create-db.sh\" \"{template}\"") { UseShellExecute = false });
+                p.WaitForExit();
+            }
+            string dir = Path.Combine(Path.GetTempPath(), "talnezo-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (var name in new[] { "EvoDemo.db", "EvoCommon.db" })
+                File.Copy(Path.Combine(template, name), Path.Combine(dir, name));
+            return ("Data Source=" + Path.Combine(dir, "EvoDemo.db"), "Data Source=" + Path.Combine(dir, "EvoCommon.db"));
+        }
+
+        /// <summary>Forgets the SDK's open connections, as a new start of the program would.</summary>
+        public static void ResetSdk()
+        {
+            foreach (var name in new[] { "DBConnection", "CommonDBConnection" })
+                typeof(DatabaseContext).GetProperty(name).SetValue(null, null);
+            typeof(DatabaseContext).GetField("_transaction", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        }
+
+        /// <summary>Starts the main form on a fresh company with a fresh config.ini, and waits until it is shown.</summary>
+        public static frmMain Start(string iniText = "", (string evolution, string common)? company = null)
+        {
+            Messages.Clear();
+            OnDialog = f => false;
+            File.WriteAllText(Path.Combine(StartupPath, "config.ini"), iniText);
+            ResetSdk();
+            var (evolution, common) = company ?? NewCompany();
+            var form = new frmMain(evolution, common);
+            bool shown = false;
+            form.Shown += (s, e) => shown = true;
+            form.Show();
+            Pump(() => shown || form.IsDisposed);
+            return form;
+        }
+
+        public static void Pump(Func<bool> until, int seconds = 60)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!until())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    throw new TimeoutException("The program did not get there in time");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        public static T Get<T>(object target, string name)
+        {
+            var type = target.GetType();
+            var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (field != null)
+                return (T)field.GetValue(target);
+            return (T)type.GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+        }
+
+        public static object Call(object target, string name, params object[] args) =>
+            target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .Invoke(target, args);
+
+        /// <summary>Clicks a menu item or button of the form by its field name.</summary>
+        public static void Click(object form, string control)
+        {
+            var item = Get<object>(form, control);
+            if (item is ToolStripItem tsi) tsi.PerformClick();
+            else ((Button)item).PerformClick();
+        }
+    }
+}
