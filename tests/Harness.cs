@@ -17,7 +17,7 @@ namespace TalneZo.Tests
     {
         public static readonly string Root = FindRoot();
         public static readonly string StartupPath = Application.StartupPath;
-        private static string template;
+        private static string template, lastLoad;
 
         /// <summary>Texts of the message boxes shown so far.</summary>
         public static readonly List<string> Messages = new List<string>();
@@ -43,6 +43,7 @@ namespace TalneZo.Tests
                 }
             };
             answerer.Start();
+            Application.ThreadException += (s, e) => Messages.Add("Unhandled: " + e.Exception);
         }
 
         private static string FindRoot()
@@ -99,7 +100,8 @@ namespace TalneZo.Tests
             while (!until())
             {
                 if (watch.Elapsed.TotalSeconds > seconds)
-                    throw new TimeoutException("The program did not get there in time");
+                    throw new TimeoutException("The program did not get there in time; messages: " + string.Join(" | ", Messages) +
+                        "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name)));
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
@@ -117,6 +119,59 @@ namespace TalneZo.Tests
         public static object Call(object target, string name, params object[] args) =>
             target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                 .Invoke(target, args);
+
+        /// <summary>
+        /// One CSV line in the file specification's layout: a sales order line for ABC001 of two
+        /// ITEM001 from MAIN at 20, changed by the given column values.
+        /// </summary>
+        public static string Line(params (string column, string value)[] values)
+        {
+            var names = (string[])typeof(frmMain).GetField("_csvFieldColumnNames", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var fields = new string[names.Length];
+            var defaults = new[] { ("Document Type", "4"), ("Document State", "0"), ("Generate", "0"), ("Document Number", "SO1"),
+                ("Account Code", "ABC001"), ("Document Date", "15/12/2026"), ("Tax Inclusive", "0"), ("Warehouse Code", "MAIN"),
+                ("Item Code", "ITEM001"), ("Quantity", "2"), ("Unit Selling Price", "20"), ("Line Discount Percent", "0"),
+                ("Tax Rate Code", "1"), ("Module", "0") };
+            foreach (var (column, value) in defaults.Concat(values))
+                fields[Array.IndexOf(names, column)] = value;
+            return string.Join(",", fields);
+        }
+
+        /// <summary>Writes a CSV file with a header line and the given lines; returns its path.</summary>
+        public static string WriteFile(string folder, string name, params string[] lines)
+        {
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, name);
+            File.WriteAllLines(path, new[] { "Document Type,Document State,Auto Number" }.Concat(lines));
+            return path;
+        }
+
+        /// <summary>Opens a file as the user does: File > Open, OK in the open-file dialog; waits until it is checked.</summary>
+        public static void Open(frmMain form, string path)
+        {
+            new ThymeTech.ConfigFile().WriteValue("Open File", "Last File", path);
+            OnDialog = f =>
+            {
+                if (f.GetType().Name != "frmSelectCSVFile") return false;
+                Get<Button>(f, "cmbOK").PerformClick();
+                return true;
+            };
+            Load(form, "barButtonItem3");
+        }
+
+        /// <summary>Clicks the control that loads a file and waits until the file is checked.</summary>
+        public static void Load(frmMain form, string control)
+        {
+            Set(form, "Loaded", false);
+            // Each load writes a log named by the second it starts in.
+            while (DateTime.Now.ToString("HH.mm.ss") == lastLoad) Thread.Sleep(50);
+            lastLoad = DateTime.Now.ToString("HH.mm.ss");
+            Click(form, control);
+            Pump(() => Get<bool>(form, "Loaded"));
+        }
+
+        public static void Set(object target, string name, object value) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
         /// <summary>Clicks a menu item or button of the form by its field name.</summary>
         public static void Click(object form, string control)

@@ -257,6 +257,8 @@ namespace Pastel.Evolution
                 string code = parts[i];
                 code = Regex.Replace(code, @"\bIsNull\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
                 code = Regex.Replace(code, @"\(\s*MAX\s*\)", "", RegexOptions.IgnoreCase);
+                // T-SQL ends a number at a letter ("= 1AND"); SQLite needs the space.
+                code = Regex.Replace(code, @"(?<![\w.])(\d+)(AND|OR)\b", "$1 $2", RegexOptions.IgnoreCase);
                 code = Regex.Replace(code, @"\bSELECT\s+TOP\s+(\d+)\b(.*)$", "SELECT$2 LIMIT $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 // T-SQL joins strings with +: where a side is a string function or literal, use ||.
                 code = Regex.Replace(code, @"\+(?=\s*(?:RIGHT|LEFT|REPLICATE|CAST|$))", "||", RegexOptions.IgnoreCase);

@@ -1,0 +1,65 @@
+using System.Data;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace TalneZo.Tests
+{
+    public class OpenFileTests
+    {
+        private static readonly string Folder = Path.Combine(Path.GetTempPath(), "talnezo-files");
+
+        public static string TwoSalesOrders(string secondItem = "ITEM002") => Harness.WriteFile(Folder, "two-orders.csv",
+            Harness.Line(("Document Number", "SO1")),
+            Harness.Line(("Document Number", "SO1"), ("Item Code", secondItem), ("Quantity", "1"), ("Unit Selling Price", "30")),
+            Harness.Line(("Document Number", "SO2"), ("Account Code", "XYZ001"), ("Quantity", "5")),
+            Harness.Line(("Document Number", "SO2"), ("Account Code", "XYZ001"), ("Item Code", "ITEM002"), ("Quantity", "3")));
+
+        [Fact]
+        public void AGoodFileIsShownAndImportIsEnabled()
+        {
+            var form = Harness.Start();
+            Harness.Open(form, TwoSalesOrders());
+            Assert.Equal(4, Harness.Get<DataTable>(form, "dtMain").Rows.Count);
+            Assert.Equal(4, Harness.Get<DataGridView>(form, "gridControl1").Rows.Count);
+            Assert.Contains("No errors found while validating documents", Harness.Get<RichTextBox>(form, "txtLog").Text);
+            Assert.True(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
+            Assert.Contains("Please ensure you have created a backup", Harness.Messages.Single());
+            form.Close();
+        }
+
+        [Fact]
+        public void AnUnknownItemIsMarkedLoggedAndBlocksImportUntilTheFixedFileIsReloaded()
+        {
+            var form = Harness.Start();
+            string path = TwoSalesOrders("NOSUCHITEM");
+            Harness.Open(form, path);
+            Assert.False(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
+            Assert.Contains("Invalid", Harness.Get<RichTextBox>(form, "txtLog").Text);
+            var grid = Harness.Get<DataGridView>(form, "gridControl1");
+            var args = new DataGridViewCellFormattingEventArgs(grid.Columns["Item Code"].Index, 1, "NOSUCHITEM", typeof(string), new DataGridViewCellStyle());
+            Harness.Call(form, "gridControl1_CellFormatting", grid, args);
+            Assert.NotEqual(Color.Empty, args.CellStyle.BackColor);
+            args = new DataGridViewCellFormattingEventArgs(grid.Columns["Item Code"].Index, 0, "ITEM001", typeof(string), new DataGridViewCellStyle());
+            Harness.Call(form, "gridControl1_CellFormatting", grid, args);
+            Assert.Equal(Color.Empty, args.CellStyle.BackColor);
+
+            TwoSalesOrders();
+            Harness.Load(form, "bbiReloadFile");
+            Assert.True(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
+            form.Close();
+        }
+
+        [Fact]
+        public void OnlyTenLinesAreKeptWhileUnregistered()
+        {
+            var form = Harness.Start();
+            var lines = Enumerable.Range(1, 12).Select(i => Harness.Line(("Document Number", "SO" + i))).ToArray();
+            Harness.Open(form, Harness.WriteFile(Folder, "twelve.csv", lines));
+            Assert.Equal(10, Harness.Get<DataTable>(form, "dtMain").Rows.Count);
+            form.Close();
+        }
+    }
+}
