@@ -1,0 +1,68 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Pastel.Evolution;
+using Xunit;
+
+namespace TalneZo.Tests
+{
+    public class ImportTests
+    {
+        private static string Query(string sql) => string.Join(";", DatabaseContext.ExecuteCommandDataTable(sql).AsEnumerable()
+            .Select(r => string.Join("|", r.ItemArray.Select(Convert.ToString))));
+
+        private static void Import(Document_Import.frmMain form, string path)
+        {
+            Harness.Open(form, path);
+            Assert.True(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled, Harness.Get<RichTextBox>(form, "txtLog").Text);
+            int shown = Harness.Messages.Count;
+            Harness.Click(form, "cmdImport");
+            Harness.Pump(() => Harness.Messages.Count > shown || Harness.Get<RichTextBox>(form, "txtLog").Text.Contains("Rolled"), 30);
+        }
+
+        [Fact]
+        public void TwoSalesOrdersAreCreatedWithTheirNumbersAndLines()
+        {
+            var form = Harness.Start();
+            Import(form, OpenFileTests.TwoSalesOrders());
+            Assert.Contains("Document Import Complete", Harness.Messages.Last());
+            Assert.Equal("4|SO1|2|70|80.5;4|SO2|3|160|184", Query("SELECT DocType, InvNumber, AccountID, InvTotExcl, InvTotIncl FROM InvNum ORDER BY AutoIndex"));
+            Assert.Equal("1|1|2|20;1|2|1|30;2|1|5|20;2|2|3|20",
+                Query("SELECT iInvoiceID, iStockCodeID, fQuantity, fUnitPriceExcl FROM _btblInvoiceLines ORDER BY idInvoiceLines"));
+            form.Close();
+        }
+
+        [Fact]
+        public void SupplierDocumentsAreCreated()
+        {
+            var form = Harness.Start();
+            string path = Harness.WriteFile(Path.Combine(Path.GetTempPath(), "talnezo-files"), "supplier.csv",
+                Harness.Line(("Document Type", "5"), ("Document Number", "PO1"), ("Account Code", "SUP001"), ("Unit Cost Price", "10"), ("Supplier Invoice No", "INV-77")),
+                Harness.Line(("Document Type", "5"), ("Document Number", "PO1"), ("Account Code", "SUP001"), ("Item Code", "ITEM002"), ("Unit Cost Price", "15")));
+            Import(form, path);
+            Assert.Contains("Document Import Complete", Harness.Messages.Last());
+            Assert.Equal("5|PO1|1|INV-77", Query("SELECT DocType, InvNumber, AccountID, cSupplierInvoiceNo FROM InvNum"));
+            Assert.Equal("1|2|10;2|2|15", Query("SELECT iStockCodeID, fQuantity, fUnitCost FROM _btblInvoiceLines ORDER BY idInvoiceLines"));
+            form.Close();
+        }
+
+        [Fact]
+        public void AnSdkErrorMidImportLeavesNothingOfTheImport()
+        {
+            var company = Harness.NewCompany();
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sqlite3", "\"" + company.evolution.Substring("Data Source=".Length) +
+                "\" \"CREATE TRIGGER FailSecond BEFORE INSERT ON _btblInvoiceLines WHEN NEW.iInvoiceID = 2 BEGIN SELECT RAISE(ABORT, 'disk is full'); END\"")
+                { UseShellExecute = false }).WaitForExit();
+            var form = Harness.Start(company: company);
+            Harness.Open(form, OpenFileTests.TwoSalesOrders());
+            Harness.Click(form, "cmdImport");
+            Assert.Contains("disk is full", Harness.Get<RichTextBox>(form, "txtLog").Text);
+            Assert.DoesNotContain(Harness.Messages, m => m.Contains("Document Import Complete"));
+            Assert.Equal("0|0", Query("SELECT (SELECT count(*) FROM InvNum), (SELECT count(*) FROM _btblInvoiceLines)"));
+            Assert.False(DatabaseContext.IsTransactionPending);
+            form.Close();
+        }
+    }
+}
