@@ -9,5 +9,7 @@ out=$root/bin/Debug/net48
 python3 -m http.server 8765 --bind 127.0.0.1 --directory "$root/stubs/update-server" >/dev/null 2>&1 &
 server=$!
 trap 'kill $server' EXIT
+# The layout export and the sample download write to the desktop folder, which Windows always has.
+mkdir -p "$HOME/Desktop"
 cd "$out"
 PATH="$root/stubs/bin:$PATH" MONO_IOMAP=all xvfb-run -a -s "-screen 0 1600x1000x24" mono TalneZo.exe
