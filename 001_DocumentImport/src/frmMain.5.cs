@@ -257,7 +257,7 @@ namespace Document_Import
                 var di = new DirectoryInfo(strLocalRoot);
 
                 string tmp = config.ReadValue("Open File", "Has Header");
-                containsHeaderLine = tmp == "false";
+                containsHeaderLine = tmp == "true";
 
                 var fiList = new List<FileInfo>();
                 // Only the top folder is scanned, so files already moved into its subfolders are

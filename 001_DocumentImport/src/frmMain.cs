@@ -357,8 +357,9 @@ namespace Document_Import
         {
             try
             {
-                fiLogFile.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
-                fiLogFile.Flush();
+                // No log file is open before the first load (schedules are read on Shown).
+                fiLogFile?.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
+                fiLogFile?.Flush();
                 if (message == string.Empty)
                     AppendTrace("\r\n", c);
                 else
