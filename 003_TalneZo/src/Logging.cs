@@ -21,8 +21,10 @@ namespace TalneZo
         {
             this.rtbLogWindow = rtbLogWindow;
             this.parent = parent;
-            InitLogFile();
+            // Old logs are cleaned first: the cleanup removes month folders without log files, which
+            // would include this month's folder while it is still empty.
             CleanOldLogs();
+            InitLogFile();
         }
 
         private void InitLogFile()
