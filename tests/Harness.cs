@@ -17,7 +17,7 @@ namespace TalneZo.Tests
     {
         public static readonly string Root = FindRoot();
         public static readonly string StartupPath = Application.StartupPath;
-        private static string template, lastLoad;
+        private static string template;
 
         /// <summary>Texts of the message boxes shown so far.</summary>
         public static readonly List<string> Messages = new List<string>();
@@ -163,9 +163,8 @@ namespace TalneZo.Tests
         public static void Load(frmMain form, string control)
         {
             Set(form, "Loaded", false);
-            // Each load writes a log named by the second it starts in.
-            while (DateTime.Now.ToString("HH.mm.ss") == lastLoad) Thread.Sleep(50);
-            lastLoad = DateTime.Now.ToString("HH.mm.ss");
+            // Each load writes a log named by the second it starts in, which an earlier form may still hold open.
+            while (File.Exists(Path.Combine(StartupPath, "Logs", DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log"))) Thread.Sleep(50);
             Click(form, control);
             Pump(() => Get<bool>(form, "Loaded"));
         }
