@@ -21,7 +21,7 @@ namespace ThymeTech
             {
                 AutoSize = false, Location = new Point(12, 12), Size = new Size(316, 90),
                 Text = productName + "\r\nVersion: " + version + "\r\nLibrary version: " + libraryVersion +
-                       "\r\n" + (daysLeft > 0 ? "Days left: " + daysLeft : "Not registered (demonstration)")
+                       "\r\n" + "Days left: " + daysLeft + (daysLeft > 0 ? "" : " (not registered: demonstration mode)")
             });
             Controls.Add(ok);
             AcceptButton = CancelButton = ok;
