@@ -18,6 +18,7 @@ namespace TalneZo.Tests
         public static readonly string Root = FindRoot();
         public static readonly string StartupPath = Application.StartupPath;
         private static string template;
+        private static frmMain current;
 
         /// <summary>Texts of the message boxes shown so far.</summary>
         public static readonly List<string> Messages = new List<string>();
@@ -81,12 +82,14 @@ namespace TalneZo.Tests
         /// <summary>Starts the main form on a fresh company with a fresh config.ini, and waits until it is shown.</summary>
         public static frmMain Start(string iniText = "", (string evolution, string common)? company = null)
         {
+            // The previous test's program ends here: its open run log is closed, as on exit.
+            if (current != null) Get<StreamWriter>(current, "fiLogFile")?.Close();
             Messages.Clear();
             OnDialog = f => false;
             File.WriteAllText(Path.Combine(StartupPath, "config.ini"), iniText);
             ResetSdk();
             var (evolution, common) = company ?? NewCompany();
-            var form = new frmMain(evolution, common);
+            var form = current = new frmMain(evolution, common);
             bool shown = false;
             form.Shown += (s, e) => shown = true;
             form.Show();

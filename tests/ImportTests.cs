@@ -49,6 +49,18 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void AGeneratedNumberComesFromTheAgentsProfileAndIsMappedToTheFilesNumber()
+        {
+            var form = Harness.Start();
+            // The Evolution Agent column follows the five date columns after the layout's 56 fields.
+            string line = Harness.Line(("Document Number", "SO9"), ("Generate", "1"), ("Order Number", "PO-CUST-1")) + ",,,,,Agent1";
+            Import(form, Harness.WriteFile(Path.Combine(Path.GetTempPath(), "talnezo-files"), "agent.csv", line));
+            Assert.Equal("A1IN0001|A1SO0001", Query("SELECT InvNumber, OrderNum FROM InvNum"));
+            Assert.Equal("agent.csv|PO-CUST-1|A1SO0001|Agent1", Query("SELECT FileName, FileOrderNo, GenOrderNo, AgentName FROM ixberiaDocumentImportAgentOrderMapping"));
+            form.Close();
+        }
+
+        [Fact]
         public void AnSdkErrorMidImportLeavesNothingOfTheImport()
         {
             var company = Harness.NewCompany();

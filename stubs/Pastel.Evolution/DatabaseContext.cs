@@ -257,6 +257,8 @@ namespace Pastel.Evolution
                 string code = parts[i];
                 code = Regex.Replace(code, @"\bIsNull\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
                 code = Regex.Replace(code, @"\(\s*MAX\s*\)", "", RegexOptions.IgnoreCase);
+                // RIGHT is a keyword of SQLite (RIGHT JOIN): the function is registered as RIGHTSTR.
+                code = Regex.Replace(code, @"\bRIGHT\s*\(", "RIGHTSTR(", RegexOptions.IgnoreCase);
                 // T-SQL ends a number at a letter ("= 1AND"); SQLite needs the space.
                 code = Regex.Replace(code, @"(?<![\w.])(\d+)(AND|OR)\b", "$1 $2", RegexOptions.IgnoreCase);
                 code = Regex.Replace(code, @"\bSELECT\s+TOP\s+(\d+)\b(.*)$", "SELECT$2 LIMIT $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -299,7 +301,7 @@ namespace Pastel.Evolution
             public override object Invoke(object[] args) => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
-        [SqliteFunction(Name = "RIGHT", Arguments = 2, FuncType = FunctionType.Scalar)]
+        [SqliteFunction(Name = "RIGHTSTR", Arguments = 2, FuncType = FunctionType.Scalar)]
         private class RightFunction : SqliteFunction
         {
             public override object Invoke(object[] args)

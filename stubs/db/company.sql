@@ -64,6 +64,9 @@ INSERT INTO WhseStk (WHStockLink, WHWhseID, WHQtyOnHand, WHUnitCost) SELECT Stoc
 INSERT INTO Project (ProjectCode, ProjectName) VALUES ('PRJ1', 'Project One'), ('PRJ2', 'Project Two');
 INSERT INTO SalesRep (Code, Name) VALUES ('REP1', 'Rep One'), ('REP2', 'Rep Two');
 INSERT INTO _rtblAgents (cAgentName, cDisplayName) VALUES ('Admin', 'Administrator'), ('Agent1', 'Agent One');
+INSERT INTO _etblDocProfiles (idDocProfiles, cAutoNumPrefix, iAutoNumPadLength, iNextAutoNum, bActive, iDocType, iDocSubType, bAutoNum)
+  VALUES (1, 'A1SO', 4, 1, 1, 4, 0, 1), (2, 'A1IN', 4, 1, 1, 4, 4, 1);
+INSERT INTO _etblAgentDocProfiles (iDocProfileID, iAgentID, bActiveDocProfile) VALUES (1, 2, 1), (2, 2, 1);
 INSERT INTO OrderSt (StatusDescrip) VALUES ('New'), ('Approved'), ('Dispatched');
 INSERT INTO _btblJCMaster (cJobCode, cDescription) VALUES ('JOB1', 'Job One');
 INSERT INTO _etblLotTracking (iStockID, cLotDescription) VALUES (1, 'LOT1');
