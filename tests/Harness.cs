@@ -26,6 +26,9 @@ namespace TalneZo.Tests
         /// <summary>Answers a dialog the program opens; returns false to leave it to the default.</summary>
         public static Func<Form, bool> OnDialog = f => false;
 
+        /// <summary>The button pressed in a message box, by its text.</summary>
+        public static Func<string, DialogResult> Answer = text => DialogResult.OK;
+
         private static readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 50 };
 
         static Harness()
@@ -39,7 +42,7 @@ namespace TalneZo.Tests
                     if (form.GetType().Name == "MessageBoxForm")
                     {
                         Messages.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
-                        form.DialogResult = DialogResult.OK;
+                        form.DialogResult = Answer(Messages.Last());
                     }
                 }
             };
@@ -86,6 +89,7 @@ namespace TalneZo.Tests
             if (current != null) Get<StreamWriter>(current, "fiLogFile")?.Close();
             Messages.Clear();
             OnDialog = f => false;
+            Answer = text => DialogResult.OK;
             File.WriteAllText(Path.Combine(StartupPath, "config.ini"), iniText);
             ResetSdk();
             var (evolution, common) = company ?? NewCompany();

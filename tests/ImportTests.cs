@@ -49,6 +49,19 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void AProcessedGrvIsPostedAndRetaggedByTheGivenSql()
+        {
+            var form = Harness.Start("[Open File]\nProcess Supplier Documents=true\n");
+            Harness.Answer = text => text.Contains("create processed documents") ? DialogResult.Yes : DialogResult.OK;
+            Import(form, Harness.WriteFile(Path.Combine(Path.GetTempPath(), "talnezo-files"), "grv.csv",
+                Harness.Line(("Document Type", "2"), ("Document Number", "GRV1"), ("Account Code", "SUP001"), ("Unit Cost Price", "10"))));
+            Assert.Equal("2|4|GRV1", Query("SELECT DocType, DocState, InvNumber FROM InvNum"));
+            Assert.Equal("Grv|0|20;Grv|0|3;Grv|23|0", Query("SELECT Id, Debit, Credit FROM PostGL ORDER BY AutoIdx"));
+            Assert.Equal("102", Query("SELECT Qty_On_Hand FROM StkItem WHERE Code = 'ITEM001'"));
+            form.Close();
+        }
+
+        [Fact]
         public void AGeneratedNumberComesFromTheAgentsProfileAndIsMappedToTheFilesNumber()
         {
             var form = Harness.Start();
