@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Pastel.Evolution;
 using Xunit;
 
 namespace TalneZo.Tests
@@ -49,6 +50,18 @@ namespace TalneZo.Tests
             TwoSalesOrders();
             Harness.Load(form, "bbiReloadFile");
             Assert.True(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
+            form.Close();
+        }
+
+        [Fact]
+        public void MissingItemsAndRepsAreCreatedOnlyWhenTheirOptionsSaySo()
+        {
+            var form = Harness.Start("[Open File]\nCreate Missing=true\nService Item=0\nCreate Sales Reps=false\n");
+            Harness.Open(form, Harness.WriteFile(Folder, "new-item.csv",
+                Harness.Line(("Item Code", "NEWITEM"), ("Sales Rep Code", "NEWREP"))));
+            Assert.True(InventoryItem.GetByCode("NEWITEM").IsServiceItem);
+            Assert.Equal(-1, SalesRepresentative.FindByCode("NEWREP"));
+            Assert.False(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
             form.Close();
         }
 
