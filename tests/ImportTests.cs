@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Pastel.Evolution;
@@ -17,9 +16,8 @@ namespace TalneZo.Tests
         {
             Harness.Open(form, path);
             Assert.True(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled, Harness.Get<RichTextBox>(form, "txtLog").Text);
-            int shown = Harness.Messages.Count;
+            // The import runs in the click, its questions and closing message answered as they come.
             Harness.Click(form, "cmdImport");
-            Harness.Pump(() => Harness.Messages.Count > shown || Harness.Get<RichTextBox>(form, "txtLog").Text.Contains("Rolled"), 30);
         }
 
         [Fact]
@@ -38,7 +36,7 @@ namespace TalneZo.Tests
         public void SupplierDocumentsAreCreated()
         {
             var form = Harness.Start();
-            string path = Harness.WriteFile(Path.Combine(Path.GetTempPath(), "talnezo-files"), "supplier.csv",
+            string path = Harness.WriteFile(OpenFileTests.Folder, "supplier.csv",
                 Harness.Line(("Document Type", "5"), ("Document Number", "PO1"), ("Account Code", "SUP001"), ("Unit Cost Price", "10"), ("Supplier Invoice No", "INV-77")),
                 Harness.Line(("Document Type", "5"), ("Document Number", "PO1"), ("Account Code", "SUP001"), ("Item Code", "ITEM002"), ("Unit Cost Price", "15")));
             Import(form, path);
@@ -53,7 +51,7 @@ namespace TalneZo.Tests
         {
             var form = Harness.Start("[Open File]\nProcess Supplier Documents=true\n");
             Harness.Answer = text => text.Contains("create processed documents") ? DialogResult.Yes : DialogResult.OK;
-            Import(form, Harness.WriteFile(Path.Combine(Path.GetTempPath(), "talnezo-files"), "grv.csv",
+            Import(form, Harness.WriteFile(OpenFileTests.Folder, "grv.csv",
                 Harness.Line(("Document Type", "2"), ("Document Number", "GRV1"), ("Account Code", "SUP001"), ("Unit Cost Price", "10"))));
             Assert.Equal("2|4|GRV1", Query("SELECT DocType, DocState, InvNumber FROM InvNum"));
             Assert.Equal("Grv|0|20;Grv|0|3;Grv|23|0", Query("SELECT Id, Debit, Credit FROM PostGL ORDER BY AutoIdx"));
@@ -67,7 +65,7 @@ namespace TalneZo.Tests
             var form = Harness.Start();
             // The Evolution Agent column follows the five date columns after the layout's 56 fields.
             string line = Harness.Line(("Document Number", "SO9"), ("Generate", "1"), ("Order Number", "PO-CUST-1")) + ",,,,,Agent1";
-            Import(form, Harness.WriteFile(Path.Combine(Path.GetTempPath(), "talnezo-files"), "agent.csv", line));
+            Import(form, Harness.WriteFile(OpenFileTests.Folder, "agent.csv", line));
             Assert.Equal("A1IN0001|A1SO0001", Query("SELECT InvNumber, OrderNum FROM InvNum"));
             Assert.Equal("agent.csv|PO-CUST-1|A1SO0001|Agent1", Query("SELECT FileName, FileOrderNo, GenOrderNo, AgentName FROM ixberiaDocumentImportAgentOrderMapping"));
             form.Close();

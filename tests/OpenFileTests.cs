@@ -10,7 +10,7 @@ namespace TalneZo.Tests
 {
     public class OpenFileTests
     {
-        private static readonly string Folder = Path.Combine(Path.GetTempPath(), "talnezo-files");
+        internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "talnezo-files");
 
         public static string TwoSalesOrders(string secondItem = "ITEM002") => Harness.WriteFile(Folder, "two-orders.csv",
             Harness.Line(("Document Number", "SO1")),

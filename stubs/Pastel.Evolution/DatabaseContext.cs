@@ -160,9 +160,10 @@ namespace Pastel.Evolution
         internal static SqliteConnection Connection => IsConnectionOpen ? DBConnection.Sqlite :
             throw new EvolutionException("No open connection to the company database");
 
-        internal static SqliteCommand Command(string sql, object[] args)
+        /// <summary>A command on the company database (in its pending transaction), or on the connection given.</summary>
+        internal static SqliteCommand Command(string sql, object[] args, SqliteConnection connection = null)
         {
-            var cmd = new SqliteCommand(sql, Connection, _transaction) { CommandTimeout = DefaultCommandTimeout };
+            var cmd = new SqliteCommand(sql, connection ?? Connection, connection == null ? _transaction : null) { CommandTimeout = DefaultCommandTimeout };
             for (int i = 0; i < args.Length; i++)
                 cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
             return cmd;
@@ -194,12 +195,8 @@ namespace Pastel.Evolution
 
         private static object Scalar(SqliteConnection connection, string sql, params object[] args)
         {
-            using (var cmd = new SqliteCommand(sql, connection))
-            {
-                for (int i = 0; i < args.Length; i++)
-                    cmd.Parameters.AddWithValue("@p" + i, args[i]);
+            using (var cmd = Command(sql, args, connection))
                 return cmd.ExecuteScalar();
-            }
         }
 
         internal static long Insert(string table, IDictionary<string, object> values)
