@@ -54,6 +54,32 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void BestFitColumnsWidensANarrowedColumn()
+        {
+            var form = Harness.Start();
+            Harness.Open(form, TwoSalesOrders());
+            var column = Harness.Get<DataGridView>(form, "gridControl1").Columns["Item Code"];
+            int fitted = column.Width;
+            column.Width = 5;
+            Harness.Click(form, "bbiBestFitColumns");
+            Assert.Equal(fitted, column.Width);
+            form.Close();
+        }
+
+        [Fact]
+        public void AQuantityThatIsNotANumberIsReportedAndTheLoadGoesOn()
+        {
+            var form = Harness.Start();
+            Harness.Open(form, Harness.WriteFile(Folder, "bad-quantity.csv",
+                Harness.Line(("Document Type", "0"), ("Document State", "1"), ("Quantity", "abc"))));
+            string log = Harness.Get<RichTextBox>(form, "txtLog").Text;
+            Assert.Contains("Invalid Quantity; ", log);
+            Assert.Contains("Errors found while validating the import file", log);
+            Assert.False(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
+            form.Close();
+        }
+
+        [Fact]
         public void MissingItemsAndRepsAreCreatedOnlyWhenTheirOptionsSaySo()
         {
             var form = Harness.Start("[Open File]\nCreate Missing=true\nService Item=0\nCreate Sales Reps=false\n");

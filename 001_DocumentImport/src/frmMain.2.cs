@@ -319,7 +319,8 @@ namespace Document_Import
         }
         /// <summary>
         /// Called right after CheckWarehouse with its result. Blank or unknown item codes and a
-        /// non-numeric StockLink return silently, because the Item Code column reports those. A
+        /// non-numeric StockLink return silently, because the Item Code column reports those; a
+        /// Quantity that is not a number returns silently too, as the Quantity column reports it. A
         /// null whseLink becomes 0 in the filter, so a warehouse item with a blank or unknown
         /// warehouse is looked up under warehouse id 0.
         /// </summary>
@@ -381,7 +382,8 @@ namespace Document_Import
             var qtyOnHand = double.Parse(whseInfo.Rows[0]["QtyOnHand"].ToString());
             // For example, QtyOnHand 3 and Quantity 5 report "Insufficient quantity on hand; [3],
             // needed [5]". Equal values pass.
-            var qtyNeeded = double.Parse(GetCellValue(e.RowHandle, "Quantity"));
+            if (!double.TryParse(GetCellValue(e.RowHandle, "Quantity"), out double qtyNeeded))
+                return;
 
             if (qtyOnHand < qtyNeeded)
                 ErrorFunction($"Insufficient quantity on hand; [{qtyOnHand}], needed [{qtyNeeded}] ", e, null);

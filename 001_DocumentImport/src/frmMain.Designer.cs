@@ -97,7 +97,7 @@ namespace Document_Import
             this.barButtonItem10.Click += this.barButtonItem10_ItemClick;
             this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
             this.helpToolStripMenuItem.Text = "&Help";
-            this.helpToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { this.barButtonItem11, this.bbiPatchNotes });
+            this.helpToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] { this.barButtonItem11 });
             this.barButtonItem11.Name = "barButtonItem11";
             this.barButtonItem11.Text = "&About...";
             this.barButtonItem11.Click += this.barButtonItem11_ItemClick;
@@ -127,6 +127,7 @@ namespace Document_Import
             this.bbiBestFitColumns.Name = "bbiBestFitColumns";
             this.bbiBestFitColumns.DisplayStyle = ToolStripItemDisplayStyle.Text;
             this.bbiBestFitColumns.Text = "Best Fit Columns";
+            this.bbiBestFitColumns.Click += (sender, e) => this.gridControl1.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
 
             this.gridControl1.Name = "gridControl1";
             this.gridControl1.Dock = DockStyle.Fill;
@@ -144,7 +145,7 @@ namespace Document_Import
             this.txtDemonstration.BackColor = Color.LightYellow;
             this.txtDemonstration.ForeColor = Color.DarkRed;
             this.txtDemonstration.TextAlign = HorizontalAlignment.Center;
-            this.txtDemonstration.Text = "Demonstration mode: this copy is not registered, so scheduled imports are disabled. Use File > Register to register it.";
+            this.txtDemonstration.Text = "Demonstration mode: this copy is not registered, so File > Schedule Imports... is disabled; schedules written in config.ini still run. Use File > Register to register it.";
             this.txtDemonstration.Visible = false;
 
             this.groupControl2.Name = "groupControl2";

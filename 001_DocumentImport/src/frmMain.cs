@@ -350,8 +350,8 @@ namespace Document_Import
         /// <summary>
         /// Writes a timestamped line to the log file and flushes it, then appends the same text to
         /// the on-screen log. An empty message adds only a line break on screen. Any exception is
-        /// swallowed; since the file write comes first, a null fiLogFile throws there and nothing
-        /// reaches the screen either.
+        /// swallowed. With no log file open yet (fiLogFile null) the message still reaches the
+        /// screen.
         /// </summary>
         private void Log(string message, Color c)
         {
