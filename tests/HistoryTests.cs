@@ -72,6 +72,14 @@ namespace TalneZo.Tests
                 Harness.Pump(() => !worker.IsAlive);
                 Assert.Equal(marker + "\n", box.Text);
                 Assert.Contains("] " + marker, File.ReadAllText(Path.Combine(month, DateTime.Now.ToString("dd") + "-Log.txt")));
+
+                // After the form is closed the box cannot take text: the failure is written to the
+                // day's file once, and the call returns.
+                form.Close();
+                worker = new System.Threading.Thread(() => logging.LogActivity("After close", Color.Green));
+                worker.Start();
+                Harness.Pump(() => !worker.IsAlive);
+                Assert.Contains("Exception in AppendTrace function", File.ReadAllText(Path.Combine(month, DateTime.Now.ToString("dd") + "-Log.txt")));
             }
         }
 

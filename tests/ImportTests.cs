@@ -72,6 +72,31 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void AHeldCustomerIsPutBackOnHoldWhenProcessingFails()
+        {
+            var form = Harness.Start();
+            Harness.Answer = text => text.Contains("create processed documents") ? DialogResult.Yes : DialogResult.OK;
+            Harness.Open(form, Harness.WriteFile(OpenFileTests.Folder, "held.csv", Harness.Line(("Document Type", "0"), ("Account Code", "HOLD001"))));
+            DatabaseContext.ExecuteCommandNonQuery("UPDATE _etblPeriod SET bBlocked = 1");
+            Harness.Click(form, "cmdImport");
+            Assert.Contains("is blocked", Harness.Get<RichTextBox>(form, "txtLog").Text);
+            Assert.Equal("1", Query("SELECT On_Hold FROM Client WHERE Account = 'HOLD001'"));
+            form.Close();
+        }
+
+        [Fact]
+        public void AGeneratedNumberAdvancesOnlyTheCurrentBranchsProfile()
+        {
+            var form = Harness.Start();
+            DatabaseContext.ExecuteCommandNonQuery("UPDATE _etblDocProfiles SET _etblDocProfiles_iBranchID = 1; UPDATE _etblAgentDocProfiles SET _etblAgentDocProfiles_iBranchID = 1; " +
+                "INSERT INTO _etblDocProfiles VALUES (3, 'B2SO', 4, 1, 1, 4, 0, 1, 2); INSERT INTO _etblAgentDocProfiles (iDocProfileID, iAgentID, bActiveDocProfile, _etblAgentDocProfiles_iBranchID) VALUES (3, 2, 1, 2)");
+            Harness.Set(form, "CurrentBranchID", 1);
+            Assert.Equal("A1SO0001", Harness.Call(form, "GenOrderNo", new SalesOrder(), 0, new Agent("Agent1"), "SO1"));
+            Assert.Equal("2;1", Query("SELECT iNextAutoNum FROM _etblDocProfiles WHERE idDocProfiles IN (1, 3) ORDER BY idDocProfiles"));
+            form.Close();
+        }
+
+        [Fact]
         public void AnSdkErrorMidImportLeavesNothingOfTheImport()
         {
             var company = Harness.NewCompany();

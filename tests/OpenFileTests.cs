@@ -80,6 +80,45 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void AGlAccountBarredOnSalesAndAnUnknownDocumentTypeAreReportedAndTheLoadGoesOn()
+        {
+            var form = Harness.Start();
+            DatabaseContext.ExecuteCommandNonQuery("UPDATE Accounts SET bSales = 0 WHERE Master_Sub_Account = '3000'");
+            Harness.Open(form, Harness.WriteFile(Folder, "barred.csv",
+                Harness.Line(("Module", "1"), ("Item Code", "3000"), ("Warehouse Code", "")),
+                Harness.Line(("Document Number", "SO2"), ("Document Type", "9"))));
+            string log = Harness.Get<RichTextBox>(form, "txtLog").Text;
+            Assert.Contains("GL Item Not Permitted for use on Sales/Purchase Documents; ", log);
+            Assert.Contains("Invalid Document Types; ", log);
+            Assert.False(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
+            form.Close();
+        }
+
+        [Fact]
+        public void AForeignCostThatIsBlankOrSetAgainstAZeroPriceGivesARateOfOne()
+        {
+            var form = Harness.Start("[Open File]\nUse Exchange Rate=False\n");
+            DatabaseContext.ExecuteCommandNonQuery("UPDATE Client SET bForCurAcc = 1 WHERE Account = 'ABC001'");
+            Harness.Open(form, Harness.WriteFile(Folder, "foreign.csv",
+                Harness.Line(), Harness.Line(("Unit Selling Price", "0"), ("Foreign Unit Cost", "10"))));
+            Assert.Equal(new[] { "1.000000", "1.000000" }, Harness.Get<DataTable>(form, "dtMain").AsEnumerable().Select(r => r["Exchange Rate"].ToString()));
+            form.Close();
+        }
+
+        [Fact]
+        public void ACustomDateFormatOfOnlyASeparatorIsShownAsInvalid()
+        {
+            var form = Harness.Start();
+            using (var dialog = new Document_Import.frmSelectCSVFile(form, new ThymeTech.ConfigFile()))
+            {
+                Harness.Get<RadioButton>(dialog, "rdgDateFormats_1").Checked = true;
+                Harness.Get<TextBox>(dialog, "txtCustomDateFormat").Text = "/";
+                Assert.StartsWith("Invalid", Harness.Get<Label>(dialog, "lblDateFormatPreview").Text);
+            }
+            form.Close();
+        }
+
+        [Fact]
         public void MissingItemsAndRepsAreCreatedOnlyWhenTheirOptionsSaySo()
         {
             var form = Harness.Start("[Open File]\nCreate Missing=true\nService Item=0\nCreate Sales Reps=false\n");

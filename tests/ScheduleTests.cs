@@ -41,6 +41,18 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void WithNoDateFormatSavedARunReadsDatesAsTheDefault()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "talnezo-watch-" + Guid.NewGuid().ToString("N"));
+            Harness.WriteFile(folder, "good.csv", Harness.Line(("Document Number", "SO7")));
+            var form = Harness.Start(Schedules(folder, "Import - CSV (Default)|false|00:00|23:59|1|false|false").Replace("Date Format=dd/MM/yyyy\n", ""));
+            Harness.Call(form, "Run", "Import - CSV (Default)", "false", "false");
+            Harness.Pump(() => !Harness.Get<bool>(form, "blnRunning"));
+            Assert.True(File.Exists(Path.Combine(folder, "Processed", "good.csv")));
+            form.Close();
+        }
+
+        [Fact]
         public void AnEntryWithFewerThanSevenFieldsIsLoggedAndSkipped()
         {
             var form = Harness.Start(Schedules(Path.GetTempPath(), "Import - CSV (Default)|false|00:00|23:59|1|false", "Import - CSV (Default)|false|00:00|23:59|1|false|false"));

@@ -395,7 +395,7 @@ namespace Document_Import
 							Log("Adding line with GL Account: [" + documentStockCode + "]", Color.Gray);
 							// GL lines carry the shared SDK service item and are added to the
 							// document here, before their other fields are set. A failure in Add
-							// only shows a message, and the line is still filled in below.
+							// is shown and rethrown, so the document fails and is counted.
 							ORderDetailLine.InventoryItem = new InventoryItem("SDK");
 							try
 							{
@@ -405,6 +405,7 @@ namespace Document_Import
 							catch (Exception ex)
 							{
 								MessageBoxShow(ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Hand, blnScheduledRun);
+								throw;
 							}
 							// The GL account's description is the fallback when the sheet gives
 							// none.

@@ -134,7 +134,7 @@ namespace Document_Import
         private void CheckItemBelongsToWarehouse(RowCellStyleEventArgs e, int? whseLink)
         {
             string docType = GetCellValue(e.RowHandle, "0");
-            string qty     = GetCellValue(e.RowHandle, "1");
+            string qty     = GetCellValue(e.RowHandle, "32");
             string stock   = GetCellValue(e.RowHandle, "30");
 
             if (stock.Trim() == "") return;
@@ -179,7 +179,7 @@ namespace Document_Import
                 if (whseStockInfo.Rows[0]["bWHAllowNegStock"].ToString() != "0" || qty == "0") return;
 
                 double qtyOnHand = double.Parse(whseStockInfo.Rows[0]["QtyOnHand"].ToString());
-                double qtyNeeded = double.Parse(GetCellValue(e.RowHandle, "32"));
+                if (!double.TryParse(qty, out double qtyNeeded)) return;
                 if (qtyOnHand < qtyNeeded)
                 {
                     ErrorFunction(String.Format("Insufficient quantity on hand; [{0}], needed [{1}] ",
@@ -198,7 +198,7 @@ namespace Document_Import
             }
             else
             {
-                if (!gla.AllowOnPurchasesDocuments && !gla.AllowOnPurchasesDocuments)
+                if (!gla.AllowOnSalesDocuments || !gla.AllowOnPurchasesDocuments)
                 {
                     ErrorFunction("GL Item Not Permitted for use on Sales/Purchase Documents; ",e);
                 }
@@ -348,6 +348,9 @@ namespace Document_Import
             string docType  = GetCellValue(e.RowHandle, "0");
             string docNum   = GetCellValue(e.RowHandle, "3");
             string raw      = GetCellValue(e.RowHandle, "39");
+
+            // A blank or out-of-range type has no UDF prefix, so the cell is flagged instead.
+            if (!int.TryParse(docType, out int docTypeNo) || docTypeNo < 0 || docTypeNo > 6) { ErrorFunction("Invalid Document Type; Header UDFs cannot be checked; ", e); return; }
 
             // 1. Find mandatory (forced) UDFs for this document type
             string sql = @"SELECT cFieldName, 

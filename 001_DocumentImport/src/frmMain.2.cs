@@ -106,13 +106,14 @@ namespace Document_Import
         /// <summary>
         /// Read from the "Open File" section of config on every access. Every date check below
         /// parses with this exact pattern and the invariant culture, so a date typed in any other
-        /// layout fails.
+        /// layout fails. An empty setting means the dd/MM/yyyy default, as on the status bar.
         /// </summary>
         string DateFormat
         {
             get
             {
-                return config.ReadValue("Open File", "Date Format");
+                string format = config.ReadValue("Open File", "Date Format");
+                return format == "" ? "dd/MM/yyyy" : format;
             }
         }
         /// <summary>
@@ -400,7 +401,7 @@ namespace Document_Import
                 ErrorFunction("Invalid GL Item Code; ", e, null);
                 return;
             }
-            if (acc.AllowOnPurchasesDocuments == false || acc.AllowOnPurchasesDocuments == false)
+            if (acc.AllowOnSalesDocuments == false || acc.AllowOnPurchasesDocuments == false)
                 ErrorFunction("GL Item Not Permitted for use on Sales/Purchase Documents; ", e, null);
         }
 
@@ -555,8 +556,8 @@ namespace Document_Import
             }
         }
         /// <summary>
-        /// int.Parse throws FormatException for non-numeric text, so a bad Document Type also
-        /// breaks the UDF checks that call this.
+        /// int.Parse throws FormatException for non-numeric text, so CheckHeaderUDFs calls this only
+        /// for types 0 to 6.
         /// </summary>
         private string UDFPrefix(string docType) => UDFPrefix(int.Parse(docType));
         /// <summary>
@@ -569,6 +570,9 @@ namespace Document_Import
             String module = GetCellValue(e.RowHandle, "Document Type");
             String docNumber = GetCellValue(e.RowHandle, "Document Number");
             String udfs = GetCellValue(e.RowHandle, "User Defined Fields");
+            // A blank or out-of-range type has no UDF prefix; the Document Type check reports it.
+            if (!int.TryParse(module, out int docType) || docType < 0 || docType > 6)
+                return;
 
             String sql = $@"SELECT cFieldName, 
                                 cFieldDescription                               

@@ -356,7 +356,7 @@ namespace Document_Import
                                 // Doc.Detail at once, before their other fields are set. Stock
                                 // lines are added only at the end of the loop, which is why that
                                 // final Add checks GLAccount == "0". If this Add throws, the error
-                                // is reported and filling the line carries on.
+                                // is reported and rethrown, so the document fails and is counted.
                                 OrderDetail.InventoryItem = new InventoryItem("SDK");
                                 try
                                 {
@@ -366,6 +366,7 @@ namespace Document_Import
                                 catch (Exception ex)
                                 {
                                     MessageBoxShow(ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error, blnScheduledRun);
+                                    throw;
                                 }
                                 OrderDetail.GLAccount = Pastel.Evolution.GLAccount.GetByCode(ItemCode);
                                 if (Description.Trim() == string.Empty) Description = OrderDetail.GLAccount.Description;
@@ -497,12 +498,12 @@ namespace Document_Import
 
                         // With inventory auto-numbering on, InvNum.InvNumber is overwritten
                         // directly after the save. It gets the agent-generated number when an
-                        // agent is named, and otherwise the sheet number as given, even when
-                        // GenerateDocNumber asked for a generated one. Doc.RawFieldData is not
+                        // agent is named, and otherwise the number already on the document (the
+                        // sheet number, or the one generated above). Doc.RawFieldData is not
                         // updated by this SQL.
                         if (Pastel.Evolution.Defaults.Inventory.AutoNumbering.IsEnabled)
                         {
-                            var newInvNumber = !string.IsNullOrEmpty(evolutionAgent) ? GenOrderNo(true, Doc, DocSubTypes.Invoice, new Agent(evolutionAgent), strDocNumber) : strDocNumber;
+                            var newInvNumber = !string.IsNullOrEmpty(evolutionAgent) ? GenOrderNo(true, Doc, DocSubTypes.Invoice, new Agent(evolutionAgent), strDocNumber) : Doc.RawFieldData["InvNumber"].ToString();
 
                             string sqlCmd = string.Format("UPDATE InvNum SET InvNumber = '{0}' WHERE AutoIndex = {1} ", newInvNumber?.Replace("'", "''"), Doc.LongID);
                             DatabaseContext.ExecuteCommandNonQuery(sqlCmd);
@@ -606,7 +607,7 @@ namespace Document_Import
 
                                         if (Pastel.Evolution.Defaults.Inventory.AutoNumbering.IsEnabled)
                                         { 
-                                            var newInvNumber = !string.IsNullOrEmpty(evolutionAgent) ? GenOrderNo(true, doc1, DocSubTypes.Invoice, new Agent(evolutionAgent), strDocNumber) : strDocNumber ;
+                                            var newInvNumber = !string.IsNullOrEmpty(evolutionAgent) ? GenOrderNo(true, doc1, DocSubTypes.Invoice, new Agent(evolutionAgent), strDocNumber) : Doc.RawFieldData["InvNumber"].ToString();
 
                                             string sqlCmd = string.Format("UPDATE InvNum SET InvNumber = '{0}' WHERE AutoIndex = {1} ", newInvNumber?.Replace("'", "''"), doc1.LongID);
                                             DatabaseContext.ExecuteCommandNonQuery(sqlCmd);

@@ -482,8 +482,10 @@ namespace Document_Import
                                 else
                                 {
                                     // A scheduled load logs the field count and moves the file to
-                                    // the InvalidColumnCount folder instead of opening a dialog.
+                                    // the InvalidColumnCount folder instead of opening a dialog;
+                                    // the reader is closed first so the file can be deleted.
                                     Log(string.Format("File [{0}] has [{1}] column(s) — minimum is [52]. Moving to InvalidColumnCount folder.", Path.GetFileName(file), csvRowDocFields.Length), Color.Orange);
+                                    r.Close();
                                     MoveToInvalidColumnCount(new FileInfo(file));
                                     return;
                                 }
@@ -876,21 +878,21 @@ namespace Document_Import
                         if (strUseExchangeRate == "False") // Use Foreign Unit Cost
                         {
                             // The home price is the unit cost, except for type 4, which uses the
-                            // unit selling price.
+                            // unit selling price. A blank selling price or foreign cost counts as 0.
                             double dblRowCost = (double.Parse(itemRow["Unit Cost Price"].ToString()));
                             if (documentType == "4")
                             {
-                                dblRowCost = (double.Parse(itemRow["Unit Selling Price"].ToString()));
+                                dblRowCost = (double.Parse(itemRow["Unit Selling Price"].ToString() == "" ? "0" : itemRow["Unit Selling Price"].ToString()));
                             }
-                            double dblForeignCost = double.Parse(itemRow["Foreign Unit Cost"].ToString());
+                            double dblForeignCost = double.Parse(itemRow["Foreign Unit Cost"].ToString() == "" ? "0" : itemRow["Foreign Unit Cost"].ToString());
                             // The "#0.000000" format stores six decimals, so 10 becomes
                             // "10.000000".
                             itemRow["Foreign Unit Cost"] = dblForeignCost.ToString("#0.000000");
 
                             // For example, a cost of 150 and a foreign cost of 10 give a rate of
-                            // 15.000000. A foreign cost of 0 makes the ratio 0, so the rate
-                            // becomes 1.000000, and a home cost of 0 gives 0.000000.
-                            if ((dblForeignCost / dblRowCost) == 0)
+                            // 15.000000. A foreign cost or a home cost of 0 gives a rate of
+                            // 1.000000.
+                            if (dblForeignCost == 0 || dblRowCost == 0)
                             {
                                 itemRow["Exchange Rate"] = "1.000000";
                             }

@@ -176,19 +176,20 @@ namespace Document_Import
         }
 
         /// <summary>
-        /// Runs every schedule row at once, ignoring its time window and interval.
+        /// Runs every schedule row in turn, each after the previous one finishes, ignoring its
+        /// time window and interval.
         /// </summary>
-        private void bbiBeginScheduledRun_ItemClick(object sender, EventArgs e) {
+        private async void bbiBeginScheduledRun_ItemClick(object sender, EventArgs e) {
             foreach (DataRow dr in dtSchedules.Rows)
             {
                 string Task = dr["Task"].ToString();
                 string Process = dr["Process"].ToString();
                 string ConfirmMaximumQuantities = dr["ConfirmMaximumQuantities"].ToString();
-                Run(Task, Process, ConfirmMaximumQuantities);
+                await Run(Task, Process, ConfirmMaximumQuantities);
             }
         }
 
-        private async void Run(string Task, string Process, string ConfirmMaximumQuantities)
+        private async Task Run(string Task, string Process, string ConfirmMaximumQuantities)
         {
             // Only one run at a time. A call made while blnRunning is set returns at once and is
             // not queued or retried.
@@ -202,7 +203,7 @@ namespace Document_Import
             {
                 DirectoryInfo di = new DirectoryInfo(strLocalRoot);
                 string strHasHeader = config.ReadValue("Open File", "Has Header");
-                containsHeaderLine = strHasHeader == "false";
+                containsHeaderLine = strHasHeader == "true";
 
                 List<FileInfo> fiList = new List<FileInfo>();
 
@@ -335,9 +336,9 @@ namespace Document_Import
         {
             txtTime.Text = DateTime.Now.ToString("HH:mm:ss");
 
-            try {
-                foreach (DataRow dr in dtSchedules.Rows)
-                {
+            foreach (DataRow dr in dtSchedules.Rows)
+            {
+                try {
                     string Task = dr["Task"].ToString();
                     string Process = dr["Process"].ToString();
                     string StartTime = dr["StartTime"].ToString();
@@ -357,15 +358,15 @@ namespace Document_Import
 
                         // The task starts only on a tick that lands in second 0 of a qualifying
                         // minute, so the timer must tick during that second. An Interval of 0
-                        // throws DivideByZeroException, and the empty catch swallows it together
-                        // with the checks for the remaining rows on this tick.
+                        // throws DivideByZeroException; the catch skips only that row, and the
+                        // remaining rows are still checked on this tick.
                         if (val1 % TimeInterval == 0 && DateTime.Now.Second == 0)
                         {
                             Run(Task, Process, ConfirmMaximumQuantities);
                         }
                     }
+                } catch {
                 }
-            } catch {
             }
         }
 

@@ -261,14 +261,21 @@ namespace Document_Import
             if (customer.IsOnHold)
             {
                 // The hold flag is saved to the customer record before processing and saved back
-                // as true afterwards, so two saves occur for each held customer.
+                // as true afterwards, even when processing throws, so two saves occur for each
+                // held customer.
                 customer.IsOnHold = false;
                 customer.Save();
                 Log("Customer [" + customer.Code + "] taken off-hold.", Color.Black);
-                defaultAction();
-                customer.IsOnHold = true;
-                customer.Save();
-                Log("Customer [" + customer.Code + "] put back onhold.", Color.Black);
+                try
+                {
+                    defaultAction();
+                }
+                finally
+                {
+                    customer.IsOnHold = true;
+                    customer.Save();
+                    Log("Customer [" + customer.Code + "] put back onhold.", Color.Black);
+                }
             }
             else
             {

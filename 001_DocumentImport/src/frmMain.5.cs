@@ -227,25 +227,24 @@ namespace Document_Import
         }
 
         /// <summary>
-        /// Starts every schedule row at once. While a Run has not finished, blnRunning makes later
-        /// calls return straight away.
+        /// Runs every schedule row in turn, each after the one before has finished.
         /// </summary>
-        private void bbiBeginScheduledRun_ItemClick(object sender, EventArgs e)
+        private async void bbiBeginScheduledRun_ItemClick(object sender, EventArgs e)
         {
             foreach (DataRow dr in dtSchedules.Rows)
             {
                 string task = dr["Task"].ToString();
                 string process = dr["Process"].ToString();
                 string confirmmax = dr["ConfirmMaximumQuantities"].ToString();
-                Run(task, process, confirmmax);
+                await Run(task, process, confirmmax);
             }
         }
 
         /// <summary>
-        /// Scheduled run for one schedule row. It is async void, so callers cannot await it, and
-        /// blnRunning is the only guard against two runs overlapping.
+        /// Scheduled run for one schedule row. The timer does not await it, so blnRunning is the
+        /// only guard against two runs overlapping.
         /// </summary>
-        private async void Run(string Task, string Process, string ConfirmMaximumQuantities)
+        private async Task Run(string Task, string Process, string ConfirmMaximumQuantities)
         {
             if (blnRunning) return;
             blnRunning = true;
@@ -379,9 +378,11 @@ namespace Document_Import
         {
             txtTime.Text = DateTime.Now.ToString("HH:mm:ss");
 
-            try
+            // A row that fails, such as one with an interval of 0, is skipped and the later rows
+            // are still checked.
+            foreach (DataRow dr in dtSchedules.Rows)
             {
-                foreach (DataRow dr in dtSchedules.Rows)
+                try
                 {
                     string task = dr["Task"].ToString();
                     string process = dr["Process"].ToString();
@@ -412,9 +413,9 @@ namespace Document_Import
                         }
                     }
                 }
-            }
-            catch
-            {
+                catch
+                {
+                }
             }
         }
 
@@ -464,9 +465,9 @@ namespace Document_Import
             {
                 string strFile = ((ListBox)sender).Text;
 
-                // Opens the selected log with the shell's default program for its extension. The
-                // log folder path is joined with a backslash.
-                System.Diagnostics.Process.Start(diLogs + "\\" + strFile);
+                // Opens the selected log with the shell's default program for its extension, from
+                // the folder it was listed from (the first copy found, as in the list).
+                System.Diagnostics.Process.Start(diLogs.GetFiles(strFile, SearchOption.AllDirectories)[0].FullName);
             }
             catch (Exception ex)
             {
@@ -577,7 +578,8 @@ namespace Document_Import
                 }
 
                 // Advances the counter right after reading it, so the next document for this agent
-                // gets the following number. It uses the caller's transaction when one is open.
+                // gets the following number, in the same branch as the read. It uses the caller's
+                // transaction when one is open.
                 sql = $@"UPDATE DP
                      SET iNextAutoNum = iNextAutoNum + 1
                      FROM _etblDocProfiles DP INNER JOIN _etblAgentDocProfiles AP 
@@ -588,6 +590,12 @@ namespace Document_Import
                        AND DP.iDocType = {docType}
                        AND DP.iDocSubType = {(int)docSubType} 
                        AND DP.bAutoNum = 1 ";
+
+                if (CurrentBranchID != 0)
+                {
+                    sql += $@" AND DP._etblDocProfiles_iBranchID = {CurrentBranchID}
+                           AND AP._etblAgentDocProfiles_iBranchID = {CurrentBranchID} ";
+                }
 
                 DatabaseContext.ExecuteCommandNonQuery(sql);
 

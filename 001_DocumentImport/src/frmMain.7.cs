@@ -367,7 +367,7 @@ namespace Document_Import
             try
             {
                 var sdkAgent = new Agent { Name = "SDK", DisplayName = "SDK" };
-                sdkAgent.SetPassword("SDK_AGENT_PASSWORD");
+                sdkAgent.SetPassword(System.Configuration.ConfigurationManager.AppSettings["SDKAgentPassword"]);
                 sdkAgent.Save();
             }
             catch (Exception exception)
@@ -800,6 +800,7 @@ namespace Document_Import
                 if (cell.Trim() == "")
                 {
                     ErrorFunction("Invalid Customer Code; ", e);
+                    return;
                 }
 
 

@@ -184,7 +184,7 @@ namespace Document_Import
         private void CheckItemBelongsToWarehouse(RowCellStyleEventArgs e, int? whseLink)
         {
             string DocType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
-            string quantity = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["1"]);
+            string quantity = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["32"]);
             string item = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["30"]);
             if (item.Trim() == "") return;
             InventoryItem stk = new InventoryItem(item);
@@ -231,7 +231,7 @@ namespace Document_Import
             }
             else
             {
-                if (!acc.AllowOnPurchasesDocuments || !acc.AllowOnPurchasesDocuments)
+                if (!acc.AllowOnSalesDocuments || !acc.AllowOnPurchasesDocuments)
                 {
                     ErrorFunction("GL Item Not Permitted for use on Sales/Purchase Documents; ", e);
                 }
@@ -377,6 +377,8 @@ namespace Document_Import
             string docType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
             string DocNumber = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["3"]);
             string UDFs = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["39"]);
+            // A blank or out-of-range type has no UDF prefix, so the cell is flagged instead.
+            if (!int.TryParse(docType, out int docTypeNo) || docTypeNo < 0 || docTypeNo > 6) { ErrorFunction("Invalid Document Type; Header UDFs cannot be checked; ", e); return; }
 
             string sql = "SELECT cFieldName, \r\n" +
                                 "cFieldDescription                               \r\n" +
@@ -688,7 +690,7 @@ namespace Document_Import
                     {
                         // A styling event argument is built for each cell so the same CheckCells
                         // code used for grid painting can validate off-screen rows.
-                        RowCellStyleEventArgs e = new(ii, col, DevExpress.XtraGrid.Views.Base.GridRowCellState.Dirty, DevExpress.Utils.AppearanceObject.EmptyAppearance);
+                        RowCellStyleEventArgs e = new(ii, col, DevExpress.XtraGrid.Views.Base.GridRowCellState.Dirty, new DevExpress.Utils.AppearanceObject());
                         CheckCells(gridView1, e);
                     }
                     progressBar1.PerformStepThreadSafe();

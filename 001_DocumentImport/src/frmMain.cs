@@ -564,9 +564,9 @@ namespace Document_Import
 
             Connect();
 
-            // Skipped under a debugger. Choosing Cancel calls Application.Exit, but the rest of
-            // this method still runs.
-            if (!Debugger.IsAttached)
+            // Skipped under a debugger or without a connection. Choosing Cancel calls
+            // Application.Exit, but the rest of this method still runs.
+            if (!Debugger.IsAttached && DatabaseContext.DBConnection != null)
                 if (MessageBox.Show(
                         "Please ensure you have created a backup of your Pastel Evolution SQL database called [" +
                         DatabaseContext.DBConnection.Database + "] prior to continuing, once a backup has been made click \"Ok\"",
@@ -615,7 +615,7 @@ namespace Document_Import
                     Name = "SDK",
                     DisplayName = "SDK"
                 };
-                agent.SetPassword("<SDK_AGENT_PASSWORD>");
+                agent.SetPassword(System.Configuration.ConfigurationManager.AppSettings["SDKAgentPassword"]);
                 agent.Save();
             }
             catch (Exception ex3)
@@ -981,7 +981,10 @@ namespace Document_Import
             if (documentType == "0" || documentType == "1" || documentType == "4" || documentType == "6")
             {
                 if (accountCode.Trim() == "")
+                {
                     ErrorFunction("Invalid Customer Code; ", e);
+                    return;
+                }
 
                 var customerRows = ExactMatch(dtCustomerInfo, "Account", accountCode);
                 if (customerRows.Length == 0)

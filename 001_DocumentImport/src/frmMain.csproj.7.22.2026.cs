@@ -61,18 +61,24 @@ namespace Document_Import
                 new Action(() => processWithNumber(invNumber)) :
                 new Action(() => process());
 
-            // The hold is cleared and saved before posting, then set and saved again afterwards.
+            // The hold is cleared and saved before posting, then set and saved again afterwards,
+            // even when posting throws.
             if (customer.IsOnHold)
             {
                 customer.IsOnHold = false;
                 customer.Save();
 
                 Log("Customer [" + customer.Code + "] taken off-hold.", Color.Black);
-                p();
-
-                customer.IsOnHold = true;
-                customer.Save();
-                Log("Customer [" + customer.Code + "] put back onhold.", Color.Black);
+                try
+                {
+                    p();
+                }
+                finally
+                {
+                    customer.IsOnHold = true;
+                    customer.Save();
+                    Log("Customer [" + customer.Code + "] put back onhold.", Color.Black);
+                }
             }
             else
             {

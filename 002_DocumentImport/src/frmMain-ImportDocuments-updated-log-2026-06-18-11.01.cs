@@ -362,8 +362,8 @@ namespace Document_Import {
                                 Log("Adding line with GL Account: [" + productCode + "]", Color.Gray);
                                 // A GL line is added to the order here, carried by the "SDK"
                                 // service item, before its GL account, description and prices are
-                                // set. A failure to add only shows a message, and the rest of the
-                                // line is still filled in.
+                                // set. A failure to add shows a message and counts as an import
+                                // error, and the rest of the line is still filled in.
                                 oDetail.InventoryItem = new InventoryItem("SDK");
 
                                 try {
@@ -371,6 +371,7 @@ namespace Document_Import {
                                     sOrder.Detail.Add(oDetail);
                                 } catch (Exception eLine) {
                                     MessageBoxShow(eLine.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Hand, blnScheduledRun);
+                                    intImportErrors++;
                                 }
 
                                 oDetail.GLAccount = GLAccount.GetByCode(productCode);

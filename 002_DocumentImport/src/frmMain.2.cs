@@ -312,7 +312,8 @@ namespace Document_Import
                         }
                         catch (Exception e)
                         {
-                            MessageBox.Show(e.Message);
+                            ErrorCount++;
+                            Log(e.Message, Color.Red);
                         }
                     }
                 }
@@ -663,19 +664,19 @@ namespace Document_Import
                         {
 
                             // Sales orders (mode 4) take their cost from column 33, because column
-                            // 38 was zeroed for them in the switch above. double.Parse uses the
-                            // current culture.
+                            // 38 was zeroed for them in the switch above; a blank column 33
+                            // counts as 0. double.Parse uses the current culture.
                             double dblCostPrice = double.Parse(dr["38"].ToString());
                             if (strMode == "4")
-                                dblCostPrice = double.Parse(dr["33"].ToString());
+                                dblCostPrice = double.Parse(dr["33"].ToString() == "" ? "0" : dr["33"].ToString());
 
-                            double dblForeignCostPrice = double.Parse(dr["46"].ToString());
+                            double dblForeignCostPrice = double.Parse(dr["46"].ToString() == "" ? "0" : dr["46"].ToString());
                             dr["46"] = dblForeignCostPrice.ToString("#0.000000");
 
-                            // A foreign cost of zero gives a ratio of 0, and the rate is then
-                            // forced to 1.000000. Otherwise rate = cost / foreign cost; for
-                            // example, 150 / 10 gives "15.000000".
-                            if (dblForeignCostPrice / dblCostPrice == 0)
+                            // A blank foreign cost counts as 0. A foreign cost or a cost of zero forces the rate to 1.000000.
+                            // Otherwise rate = cost / foreign cost; for example, 150 / 10 gives
+                            // "15.000000".
+                            if (dblForeignCostPrice == 0 || dblCostPrice == 0)
                                 dr["45"] = "1.000000";
                             else
                                 dr["45"] = (dblCostPrice / dblForeignCostPrice).ToString("#0.000000");
@@ -918,7 +919,7 @@ namespace Document_Import
             // docKey has the form "<column 3>||<column 4>", which is the document number and the
             // account code. Every line of one document shares that key. At least one row must
             // match, because the next line reads element 0.
-            var drCurrentDocumentDetails = dtMain.Select("[3] + '||' + [4] = '" + docKey + "'");
+            var drCurrentDocumentDetails = dtMain.Select("[3] + '||' + [4] = '" + docKey.Replace("'", "''") + "'");
 
             string strBranchCode = drCurrentDocumentDetails[0]["Branch"].ToString();
             if (toolStripBranch.Visible)
@@ -967,11 +968,16 @@ namespace Document_Import
                 customer.Save();
                 Log("Customer [" + customer.Code + "] taken off-hold.", Color.Black);
 
-                actionIfOnHold.Invoke();
-
-                customer.IsOnHold = true;
-                customer.Save();
-                Log("Customer [" + customer.Code + "] put back onhold.", Color.Black);
+                try
+                {
+                    actionIfOnHold.Invoke();
+                }
+                finally
+                {
+                    customer.IsOnHold = true;
+                    customer.Save();
+                    Log("Customer [" + customer.Code + "] put back onhold.", Color.Black);
+                }
 
                 return;
             }

@@ -210,7 +210,7 @@ namespace Document_Import
                 // read header line
                 var CsvHasHeaderLine = config.ReadValue("Open File", "Has Header");
 
-                containsHeaderLine = CsvHasHeaderLine == "false";
+                containsHeaderLine = CsvHasHeaderLine == "true";
 
                 // load csv file list (exclude ignored files)
                 List<FileInfo> fiList = new List<FileInfo>();
@@ -363,7 +363,7 @@ namespace Document_Import
                             // Whole minutes since the schedule start must be a multiple of
                             // Interval. For example, with start 08:00, interval 15 and now 08:30,
                             // the difference is 30, and 30 % 15 = 0, so the schedule fires.
-                            if (int.Parse((DateTime.Now.TimeOfDay.TotalMinutes - DateTime.Parse(StartTime).TimeOfDay.TotalMinutes).ToString("###")) % Interval == 0)
+                            if (int.Parse((DateTime.Now.TimeOfDay.TotalMinutes - DateTime.Parse(StartTime).TimeOfDay.TotalMinutes).ToString("0")) % Interval == 0)
                             {
                                 // The schedule fires only during second zero. Extra ticks within
                                 // that second reach Run, but blnRunning turns them away while a
@@ -422,7 +422,7 @@ namespace Document_Import
             try
             {
                 string strLogFile = ((ListBox)sender).Text;
-                System.Diagnostics.Process.Start(diLogs + "\\" + strLogFile);
+                System.Diagnostics.Process.Start(diLogs.GetFiles(strLogFile, SearchOption.AllDirectories)[0].FullName);
 
             }
             catch (Exception ex)

@@ -216,7 +216,7 @@ namespace Document_Import
                 return;
             }
 
-            if (!ga.AllowOnPurchasesDocuments || !ga.AllowOnPurchasesDocuments)
+            if (!ga.AllowOnSalesDocuments || !ga.AllowOnPurchasesDocuments)
                 ErrorFunction("GL Item Not Permitted for use on Sales/Purchase Documents; ", e);
         }
 
@@ -883,14 +883,14 @@ namespace Document_Import
             }
             else
             {
-                var isRts = docType == ((int)DocumentType.ReturnToSupplier).ToString()
+                var isGrv = docType == ((int)DocumentType.GoodsReceivedNote).ToString()
                     || docType == ((int)DocumentType.PurchaseOrder).ToString();
 
                 if (module == ((int)ModuleSelection.Inventory).ToString())
                 {
                     var invItem = Pastel.Evolution.InventoryItem.GetByCode(itemCode);
                     // A missing default tax type on the item throws instead of returning null.
-                    taxCode = !isRts
+                    taxCode = !isGrv
                         ? (invItem.DefaultReturnToSupplierTaxType != null
                             ? invItem.DefaultReturnToSupplierTaxType.Code
                             : throw new Exception("Please supply a valid RTS tax type for the item: [" + invItem.Code + "]"))
@@ -901,7 +901,7 @@ namespace Document_Import
                 else
                 {
                     var glItem = Pastel.Evolution.GLAccount.GetByCode(itemCode);
-                    taxCode = !isRts
+                    taxCode = !isGrv
                         ? (glItem.DefaultReturnToSupplierTaxType != null
                             ? glItem.DefaultReturnToSupplierTaxType.Code
                             : throw new Exception("Please supply a valid RTS tax type for the GL account: [" + glItem.Code + "]"))

@@ -476,7 +476,7 @@ namespace Document_Import
             // DBConnection below stops the rest.
             Connect(); // must connect first before the messagebox below as we need the DBConnection
 
-            if (!Debugger.IsAttached)
+            if (!Debugger.IsAttached && DatabaseContext.DBConnection != null)
             {
                 if (MessageBox.Show(
                         "Please ensure you have created a backup of your Pastel Evolution SQL database called [" +
@@ -704,6 +704,7 @@ namespace Document_Import
                 if (columnValue.Trim() == "")
                 {
                     ErrorFunction("Invalid Customer Code; ", e);
+                    return;
                 }
 
                 // Exact match against customer info table.
@@ -866,9 +867,10 @@ namespace Document_Import
         }
 
         /// <summary>
-        /// Read from config on every call, so a changed format applies to the next check.
+        /// Read from config on every call, so a changed format applies to the next check. An
+        /// empty setting means the default dd/MM/yyyy, as on the status bar.
         /// </summary>
-        private string DateFormat => config.ReadValue("Open File", "Date Format");
+        private string DateFormat => config.ReadValue("Open File", "Date Format") is var format && format != "" ? format : "dd/MM/yyyy";
 
         private void CheckPeriod(RowCellStyleEventArgs e)
         {

@@ -182,6 +182,14 @@ namespace Document_Import
                 return;
             }
 
+            // A format of only separators, such as "/", has no date part to show; OK refuses it too.
+            if (!format.Contains("d") && !format.Contains("M") && !format.Contains("y"))
+            {
+                lblDateFormatPreview.Text = "Invalid: the format must contain dd, MM or yyyy.";
+                lblDateFormatPreview.ForeColor = System.Drawing.Color.Red;
+                return;
+            }
+
             // Day 29 cannot be mistaken for a month, so the preview shows which part is the day.
             DateTime sampleDate = new DateTime(2026, 7, 29);
             // A one-character format such as "d" or "M" is read as a standard .NET format, so the

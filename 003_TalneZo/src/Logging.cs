@@ -14,6 +14,8 @@ namespace TalneZo
         public static string HorizontalLine = "------------";
         private delegate void AppendTraceCallback(string text, Color textcolor);
         private string _logFilePath;
+        // Set while a failure of AppendTrace is being logged, so a second failure is not logged again.
+        private bool _loggingTraceFailure;
         #endregion
 
         #region Methods
@@ -120,12 +122,18 @@ namespace TalneZo
             }
             catch(Exception ex)
             {
+                // A failure while logging a failure goes no further, or the two calls would repeat
+                // without end; LogActivity still writes it to the day's file.
+                if (_loggingTraceFailure)
+                    return;
+                _loggingTraceFailure = true;
                 // Out of memory: clear the log window
                 if (ex.Message.Contains("System.OutOfMemoryException"))
                 {
-                    // This call goes back into AppendTrace; if it fails again, the failure
-                    // repeats.
+                    // This call goes back into AppendTrace; if it fails again, that failure is
+                    // not logged again.
                     LogActivity("System Logging has run out of memory, clearing logging window\r\nError" + ex.Message, Color.OrangeRed);
+                    _loggingTraceFailure = false;
                     rtbLogWindow.Clear();
                     rtbLogWindow.ClearUndo();
                     return;
@@ -133,6 +141,7 @@ namespace TalneZo
                 else
                 {
                     LogActivity("Exception in AppendTrace function\r\nError: " + ex.Message, Color.OrangeRed);
+                    _loggingTraceFailure = false;
                 }
             }
 

@@ -143,6 +143,7 @@ namespace Pastel.Evolution
         public TaxRate DefaultCreditNoteTaxType => new TaxRate(Link("iCNTaxTypeID"));
         public TaxRate DefaultGoodsReceivedTaxType => Link("iGRVTaxTypeID") > 0 ? new TaxRate(Link("iGRVTaxTypeID")) : null;
         public TaxRate DefaultReturnToSupplierTaxType => Link("iRTSTaxTypeID") > 0 ? new TaxRate(Link("iRTSTaxTypeID")) : null;
+        public bool AllowOnSalesDocuments => Flag("bSales");
         public bool AllowOnPurchasesDocuments => Flag("bPurchases");
         public static int FindByCode(string code) => FindID("Accounts", "AccountLink", "Master_Sub_Account = @p0", code);
         public static GLAccount GetByCode(string code) => FindByCode(code) == -1 ? null : new GLAccount(code);
