@@ -54,6 +54,26 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void AFileWithTooFewColumnsAfterAGoodOneLeavesImportDisabled()
+        {
+            var form = Harness.Start();
+            Harness.Open(form, TwoSalesOrders());
+            new ThymeTech.ConfigFile().WriteValue("Open File", "Last File", Harness.WriteFile(Folder, "short.csv", "4,0,0,SO1,ABC001"));
+            bool layoutShown = false;
+            Harness.OnDialog = f =>
+            {
+                if (f.GetType().Name == "frmSelectCSVFile") Harness.Get<Button>(f, "cmbOK").PerformClick();
+                else if (f.GetType().Name == "frmLayout") { layoutShown = true; f.Close(); }
+                else return false;
+                return true;
+            };
+            Harness.Click(form, "barButtonItem3");
+            Harness.Pump(() => layoutShown);
+            Assert.False(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
+            form.Close();
+        }
+
+        [Fact]
         public void BestFitColumnsWidensANarrowedColumn()
         {
             var form = Harness.Start();

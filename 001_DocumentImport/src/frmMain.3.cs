@@ -357,6 +357,8 @@ namespace Document_Import
             // rest of the method then resumes as a continuation.
             await Task.Yield();
             bool blnScheduledImport = (bool)objScheduledImport;
+            // Import stays disabled until this file has passed its checks.
+            cmdImport.Enabled = false;
 
             // Close current log file if we have one
             if (fiLogFile != null)
@@ -427,7 +429,7 @@ namespace Document_Import
 
             dtMain.Columns.Add("EvolutionAgent");
             // With no file chosen, the method returns here and leaves an empty dtMain, Loaded
-            // false and cmdImport unchanged.
+            // false and cmdImport disabled.
             if (string.IsNullOrEmpty(file))
             {
                 return;
@@ -1010,8 +1012,8 @@ namespace Document_Import
             Log("Date Format: [" + ((string.IsNullOrWhiteSpace(dateFormatSetting) || dateFormatSetting == "dd/MM/yyyy") ? "dd/MM/yyyy (default)" : dateFormatSetting) + "]", Color.Black);
             Log("-----------------------", Color.Green);
 
-            // When errors are found, cmdImport is left as it was, and a scheduled load also moves
-            // the file to the error folder.
+            // When errors are found, cmdImport stays disabled, and a scheduled load also moves the
+            // file to the error folder.
             if (ErrorCount > 0)
             {
                 Log("Errors found while validating the import file, these will need to be corrected before the file can be imported", Color.Red);

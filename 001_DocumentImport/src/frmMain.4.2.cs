@@ -410,7 +410,7 @@ namespace Document_Import
             try
             {
                 string File = ((System.Windows.Forms.ListBox)sender).Text;
-                System.Diagnostics.Process.Start(diLogs + @"\" + File);
+                System.Diagnostics.Process.Start(diLogs.GetFiles(File, SearchOption.AllDirectories)[0].FullName);
             }
             catch (Exception ex)
             {

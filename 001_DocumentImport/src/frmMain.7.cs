@@ -317,7 +317,7 @@ namespace Document_Import
 
             Connect();
 
-            if (!Debugger.IsAttached)
+            if (!Debugger.IsAttached && DatabaseContext.DBConnection != null)
             {
                 var result = MessageBox.Show(
                     "Please ensure you have created a backup of your Pastel Evolution SQL database called [" +
@@ -563,9 +563,10 @@ namespace Document_Import
         #endregion
 
         /// <summary>
-        /// Read from the config file on every access, so changes apply on the next check.
+        /// Read from the config file on every access, so changes apply on the next check. An empty
+        /// setting means the dd/MM/yyyy default.
         /// </summary>
-        private string DateFormat => config.ReadValue("Open File", "Date Format");
+        private string DateFormat => config.ReadValue("Open File", "Date Format") is var format && format != "" ? format : "dd/MM/yyyy";
 
         private void CheckPeriod(RowCellStyleEventArgs e)
         {

@@ -104,8 +104,8 @@ namespace Document_Import
         private string DateFormat
         {
             // The format is read from config on every access, so a change to the setting applies
-            // on the next check.
-            get { return config.ReadValue("Open File", "Date Format"); }
+            // on the next check. An empty setting means the dd/MM/yyyy default.
+            get { string format = config.ReadValue("Open File", "Date Format"); return format == "" ? "dd/MM/yyyy" : format; }
         }
 
         private void CheckPeriod(RowCellStyleEventArgs e)

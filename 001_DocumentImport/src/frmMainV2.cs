@@ -165,6 +165,8 @@ namespace Document_Import
             await Task.Yield();
 
             bool blnScheduledImport = (bool)objScheduledImport;
+            // Import stays disabled until this file has passed its checks.
+            cmdImport.Enabled = false;
 
             // Each load writes to its own log file, named by a timestamp to the second, and the
             // previous writer is flushed and closed first. The Logs folder under the startup path
@@ -349,6 +351,7 @@ namespace Document_Import
                             }
 
                             Log(string.Format("File [{0}] has [{1}] column(s) — minimum is [52]. Moving to InvalidColumnCount folder.", Path.GetFileName(file), sline.Length), Color.Orange);
+                            reader.Close(); // closed first, so the file can be deleted
                             MoveToInvalidColumnCount(new FileInfo(file));
                             return;
                         }
@@ -776,17 +779,18 @@ namespace Document_Import
                             // Foreign unit cost mode derives the rate as local cost over foreign
                             // cost: local 150.00 and foreign 10.00 give 15.000000. Type 4 takes
                             // its local cost from column 33 because column 38 was zeroed above.
-                            // Parsing uses the current culture.
+                            // Parsing uses the current culture; a blank column 33 or 46 counts as
+                            // 0, and a cost or foreign cost of 0 gives a rate of 1.000000.
                             double unitCost = double.Parse(currentDataRowBeingProcessed["38"].ToString());
 
                             if (DocType == "4")
-                                unitCost = double.Parse(currentDataRowBeingProcessed["33"].ToString());
+                                unitCost = double.Parse(currentDataRowBeingProcessed["33"].ToString() == "" ? "0" : currentDataRowBeingProcessed["33"].ToString());
 
-                            double foreignUnitCost = double.Parse(currentDataRowBeingProcessed["46"].ToString());
+                            double foreignUnitCost = double.Parse(currentDataRowBeingProcessed["46"].ToString() == "" ? "0" : currentDataRowBeingProcessed["46"].ToString());
 
                             currentDataRowBeingProcessed["46"] = foreignUnitCost.ToString("#0.000000");
 
-                            if ((foreignUnitCost / unitCost) == 0)
+                            if (foreignUnitCost == 0 || unitCost == 0)
                                 currentDataRowBeingProcessed["45"] = "1.000000";
                             else
                                 currentDataRowBeingProcessed["45"] = (unitCost / foreignUnitCost).ToString("#0.000000");

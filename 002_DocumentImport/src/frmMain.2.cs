@@ -131,6 +131,8 @@ namespace Document_Import
 
             // The argument must be a boxed bool, or the cast throws.
             bool blnScheduledImport = (bool)objScheduledImport;
+            // Import stays disabled until this file has passed its checks.
+            cmdImport.Enabled = false;
 
             // The previous run's log is flushed and closed before a new file is opened. One log is
             // kept per load, named to the second with dots because colons are not allowed in file
@@ -293,6 +295,7 @@ namespace Document_Import
                                 else
                                 {
                                     Log($"File [{Path.GetFileName(file)}] has [{strLine.Length}] column(s) — minimum is [52]. Moving to InvalidColumnCount folder.", Color.Orange);
+                                    srReader.Close(); // closed first, so the file can be deleted
                                     MoveToInvalidColumnCount(new FileInfo(file));
                                 }
                                 return;

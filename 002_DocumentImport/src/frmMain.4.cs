@@ -181,18 +181,19 @@ namespace Document_Import
             LoadSchedulingAndStartIfRequired();
         }
         
-        private void bbiBeginScheduledRun_ItemClick(object sender, EventArgs e)
+        // Each schedule row runs after the one before has finished.
+        private async void bbiBeginScheduledRun_ItemClick(object sender, EventArgs e)
         {
             foreach (DataRow row in dtSchedules.Rows)
             {
                 string Task = row["Task"].ToString();
                 string Process = row["Process"].ToString();
                 string ConfirmMaximumQuantities = row["ConfirmMaximumQuantities"].ToString();
-                Run(Task, Process, ConfirmMaximumQuantities);
+                await Run(Task, Process, ConfirmMaximumQuantities);
             }
         }
 
-        private async void Run(string Task, string Process, string ConfirmMaximumQuantities)
+        private async Task Run(string Task, string Process, string ConfirmMaximumQuantities)
         {
             if (blnRunning == true) return;
 
@@ -345,9 +346,11 @@ namespace Document_Import
         {
 
             txtTime.Text = DateTime.Now.ToString("HH:mm:ss");
-            try
+            // A row that fails, such as one with an interval of 0, is skipped and the later rows
+            // are still checked.
+            foreach (DataRow row in dtSchedules.Rows)
             {
-                foreach (DataRow row in dtSchedules.Rows)
+                try
                 {
                     string Task = row["Task"].ToString();
                     string Process = row["Process"].ToString();
@@ -376,9 +379,9 @@ namespace Document_Import
                         }
                     }
                 }
-            }
-            catch
-            {
+                catch
+                {
+                }
             }
         }
 
