@@ -85,6 +85,16 @@ namespace TalneZo.Tests
         }
 
         [Fact]
+        public void WithAutoNumberingOnAGeneratedNumberIsKeptWhenNoAgentIsNamed()
+        {
+            var form = Harness.Start();
+            DatabaseContext.ExecuteCommandNonQuery("UPDATE StDfTbl SET bAutoNumber = 1; INSERT INTO _etblAgentDocProfiles (iDocProfileID, iAgentID, bActiveDocProfile) VALUES (1, 1, 1), (2, 1, 1)");
+            Import(form, Harness.WriteFile(OpenFileTests.Folder, "generated.csv", Harness.Line(("Document Number", "SO9"), ("Generate", "1"))));
+            Assert.Equal("A1IN0001", Query("SELECT InvNumber FROM InvNum"));
+            form.Close();
+        }
+
+        [Fact]
         public void AGeneratedNumberAdvancesOnlyTheCurrentBranchsProfile()
         {
             var form = Harness.Start();

@@ -584,11 +584,11 @@ namespace Document_Import
 					SO.Save();
 
 					// With auto numbering on, the stored invoice number is overwritten by direct
-					// SQL after the save: with the sheet number, or with a GenOrderNo result when
-					// the header names an agent.
+					// SQL after the save: with a GenOrderNo result when the header names an agent,
+					// else with the number already on the document (the sheet's or the generated one).
 					if (Defaults.Inventory.AutoNumbering.IsEnabled)
 					{
-						string nextInvoiceNumber = !string.IsNullOrEmpty(EvolutionAgent) ? GenOrderNo(SO, DocSubTypes.Invoice, new Agent(EvolutionAgent), docNumber) : docNumber;
+						string nextInvoiceNumber = !string.IsNullOrEmpty(EvolutionAgent) ? GenOrderNo(SO, DocSubTypes.Invoice, new Agent(EvolutionAgent), docNumber) : SO.RawFieldData["InvNumber"].ToString();
 						DatabaseContext.ExecuteCommandNonQuery($"UPDATE InvNum SET InvNumber = '{EscapeSqlLiteral(nextInvoiceNumber)}' WHERE AutoIndex = {SO.LongID} ");
 					}
 
@@ -671,7 +671,7 @@ namespace Document_Import
 
 									if (Defaults.Inventory.AutoNumbering.IsEnabled)
 									{
-										string nextNumber = !string.IsNullOrEmpty(EvolutionAgent) ? GenOrderNo(creditnote, DocSubTypes.Invoice, new Agent(EvolutionAgent), docNumber) : docNumber;
+										string nextNumber = !string.IsNullOrEmpty(EvolutionAgent) ? GenOrderNo(creditnote, DocSubTypes.Invoice, new Agent(EvolutionAgent), docNumber) : SO.RawFieldData["InvNumber"].ToString();
 										DatabaseContext.ExecuteCommandNonQuery($"UPDATE InvNum SET InvNumber = '{EscapeSqlLiteral(nextNumber)}' WHERE AutoIndex = {creditnote.LongID} ");
 									}
 

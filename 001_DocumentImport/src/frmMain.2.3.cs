@@ -134,7 +134,7 @@ namespace Document_Import
         private void CheckItemBelongsToWarehouse(RowCellStyleEventArgs e, int? whseLink)
         {
             string docType = GetCellValue(e.RowHandle, "0");
-            string qty     = GetCellValue(e.RowHandle, "32");
+            string qty     = GetCellValue(e.RowHandle, "1");
             string stock   = GetCellValue(e.RowHandle, "30");
 
             if (stock.Trim() == "") return;
@@ -174,12 +174,12 @@ namespace Document_Import
                 // Credit notes and purchase orders skip the on-hand comparison.
                 if (docType == "1" || docType == "5") return;
 
-                // Stock on hand is only compared when bWHAllowNegStock is "0" and the qty cell is
-                // not "0".
+                // Stock on hand is only compared when bWHAllowNegStock is "0" and the Document
+                // State (column 1, read into qty) is not "0".
                 if (whseStockInfo.Rows[0]["bWHAllowNegStock"].ToString() != "0" || qty == "0") return;
 
                 double qtyOnHand = double.Parse(whseStockInfo.Rows[0]["QtyOnHand"].ToString());
-                if (!double.TryParse(qty, out double qtyNeeded)) return;
+                if (!double.TryParse(GetCellValue(e.RowHandle, "32"), out double qtyNeeded)) return;
                 if (qtyOnHand < qtyNeeded)
                 {
                     ErrorFunction(String.Format("Insufficient quantity on hand; [{0}], needed [{1}] ",

@@ -184,7 +184,7 @@ namespace Document_Import
         private void CheckItemBelongsToWarehouse(RowCellStyleEventArgs e, int? whseLink)
         {
             string DocType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
-            string quantity = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["32"]);
+            string quantity = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["1"]);
             string item = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["30"]);
             if (item.Trim() == "") return;
             InventoryItem stk = new InventoryItem(item);
@@ -208,12 +208,12 @@ namespace Document_Import
                 if (DocType == "1" || DocType == "5") return;
                 // The on-hand test only runs when the warehouse does not allow negative stock.
                 if (dt.Rows[0]["bWHAllowNegStock"].ToString() != "0") return;
-                // A display text of "0" skips the test, but "0.00" does not.
+                // A Document State (column 1, read into quantity) of "0" skips the test.
                 if (quantity == "0") return; //only for non-0 invoices (and receipts)
                 double qtyOnHand = double.Parse(dt.Rows[0]["QtyOnHand"].ToString());
                 // The needed quantity comes from column 32. For example, 4 on hand and 5 needed
                 // raises the error, while 5 needed against 5 on hand passes.
-                double qtyNeeded = double.Parse(gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["32"]));
+                if (!double.TryParse(gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["32"]), out double qtyNeeded)) return;
                 if (qtyOnHand < qtyNeeded)
                 {
                     ErrorFunction($"Insufficient quantity on hand; [{qtyOnHand}], needed [{qtyNeeded}] ", e);

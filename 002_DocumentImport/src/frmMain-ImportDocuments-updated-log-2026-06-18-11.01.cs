@@ -529,14 +529,14 @@ namespace Document_Import {
                         sOrder.Save();
                         // With auto-numbering on, InvNumber is written straight to the saved row,
                         // keyed by LongID, so this must follow the save. With an agent in the file
-                        // a number is generated for it; otherwise the file's document number is
-                        // kept.
+                        // a number is generated for it; otherwise the number already on the
+                        // document (the file's, or the one generated above) is kept.
                         if (Defaults.Inventory.AutoNumbering.IsEnabled) {
                             string strInvNumber;
                             if (!string.IsNullOrEmpty(evolutionAgent)) {
                                 strInvNumber = GenOrderNo(true, sOrder, DocSubTypes.Invoice, new Agent(evolutionAgent), docNumber);
                             } else {
-                                strInvNumber = docNumber; //leave the invoice number as is in the import file
+                                strInvNumber = sOrder.RawFieldData["InvNumber"].ToString(); //leave the invoice number as it is on the document
                             }
 
                             Pastel.Evolution.DatabaseContext.ExecuteCommandNonQuery("UPDATE InvNum SET InvNumber = '" + (strInvNumber ?? "").Replace("'", "''") + "' WHERE AutoIndex = " + sOrder.LongID + " ");
@@ -622,7 +622,7 @@ namespace Document_Import {
 
                                         if (Defaults.Inventory.AutoNumbering.IsEnabled)
                                         {
-                                            // Use the agent from the import file when one is given, otherwise keep the number from the import file
+                                            // Use the agent from the import file when one is given, otherwise keep the number on the document
                                             string strInvNumber;
 
                                             if (!string.IsNullOrEmpty(evolutionAgent))
@@ -631,7 +631,7 @@ namespace Document_Import {
                                             }
                                             else
                                             {
-                                                strInvNumber = docNumber;
+                                                strInvNumber = sOrder.RawFieldData["InvNumber"].ToString();
                                             }
 
                                             // Same number rewrite as after the header save,
