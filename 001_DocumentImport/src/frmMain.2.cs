@@ -106,7 +106,7 @@ namespace Document_Import
         /// <summary>
         /// Read from the "Open File" section of config on every access. Every date check below
         /// parses with this exact pattern and the invariant culture, so a date typed in any other
-        /// layout fails. An empty setting means the dd/MM/yyyy default, as on the status bar.
+        /// layout fails. An empty setting means the dd/MM/yyyy default.
         /// </summary>
         string DateFormat
         {

@@ -340,8 +340,8 @@ namespace Document_Import
             // ToolStrip labels treat & as a mnemonic prefix, so it is doubled to show literally.
             toolStripStatusLabel3.Text = DatabaseContext.CompanyName.Replace("&", "&&");
             toolStripStatusLabel2.Text = "SDK";
-            // An empty configured format falls back to dd/MM/yyyy for the status date.
-            toolStripStatusLabel1.Text = DateFormat == "" ? DateTime.Now.ToString("dd/MM/yyyy") : DateTime.Now.ToString(DateFormat);
+            // DateFormat is dd/MM/yyyy when no format is configured.
+            toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
 
             if (!DatabaseContext.IsConnectionOpen)
             {

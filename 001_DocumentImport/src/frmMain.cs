@@ -583,11 +583,8 @@ namespace Document_Import
             // would hide it.
             toolStripStatusLabel3.Text = DatabaseContext.CompanyName.Replace("&", "&&");
             toolStripStatusLabel2.Text = "SDK";
-            // An empty DateFormat falls back to day/month/year for the status bar date.
-            if (DateFormat == "")
-                toolStripStatusLabel1.Text = DateTime.Now.ToString("dd/MM/yyyy");
-            else
-                toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
+            // DateFormat is day/month/year when no format is set.
+            toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
 
             if (!DatabaseContext.IsConnectionOpen)
             {

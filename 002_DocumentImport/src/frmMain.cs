@@ -496,10 +496,7 @@ namespace Document_Import
             toolStripStatusLabel3.Text = DatabaseContext.CompanyName.Replace("&", "&&");
             toolStripStatusLabel2.Text = "SDK";
 
-            if (DateFormat == "")
-                toolStripStatusLabel1.Text = DateTime.Now.ToString("dd/MM/yyyy");
-            else
-                toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
+            toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
 
             if (!DatabaseContext.IsConnectionOpen)
             {
@@ -868,7 +865,7 @@ namespace Document_Import
 
         /// <summary>
         /// Read from config on every call, so a changed format applies to the next check. An
-        /// empty setting means the default dd/MM/yyyy, as on the status bar.
+        /// empty setting means the default dd/MM/yyyy.
         /// </summary>
         private string DateFormat => config.ReadValue("Open File", "Date Format") is var format && format != "" ? format : "dd/MM/yyyy";
 
