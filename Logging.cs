@@ -35,10 +35,10 @@ namespace TalneZo
             {
                 // Folders are per month, such as "2024-Mar", and each day gets its own file, for
                 // example "15-Log.txt".
-                string dayFolder = Path.Combine(Application.StartupPath, "Logs",
+                string monthFolder = Path.Combine(Application.StartupPath, "Logs",
                     DateTime.Now.ToString("yyyy-MMM"));
-                Directory.CreateDirectory(dayFolder);
-                _logFilePath = Path.Combine(dayFolder, DateTime.Now.ToString("dd") + "-Log.txt");
+                Directory.CreateDirectory(monthFolder);
+                _logFilePath = Path.Combine(monthFolder, DateTime.Now.ToString("dd") + "-Log.txt");
             }
             catch { }
         }
@@ -65,12 +65,12 @@ namespace TalneZo
                 }
 
                 // Remove month folders that no longer hold any log files
-                foreach (string dayFolder in Directory.GetDirectories(logRoot))
+                foreach (string monthFolder in Directory.GetDirectories(logRoot))
                 {
                     try
                     {
-                        if (Directory.GetFiles(dayFolder, "*.txt").Length == 0)
-                            Directory.Delete(dayFolder);
+                        if (Directory.GetFiles(monthFolder, "*.txt").Length == 0)
+                            Directory.Delete(monthFolder);
                     }
                     catch { }
                 }

@@ -23,8 +23,7 @@ namespace TalneZo
                     // first match wins.
                     if (resourceName.EndsWith(dllName))
                     {
-                        string resName = resourceName;
-                        using (var stream = thisAssembly.GetManifestResourceStream(resName))
+                        using (var stream = thisAssembly.GetManifestResourceStream(resourceName))
                         {
                             if (stream == null)
                                 return null;

@@ -2,7 +2,7 @@ using System.Configuration;
 
 namespace TalneZo.Properties
 {
-    /// <summary>The application's settings, read from TalneZo.exe.config (003_TalneZo/src/App.config).</summary>
+    /// <summary>The application's settings, read from TalneZo.exe.config (App.config).</summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());

@@ -25,8 +25,7 @@ namespace TalneZo
             UninstallExeFullPath = uninstallExeFullPath;
             // The registry subkey name is the file name with extension, so two installs from the
             // same file name share one entry.
-            string uninstallGuid = Path.GetFileName(uninstallExeFullPath); // Use file name as GUID
-            UninstallGuid = uninstallGuid;
+            UninstallGuid = Path.GetFileName(uninstallExeFullPath); // Use file name as GUID
         }
 
         public void RegisterUninstall()
