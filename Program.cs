@@ -49,7 +49,7 @@ namespace TalneZo
             Application.SetCompatibleTextRenderingDefault(false);
             var form = new Document_Import.frmMain(ConfigurationManager.ConnectionStrings["Evolution"]?.ConnectionString,
                 ConfigurationManager.ConnectionStrings["Common"]?.ConnectionString);
-            // Under Mono a message box shown after Application.Exit (as Form1_Load does when Connect
+            // Under Mono a message box shown after Application.Exit (as frmMain_Load does when Connect
             // fails) drops the exit request, so the closed form's message loop would wait for ever.
             form.Shown += (sender, args) => { if (form.IsDisposed) Environment.Exit(0); };
             Application.Run(form);

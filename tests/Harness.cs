@@ -86,7 +86,7 @@ namespace TalneZo.Tests
         public static frmMain Start(string iniText = "", (string evolution, string common)? company = null)
         {
             // The previous test's program ends here: its open run log is closed, as on exit.
-            if (current != null) Get<StreamWriter>(current, "fiLogFile")?.Close();
+            if (current != null) Get<StreamWriter>(current, "swLogFile")?.Close();
             Messages.Clear();
             OnDialog = f => false;
             Answer = text => DialogResult.OK;
@@ -163,7 +163,7 @@ namespace TalneZo.Tests
                 Get<Button>(f, "cmbOK").PerformClick();
                 return true;
             };
-            Load(form, "barButtonItem3");
+            Load(form, "bbiOpenFile");
         }
 
         /// <summary>Clicks the control that loads a file and waits until the file is checked.</summary>

@@ -24,7 +24,7 @@ namespace TalneZo.Tests
             var form = Harness.Start();
             Harness.Open(form, TwoSalesOrders());
             Assert.Equal(4, Harness.Get<DataTable>(form, "dtMain").Rows.Count);
-            Assert.Equal(4, Harness.Get<DataGridView>(form, "gridControl1").Rows.Count);
+            Assert.Equal(4, Harness.Get<DataGridView>(form, "gridDocuments").Rows.Count);
             Assert.Contains("No errors found while validating documents", Harness.Get<RichTextBox>(form, "txtLog").Text);
             Assert.True(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
             Assert.Contains("Please ensure you have created a backup", Harness.Messages.Single());
@@ -39,12 +39,12 @@ namespace TalneZo.Tests
             Harness.Open(form, path);
             Assert.False(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
             Assert.Contains("Invalid", Harness.Get<RichTextBox>(form, "txtLog").Text);
-            var grid = Harness.Get<DataGridView>(form, "gridControl1");
+            var grid = Harness.Get<DataGridView>(form, "gridDocuments");
             var args = new DataGridViewCellFormattingEventArgs(grid.Columns["Item Code"].Index, 1, "NOSUCHITEM", typeof(string), new DataGridViewCellStyle());
-            Harness.Call(form, "gridControl1_CellFormatting", grid, args);
+            Harness.Call(form, "gridDocuments_CellFormatting", grid, args);
             Assert.NotEqual(Color.Empty, args.CellStyle.BackColor);
             args = new DataGridViewCellFormattingEventArgs(grid.Columns["Item Code"].Index, 0, "ITEM001", typeof(string), new DataGridViewCellStyle());
-            Harness.Call(form, "gridControl1_CellFormatting", grid, args);
+            Harness.Call(form, "gridDocuments_CellFormatting", grid, args);
             Assert.Equal(Color.Empty, args.CellStyle.BackColor);
 
             TwoSalesOrders();
@@ -67,7 +67,7 @@ namespace TalneZo.Tests
                 else return false;
                 return true;
             };
-            Harness.Click(form, "barButtonItem3");
+            Harness.Click(form, "bbiOpenFile");
             Harness.Pump(() => layoutShown);
             Assert.False(Harness.Get<ToolStripItem>(form, "cmdImport").Enabled);
             form.Close();
@@ -78,7 +78,7 @@ namespace TalneZo.Tests
         {
             var form = Harness.Start();
             Harness.Open(form, TwoSalesOrders());
-            var column = Harness.Get<DataGridView>(form, "gridControl1").Columns["Item Code"];
+            var column = Harness.Get<DataGridView>(form, "gridDocuments").Columns["Item Code"];
             int fitted = column.Width;
             column.Width = 5;
             Harness.Click(form, "bbiBestFitColumns");

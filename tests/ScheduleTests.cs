@@ -23,7 +23,7 @@ namespace TalneZo.Tests
             var form = Harness.Start(Schedules(folder, "Import - CSV (Default)|false|00:00|23:59|1|false|false"));
             var schedules = Harness.Get<DataTable>(form, "dtSchedules");
             Assert.Equal(1, schedules.Rows.Count);
-            Assert.True(Harness.Get<Timer>(form, "timer1").Enabled);
+            Assert.True(Harness.Get<Timer>(form, "tmrSchedule").Enabled);
 
             Harness.Call(form, "Run", "Import - CSV (Default)", "false", "false");
             Harness.Pump(() => !Harness.Get<bool>(form, "blnRunning"));

@@ -11,9 +11,9 @@ namespace TalneZo.Tests
             var form = Harness.Start();
             Assert.Contains("Please ensure you have created a backup", Harness.Messages[0]);
             Assert.EndsWith(" - 11.00.000", form.Text);
-            Assert.Equal("Demo Trading && Co", Harness.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel3").Text);
-            Assert.Equal("EvoCommon", Harness.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel4").Text);
-            Assert.EndsWith("\\EvoDemo", Harness.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel5").Text);
+            Assert.Equal("Demo Trading && Co", Harness.Get<ToolStripStatusLabel>(form, "toolStripCompany").Text);
+            Assert.Equal("EvoCommon", Harness.Get<ToolStripStatusLabel>(form, "toolStripCommonDatabase").Text);
+            Assert.EndsWith("\\EvoDemo", Harness.Get<ToolStripStatusLabel>(form, "toolStripServerDatabase").Text);
             Assert.True(Harness.Get<TextBox>(form, "txtDemonstration").Visible);
             Assert.False(Harness.Get<ToolStripItem>(form, "bbiScheduleImports").Enabled);
             form.Close();

@@ -110,12 +110,12 @@ namespace Document_Import
 					}
 				}
 			}
-			txtRightOF.Text = customerDocuments.Count.ToString();
-			progressBar1.Minimum = 0;
-			progressBar1.Value = 0;
+			txtDocumentCount.Text = customerDocuments.Count.ToString();
+			progressBar.Minimum = 0;
+			progressBar.Value = 0;
 			// Maximum is the total row count of the sheet because detail lines in both passes
 			// advance the same bar.
-			progressBar1.Maximum = dtMain.Rows.Count;
+			progressBar.Maximum = dtMain.Rows.Count;
 
 			Log($"Importing [{customerDocuments.Count}] Customer Documents...", Color.Blue);
 			// Shared by both passes; each failing document adds one.
@@ -127,8 +127,8 @@ namespace Document_Import
 				{
 					// Per-document line counter, shown on the form next to the group's line total.
 					int formStepCount = 0;
-					txtLeftOF.Text = (i + 1).ToString();
-					txtLineLeftOF.Text = formStepCount.ToString();
+					txtDocumentNo.Text = (i + 1).ToString();
+					txtLineNo.Text = formStepCount.ToString();
 
 
 					// Fetches the rows that share this key. A null result returns from
@@ -337,13 +337,13 @@ namespace Document_Import
 
 					foreach (DataRow line in rows)
 					{
-						txtLineRightOF.Text = rows.Length.ToString();
+						txtLineCount.Text = rows.Length.ToString();
 						formStepCount += 1;
-						txtLineLeftOF.Text = formStepCount.ToString();
+						txtLineNo.Text = formStepCount.ToString();
 
 						// The bar advances only while it is below Maximum.
-						if (progressBar1.Value + 1 <= progressBar1.Maximum)
-							progressBar1.Value = progressBar1.Value + 1;
+						if (progressBar.Value + 1 <= progressBar.Maximum)
+							progressBar.Value = progressBar.Value + 1;
 						else
 							ConvertDataRowToDataTable(line);
 						Application.DoEvents();
@@ -774,8 +774,8 @@ namespace Document_Import
 				try
 				{
 					int formStepCount = 0;
-					txtLeftOF.Text = (i + 1).ToString();
-					txtLineLeftOF.Text = formStepCount.ToString();
+					txtDocumentNo.Text = (i + 1).ToString();
+					txtLineNo.Text = formStepCount.ToString();
 
 
 					DataRow[] rows = this.SelectDocumentRows(supplierDocuments[i], blnScheduledRun);
@@ -969,11 +969,11 @@ namespace Document_Import
 
 					foreach (DataRow line in rows)
 					{
-						txtLineRightOF.Text = rows.Length.ToString();
+						txtLineCount.Text = rows.Length.ToString();
 						formStepCount += 1;
-						txtLineLeftOF.Text = formStepCount.ToString();
+						txtLineNo.Text = formStepCount.ToString();
 
-						progressBar1.Value = progressBar1.Value + 1;
+						progressBar.Value = progressBar.Value + 1;
 						Application.DoEvents();
 
 						// Same column layout as customer lines, but the unit price column is never

@@ -305,8 +305,8 @@ namespace Document_Import
             int lotId = Lot.Find(stockLink, lotNo);
             if (lotId == -1)
             {
-                e.Appearance.BackColor = Color1;
-                e.Appearance.BackColor2 = Color2;
+                e.Appearance.BackColor = ColorError;
+                e.Appearance.BackColor2 = ColorError2;
                 ErrorFunction("Invalid lot or lot not linked to stock item; ", e);
             }
         }
@@ -491,8 +491,8 @@ namespace Document_Import
             {
                 if (rawLines == string.Empty)
                 {
-                    e.Appearance.BackColor  = Color1;
-                    e.Appearance.BackColor2 = Color2;
+                    e.Appearance.BackColor  = ColorError;
+                    e.Appearance.BackColor2 = ColorError2;
                     string fields = string.Empty;
                     // Builds text such as "[ucA];[ucB];", so the second error lists every forced
                     // field.
@@ -610,7 +610,7 @@ namespace Document_Import
             // collected afresh on each run.
             ChecksDone = false;
             InvalidDocumentNumbers = new List<string>();
-            ThymeTech.Extensions.UpdateProgressBarThreadSafe(progressBar1, 1, 1, dtMain.Columns.Count, 1);
+            ThymeTech.Extensions.UpdateProgressBarThreadSafe(progressBar, 1, 1, dtMain.Columns.Count, 1);
             // Columns form the outer loop and rows the inner one, so the progress bar steps once
             // per column. DoEvents keeps the form repainting during long runs.
             for (int i = 0; i < dtMain.Columns.Count; i++)
@@ -626,14 +626,14 @@ namespace Document_Import
                     RowCellStyleEventArgs e = new RowCellStyleEventArgs(rowHandle, col.ColumnName, caption, i);
                     CheckCells(null, e);
                 }
-                ThymeTech.Extensions.PerformStepThreadSafe(progressBar1);
+                ThymeTech.Extensions.PerformStepThreadSafe(progressBar);
                 Application.DoEvents();
             }
-            progressBar1.Value = progressBar1.Maximum;
+            progressBar.Value = progressBar.Maximum;
             Application.DoEvents();
             ChecksDone = true;
-            gridControl1.Refresh();
-            gridControl1.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
+            gridDocuments.Refresh();
+            gridDocuments.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
         }
 
         private void CheckCells(object sender, RowCellStyleEventArgs e)
@@ -868,7 +868,7 @@ namespace Document_Import
             // The grid is bound to the empty table before schedules load. The timer starts last,
             // so it only sees a fully loaded table.
             dtSchedules = CreateScheduleTable();
-            gridControl1.DataSource = dtSchedules;
+            gridDocuments.DataSource = dtSchedules;
             strLocalRoot = config.ReadValue("Syncronisation", "Local Root");
             StartFileCleanupThread();
             LoadConfiguredSchedules();

@@ -529,8 +529,8 @@ namespace Document_Import
             {
                 // The cell's appearance colours are set here, in addition to the ErrorFunction
                 // call.
-                e.Appearance.BackColor = Color1;
-                e.Appearance.BackColor2 = Color2;
+                e.Appearance.BackColor = ColorError;
+                e.Appearance.BackColor2 = ColorError2;
                 ErrorFunction("Invalid lot or lot not linked to stock item; ", e, null);
             }
 
@@ -734,8 +734,8 @@ namespace Document_Import
             {
                 if (udfs == String.Empty)
                 {
-                    e.Appearance.BackColor = Color1;
-                    e.Appearance.BackColor2 = Color2;
+                    e.Appearance.BackColor = ColorError;
+                    e.Appearance.BackColor2 = ColorError2;
                     var forcedUdfs = string.Empty;
 
                     foreach (DataRow dr in dt.Rows)
@@ -873,7 +873,7 @@ namespace Document_Import
             // Run lots of checks
             ChecksDone = false;
             InvalidDocumentNumbers = new List<string>();
-            ThymeTech.Extensions.UpdateProgressBarThreadSafe(progressBar1, 1, 1, dtMain.Columns.Count, 1);
+            ThymeTech.Extensions.UpdateProgressBarThreadSafe(progressBar, 1, 1, dtMain.Columns.Count, 1);
 
             for (int i = 0; i < dtMain.Columns.Count; i++)
             {
@@ -888,7 +888,7 @@ namespace Document_Import
                     CheckCells(null, e);
                 }
 
-                ThymeTech.Extensions.PerformStepThreadSafe(progressBar1);
+                ThymeTech.Extensions.PerformStepThreadSafe(progressBar);
                 Application.DoEvents();
             }
 
@@ -896,12 +896,12 @@ namespace Document_Import
             // This runs after every cell check, so it sees the whole file.
             CheckDuplicateOrderNumbersInFile();
 
-            progressBar1.Value = progressBar1.Maximum;
+            progressBar.Value = progressBar.Maximum;
             Application.DoEvents();   // as we cannot call progress.Update()/Refresh() for some reason I put this in here
 
             ChecksDone = true;
-            this.gridControl1.Refresh();
-            gridControl1.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
+            this.gridDocuments.Refresh();
+            gridDocuments.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
         }
 
         /// <summary>

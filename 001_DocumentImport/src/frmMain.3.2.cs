@@ -89,12 +89,12 @@ namespace Document_Import
                     purchAccounts.Add(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper());
             }
 
-            txtRightOF.Text = saleAccounts.Count.ToString();
+            txtDocumentCount.Text = saleAccounts.Count.ToString();
 
-            progressBar1.Minimum = 0;
-            progressBar1.Value = 0;
+            progressBar.Minimum = 0;
+            progressBar.Value = 0;
             // Maximum counts every row, including rows of types neither pass imports.
-            progressBar1.Maximum = dtMain.Rows.Count;
+            progressBar.Maximum = dtMain.Rows.Count;
 
             Log(string.Format("Importing [{0}] Customer Documents...", saleAccounts.Count), Color.Blue);
 
@@ -108,8 +108,8 @@ namespace Document_Import
                 try
                 {
                     var lineOf = 0;
-                    txtLeftOF.Text = (sdkCounter + 1).ToString();
-                    txtLineLeftOF.Text = lineOf.ToString();
+                    txtDocumentNo.Text = (sdkCounter + 1).ToString();
+                    txtLineNo.Text = lineOf.ToString();
 
                     var drs = SelectDocumentRows(saleAccounts[sdkCounter], blnScheduledRun);
 
@@ -293,19 +293,19 @@ namespace Document_Import
                     // whatever the indentation suggests.
                     foreach (var dr in drs)
                     {
-                        txtLineRightOF.Text = drs.Length.ToString();
+                        txtLineCount.Text = drs.Length.ToString();
 
                         lineOf++;
-                        txtLineLeftOF.Text = lineOf.ToString();
+                        txtLineNo.Text = lineOf.ToString();
 
                         // Setting Value above Maximum throws ArgumentOutOfRangeException, so the
                         // bar stops at its maximum rather than failing the document.
-                        if (progressBar1.Value + 1 > progressBar1.Maximum)
+                        if (progressBar.Value + 1 > progressBar.Maximum)
                         {
                             DataTable dtNew = ConvertDataRowToDataTable(dr);
                         }
                         else
-                            progressBar1.Value = progressBar1.Value + 1;
+                            progressBar.Value = progressBar.Value + 1;
                         // Keeps the form repainting during the loop; it also handles any clicks
                         // queued meanwhile.
                         Application.DoEvents();
@@ -704,8 +704,8 @@ namespace Document_Import
                 try
                 {
                     var lineOf = 0;
-                    txtLeftOF.Text = (purchCounter + 1).ToString();
-                    txtLineLeftOF.Text = lineOf.ToString();
+                    txtDocumentNo.Text = (purchCounter + 1).ToString();
+                    txtLineNo.Text = lineOf.ToString();
 
                     var drs = SelectDocumentRows(purchAccounts[purchCounter], blnScheduledRun);
 
@@ -871,12 +871,12 @@ namespace Document_Import
 
                     foreach (var dr in drs)
                     {
-                        txtLineRightOF.Text = drs.Length.ToString();
+                        txtLineCount.Text = drs.Length.ToString();
 
                         lineOf++;
-                        txtLineLeftOF.Text = lineOf.ToString();
+                        txtLineNo.Text = lineOf.ToString();
 
-                        progressBar1.Value = progressBar1.Value + 1;
+                        progressBar.Value = progressBar.Value + 1;
                         Application.DoEvents();
                             var Warehouse = dr[29].ToString();
                             var ItemCode = dr[30].ToString();

@@ -162,7 +162,7 @@ namespace Document_Import
         {
             // Ensure Datatable has the columns we need in the right order, then link it to the grid
             dtSchedules = CreateScheduleTable();
-            gridControl1.DataSource = dtSchedules;
+            gridDocuments.DataSource = dtSchedules;
             // Save root here for the file clean up thread - it will appear different on the client machines where it is not the primary account
             strLocalRoot = config.ReadValue("Syncronisation", "Local Root");
 
@@ -257,7 +257,7 @@ namespace Document_Import
             }
 
             txtTime.Visible = true;
-            timer1.Start();
+            tmrSchedule.Start();
         }
 
         /// <summary>
@@ -274,18 +274,18 @@ namespace Document_Import
         /// Clears the grid and the log, lets the user choose a file through frmSelectCSVFile, and
         /// then loads it as a non-scheduled import.
         /// </summary>
-        private async void barButtonItem3_ItemClick(object sender, EventArgs e)
+        private async void bbiOpenFile_ItemClick(object sender, EventArgs e)
         {
             // Unbinding first stops the grid from showing the previous dtMain while a new file is
             // chosen and loaded.
-            gridControl1.DataSource = null;
+            gridDocuments.DataSource = null;
             var action = new Action(() =>
             {
                 txtLog.Clear();
             });
             this.Invoke(action);
-            progressBar1.Minimum = 0;
-            progressBar1.Value = 0;
+            progressBar.Minimum = 0;
+            progressBar.Value = 0;
             // Loaded stays false unless LoadFile runs to its end, so an early return inside
             // LoadFile leaves it false.
             Loaded = false;
@@ -361,15 +361,15 @@ namespace Document_Import
             cmdImport.Enabled = false;
 
             // Close current log file if we have one
-            if (fiLogFile != null)
+            if (swLogFile != null)
             {
-                // The previous log is flushed and closed before fiLogFile is replaced, so each
+                // The previous log is flushed and closed before swLogFile is replaced, so each
                 // load writes to its own timestamped file.
-                fiLogFile.Flush();
-                fiLogFile.Close();
+                swLogFile.Flush();
+                swLogFile.Close();
             }
             // Create a new log file
-            fiLogFile = new StreamWriter(Application.StartupPath + "\\Logs\\" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log");
+            swLogFile = new StreamWriter(Application.StartupPath + "\\Logs\\" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log");
 
             Log("File Name: [" + file + "]", Color.Black);
             Log("SQL Server: [" + DatabaseContext.DBConnection.DataSource + "]", Color.Black);
@@ -669,10 +669,10 @@ namespace Document_Import
                     }
                 }
 
-                progressBar1.Minimum = 0;
+                progressBar.Minimum = 0;
                 // Value is set to the row index, so during the loop the bar runs from 0 up to one
                 // less than the row count.
-                progressBar1.Maximum = dtMain.Rows.Count;
+                progressBar.Maximum = dtMain.Rows.Count;
                 
                 for (int index = 0; index < dtMain.Rows.Count; index++)
                 {
@@ -680,7 +680,7 @@ namespace Document_Import
                     // rows.
                     await Task.Yield();
                     DataRow itemRow = dtMain.Rows[index];
-                    progressBar1.Value = index;
+                    progressBar.Value = index;
 
                     // Validate that row's Branch Code matches the first row's — a batch has one consistent
                     // branch. The first row we see is authoritative: log an error for mismatches and
@@ -960,7 +960,7 @@ namespace Document_Import
                 // The grid is bound only after every row is prepared, so it shows the normalised
                 // values.
                 SetupDataGridColumns();
-                gridControl1.DataSource = dtMain;
+                gridDocuments.DataSource = dtMain;
                 // Create a data table for the Back colors
                 dtColors = new DataTable();
                 foreach (DataColumn item in dtMain.Columns)
@@ -986,7 +986,7 @@ namespace Document_Import
                 MessageBox.Show("Please select a valid file to import documents from");
                 return;
             }
-            gridControl1.Visible = true;
+            gridDocuments.Visible = true;
 
             #region Checks
 

@@ -101,7 +101,7 @@ namespace Document_Import
         /// The whole manual import runs in one transaction. An exception anywhere rolls back every
         /// document from this run, and only the message is logged.
         /// </summary>
-        private void bbiImportDocuments(object sender, EventArgs e)
+        private void cmdImport_Click(object sender, EventArgs e)
         {
             // Reset for each manual import.
             blnChangingBranchContextShown = false;
@@ -120,7 +120,7 @@ namespace Document_Import
             }
         }
 
-        private void barButtonItem10_ItemClick(object sender, System.EventArgs e)
+        private void bbiExit_ItemClick(object sender, System.EventArgs e)
         {
             System.Windows.Forms.Application.Exit();
         }
@@ -139,16 +139,16 @@ namespace Document_Import
         private async void bbiReloadFile_ItemClick(object sender, EventArgs e)
         {
             LoadEvoDefaults();
-            progressBar1.Minimum = 0;
-            progressBar1.Value = 0;
+            progressBar.Minimum = 0;
+            progressBar.Value = 0;
             ErrorCount = 0;
-            gridControl1.DataSource = null;
+            gridDocuments.DataSource = null;
             // txtLog is cleared through Invoke on the form's thread.
             Invoke(new Action(() => { txtLog.Clear(); }));
             await LoadFile(false);
         }
 
-        private void richTextBox_RTCevents_TextChanged(object sender, EventArgs e)
+        private void txtLog_TextChanged(object sender, EventArgs e)
         {
             try { Invoke(new Action(() => { txtLog.ScrollToBottom(); })); }
             catch { }
@@ -166,7 +166,7 @@ namespace Document_Import
         /// </summary>
         private void bbiScheduleImports_ItemClick(object sender, EventArgs e)
         {
-            timer1.Stop();
+            tmrSchedule.Stop();
             txtTime.Visible = false;
 
             Form f = new frmSchedule(config);
@@ -326,13 +326,13 @@ namespace Document_Import
 
             #endregion
 
-            gridControl1.Visible = false;
+            gridDocuments.Visible = false;
             Invoke(new Action(() => { txtLog.Clear(); }));
             grpScheduledImport.Visible = false;
             blnRunning = false;
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void tmrSchedule_Tick(object sender, EventArgs e)
         {
             txtTime.Text = DateTime.Now.ToString("HH:mm:ss");
 

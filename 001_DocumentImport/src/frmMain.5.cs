@@ -1,6 +1,6 @@
 /*
  * Runs the main window's import work: manual imports, scheduled imports of CSV order files,
- * per-agent document numbering and the bookkeeping after each file. timer1_Tick checks every
+ * per-agent document numbering and the bookkeeping after each file. tmrSchedule_Tick checks every
  * schedule row and calls Run, which walks the CSV files in strLocalRoot that are not on the config
  * ignore list. Run loads each file through LoadFile, imports it only when txtLog holds the
  * validation success message, then moves it to a processed or error folder and adds a row to a
@@ -116,7 +116,7 @@ namespace Document_Import
         /// Manual import: the whole import runs inside one transaction, so any exception rolls back
         /// every document created so far instead of leaving part of a file posted.
         /// </summary>
-        private void bbiImportDocuments(object sender, EventArgs e)
+        private void cmdImport_Click(object sender, EventArgs e)
         {
             // Cleared at the start of each manual import.
             blnChangingBranchContextShown = false;
@@ -146,7 +146,7 @@ namespace Document_Import
         /// <summary>
         /// Ends the whole application, not just this form.
         /// </summary>
-        private void barButtonItem10_ItemClick(object sender, EventArgs e)
+        private void bbiExit_ItemClick(object sender, EventArgs e)
         {
             Application.Exit();
         }
@@ -174,10 +174,10 @@ namespace Document_Import
         private async void bbiReloadFile_ItemClick(object sender, EventArgs e)
         {
             LoadEvoDefaults();
-            progressBar1.Minimum = 0;
-            progressBar1.Value = 0;
+            progressBar.Minimum = 0;
+            progressBar.Value = 0;
             ErrorCount = 0;
-            gridControl1.DataSource = null;
+            gridDocuments.DataSource = null;
 
             // Clearing goes through Invoke so that it runs on the thread that owns txtLog.
             Invoke(new Action(() => { txtLog.Clear(); }));
@@ -191,7 +191,7 @@ namespace Document_Import
         /// <summary>
         /// Keeps the newest log line visible each time text is added.
         /// </summary>
-        private void richTextBox_RTCevents_TextChanged(object sender, EventArgs e)
+        private void txtLog_TextChanged(object sender, EventArgs e)
         {
             try
             {
@@ -219,7 +219,7 @@ namespace Document_Import
         /// </summary>
         private void bbiScheduleImports_ItemClick(object sender, EventArgs e)
         {
-            timer1.Stop();
+            tmrSchedule.Stop();
             txtTime.Visible = false;
             var frm = new frmSchedule(config);
             frm.ShowDialog();
@@ -359,7 +359,7 @@ namespace Document_Import
 
             // Runs after every file has been tried; the log is cleared and the progress group
             // hidden before blnRunning is released.
-            gridControl1.Visible = false;
+            gridDocuments.Visible = false;
 
             Invoke(new Action(() => { txtLog.Clear(); }));
 
@@ -374,7 +374,7 @@ namespace Document_Import
         /// Ticks drive both the clock label and schedule checks, and a row is due only on the exact
         /// minute boundary of its interval.
         /// </summary>
-        private void timer1_Tick(object sender, EventArgs e)
+        private void tmrSchedule_Tick(object sender, EventArgs e)
         {
             txtTime.Text = DateTime.Now.ToString("HH:mm:ss");
 

@@ -18,8 +18,8 @@ namespace Document_Import
     {
         private bool blnChangingBranchContextShown;
         private bool blnRunning;
-        private readonly Color Color1 = Color.Red;
-        private readonly Color Color2 = Color.Red;
+        private readonly Color ColorError = Color.Red;
+        private readonly Color ColorError2 = Color.Red;
         private readonly Color ColorWarning = Color.Orange;
         private string commonConnectionString;
         private ThymeTech.ConfigFile config;
@@ -31,7 +31,7 @@ namespace Document_Import
         private string evolutionConnectionString;
         public string file;
         public string FromWarehouseCode = string.Empty;
-        private StreamWriter fiLogFile;
+        private StreamWriter swLogFile;
         public int intImportFileFormat = -1;
         private readonly List<InventoryItem> LoadedInventoryItems = new List<InventoryItem>();
         private readonly List<Warehouse> LoadedWarehouses = new List<Warehouse>();
@@ -61,53 +61,53 @@ namespace Document_Import
         #endregion
 
         private int? _evolutionVersion;
-        private DataGridView gridControl1;
-        private MenuStrip menuStrip1;
+        private DataGridView gridDocuments;
+        private MenuStrip menuStripMain;
         private ToolStripMenuItem fileToolStripMenuItem;
-        private ToolStripMenuItem barButtonItem3;
+        private ToolStripMenuItem bbiOpenFile;
         private ToolStripMenuItem bbiScheduleImports;
         private ToolStripMenuItem barButtonItem9;
-        private ToolStripMenuItem barButtonItem10;
+        private ToolStripMenuItem bbiExit;
         private ToolStripMenuItem helpToolStripMenuItem;
         private ToolStripMenuItem barButtonItem11;
         private ToolStripMenuItem bbiFileSpecification;
         private ToolStripMenuItem bbiPatchNotes;
-        private ToolStrip toolStrip1;
+        private ToolStrip toolStripMain;
         private ToolStripButton bbiReloadFile;
         private ToolStripButton cmdImport;
         private ToolStripButton bbiBeginScheduledRun;
         private ToolStripButton bbiBestFitColumns;
-        private GroupBox groupControl2;
+        private GroupBox grpLogHistory;
         private Button cmdRefreshLogHistory;
         private ListBox lstRunTimes;
-        private GroupBox groupControl3;
-        private Panel panel1;
-        private Label label2;
-        private TextBox txtRightOF;
-        private TextBox txtLeftOF;
-        private Label label1;
-        private Panel panel2;
-        private Label label3;
-        private TextBox txtLineRightOF;
-        private TextBox txtLineLeftOF;
-        private Label label4;
+        private GroupBox grpImportProgress;
+        private Panel pnlDocumentCount;
+        private Label lblDocumentOf;
+        private TextBox txtDocumentCount;
+        private TextBox txtDocumentNo;
+        private Label lblDocument;
+        private Panel pnlLineCount;
+        private Label lblLineOf;
+        private TextBox txtLineCount;
+        private TextBox txtLineNo;
+        private Label lblLine;
         private GroupBox grpScheduledImport;
         private Label lblProgress;
         private Label lblFileName;
         private TextBox txtDemonstration;
-        private StatusStrip statusStrip1;
-        private ToolStripStatusLabel toolStripStatusLabel1;
+        private StatusStrip statusStripMain;
+        private ToolStripStatusLabel toolStripDate;
         private ToolStripStatusLabel toolStripBranch;
-        private ToolStripStatusLabel toolStripStatusLabel2;
-        private ToolStripStatusLabel toolStripStatusLabel3;
-        private ToolStripStatusLabel toolStripStatusLabel4;
-        private ToolStripStatusLabel toolStripStatusLabel5;
-        private ToolStripStatusLabel toolStripStatusLabel6;
-        private ProgressBar progressBar1;
+        private ToolStripStatusLabel toolStripAgent;
+        private ToolStripStatusLabel toolStripCompany;
+        private ToolStripStatusLabel toolStripCommonDatabase;
+        private ToolStripStatusLabel toolStripServerDatabase;
+        private ToolStripStatusLabel toolStripDeveloper;
+        private ProgressBar progressBar;
         private TextBox txtProgress;
         private RichTextBox txtLog;
 
-        private Timer timer1;
+        private Timer tmrSchedule;
         private TextBox txtTime;
         private RichTextBox rtbProgressLog;
 
@@ -128,8 +128,8 @@ namespace Document_Import
             // which case nothing reaches the log window either.
             try
             {
-                fiLogFile.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
-                fiLogFile.Flush();
+                swLogFile.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
+                swLogFile.Flush();
                 // An empty message writes a blank line to the window with no timestamp.
                 if (message == string.Empty)
                     AppendTrace("\r\n", c);
@@ -280,7 +280,7 @@ namespace Document_Import
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void frmMain_Load(object sender, EventArgs e)
         {
             cmdImport.Enabled = false;
             if (Debugger.IsAttached)
@@ -293,17 +293,17 @@ namespace Document_Import
                 diLogs.Create();
 
             config = new ThymeTech.ConfigFile();
-            gridControl1.Visible = false;
+            gridDocuments.Visible = false;
             txtProgress.Text = "Select file to import.";
 
             Text += " v" + Application.ProductVersion + " - " + DatabaseContext.CompatibleDatabaseVersion;
-            toolStripStatusLabel6.Text = string.Format("Developed by: Sample Software Ltd (2006 - {0}) - build: {1}",
+            toolStripDeveloper.Text = string.Format("Developed by: Sample Software Ltd (2006 - {0}) - build: {1}",
                 DateTime.Now.Year, Assembly.GetExecutingAssembly().GetName().Version);
 
             txtDemonstration.Visible = !Registered;
             bbiScheduleImports.Enabled = Registered;
 
-            gridControl1.CellFormatting += gridControl1_CellFormatting;
+            gridDocuments.CellFormatting += gridDocuments_CellFormatting;
 
             // With no connection strings, the database picker is offered only under the debugger;
             // otherwise Connect closes the application.
@@ -334,14 +334,14 @@ namespace Document_Import
             if (DatabaseContext.DBConnection == null)
                 return;
 
-            toolStripStatusLabel5.Text = DatabaseContext.DBConnection.DataSource + @"\" +
+            toolStripServerDatabase.Text = DatabaseContext.DBConnection.DataSource + @"\" +
                                          DatabaseContext.DBConnection.Database;
-            toolStripStatusLabel4.Text = DatabaseContext.CommonDBConnection.Database;
+            toolStripCommonDatabase.Text = DatabaseContext.CommonDBConnection.Database;
             // ToolStrip labels treat & as a mnemonic prefix, so it is doubled to show literally.
-            toolStripStatusLabel3.Text = DatabaseContext.CompanyName.Replace("&", "&&");
-            toolStripStatusLabel2.Text = "SDK";
+            toolStripCompany.Text = DatabaseContext.CompanyName.Replace("&", "&&");
+            toolStripAgent.Text = "SDK";
             // DateFormat is dd/MM/yyyy when no format is configured.
-            toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
+            toolStripDate.Text = DateTime.Now.ToString(DateFormat);
 
             if (!DatabaseContext.IsConnectionOpen)
             {
@@ -456,8 +456,8 @@ namespace Document_Import
         private void SetupDataGridColumns()
         {
             // Only the columns built below are shown; binding goes through DataPropertyName.
-            gridControl1.AutoGenerateColumns = false;
-            gridControl1.Columns.Clear();
+            gridDocuments.AutoGenerateColumns = false;
+            gridDocuments.Columns.Clear();
 
             var colLineNo = new DataGridViewTextBoxColumn
             {
@@ -466,7 +466,7 @@ namespace Document_Import
             };
             colLineNo.DefaultCellStyle.BackColor = Color.LightGray;
             colLineNo.DefaultCellStyle.Font = new Font("Tahoma", 8.25F, FontStyle.Bold);
-            gridControl1.Columns.Add(colLineNo);
+            gridDocuments.Columns.Add(colLineNo);
 
             var colDesc = new DataGridViewTextBoxColumn
             {
@@ -474,7 +474,7 @@ namespace Document_Import
                 Width = 100, MinimumWidth = 100, ReadOnly = true
             };
             colDesc.DefaultCellStyle.BackColor = Color.LightGray;
-            gridControl1.Columns.Add(colDesc);
+            gridDocuments.Columns.Add(colDesc);
 
             // One grid column per data column; the names are the file column names such as "0" or
             // "3", so captions come from _columnCaptions.
@@ -498,20 +498,20 @@ namespace Document_Import
                     col.DefaultCellStyle.BackColor = Color.LightYellow;
                 }
 
-                gridControl1.Columns.Add(col);
+                gridDocuments.Columns.Add(col);
             }
 
             // Enable double buffering to prevent flickering on mass updates.
             typeof(DataGridView).InvokeMember("DoubleBuffered",
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.SetProperty,
-                null, gridControl1, new object[] { true });
+                null, gridDocuments, new object[] { true });
         }
 
-        private void gridControl1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+        private void gridDocuments_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
 
-            DataGridViewColumn gridCol = gridControl1.Columns[e.ColumnIndex];
+            DataGridViewColumn gridCol = gridDocuments.Columns[e.ColumnIndex];
 
             // LineNo is computed from row index, not stored in data
             if (gridCol.Name == "LineNo")
@@ -549,8 +549,8 @@ namespace Document_Import
             switch (dtColors.Rows[e.RowIndex][colIndex].ToString())
             {
                 case "Red":
-                    e.CellStyle.BackColor = Color1;
-                    e.CellStyle.SelectionBackColor = Color1;
+                    e.CellStyle.BackColor = ColorError;
+                    e.CellStyle.SelectionBackColor = ColorError;
                     break;
 
                 case "Orange":
@@ -649,20 +649,20 @@ namespace Document_Import
                 if (!txtLog.Text.Contains(Error))
                     Log(Error, Color.Red);
 
-                if (fiLogFile != null)
+                if (swLogFile != null)
                 {
                     // Reported rows are 1-based, and one more is added when the file has a header
                     // line: row handle 0 is reported as row 1, or row 2 with a header.
                     if (!containsHeaderLine)
-                        fiLogFile.WriteLine(
+                        swLogFile.WriteLine(
                             "Error Occured on Column [" + e.Column.Caption + "] Row [" +
                             (e.RowHandle + 1).ToString() + "]");
                     else
-                        fiLogFile.WriteLine(
+                        swLogFile.WriteLine(
                             "Error Occured on Column [" + e.Column.Caption + "] Row [" +
                             (e.RowHandle + 2).ToString() + "]");
 
-                    fiLogFile.Flush();
+                    swLogFile.Flush();
                 }
 
                 dtColors.Rows[e.RowHandle][e.Column.ColumnHandle] = "Red";
@@ -687,8 +687,8 @@ namespace Document_Import
             }
             catch (Exception)
             {
-                e.Appearance.BackColor = Color1;
-                e.Appearance.BackColor2 = Color2;
+                e.Appearance.BackColor = ColorError;
+                e.Appearance.BackColor2 = ColorError2;
                 ErrorFunction("Invalid Module; ", e);
             }
         }

@@ -24,7 +24,7 @@ namespace Document_Import
         #region checking columns
         private void CheckProjectCode(RowCellStyleEventArgs e, string columnName)
         {
-            string ProjectCode = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns[columnName]);
+            string ProjectCode = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns[columnName]);
             if (ProjectCode.Trim() == "") return;
 
             // FindByCode returns -1 when the code is unknown. The per-line check below runs
@@ -46,7 +46,7 @@ namespace Document_Import
         {
             try
             {
-                string value = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns[e.Column.FieldName]);
+                string value = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns[e.Column.FieldName]);
                 if (treatBlankAsZero)
                 {
                     // With treatBlankAsZero, a blank cell is read as 0 and passes instead of
@@ -69,14 +69,14 @@ namespace Document_Import
 
         private void CheckBool(RowCellStyleEventArgs e, string message)
         {
-            string value = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns[e.Column.FieldName]);
+            string value = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns[e.Column.FieldName]);
             // Only the exact texts "0" and "1" are accepted; "True" or "false" fail.
             if (value != "0" && value != "1") ErrorFunction(message, e);
         }
 
         private void CheckTaxRate(RowCellStyleEventArgs e)
         {
-            string TaxRateCode = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["35"]);
+            string TaxRateCode = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["35"]);
             // The tax rate is optional. Only an exactly empty text skips the check, so whitespace
             // is still looked up.
             if (TaxRateCode == string.Empty) return;
@@ -90,7 +90,7 @@ namespace Document_Import
 
         private void CheckJobCode(RowCellStyleEventArgs e)
         {
-            string JobCode = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["36"]);
+            string JobCode = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["36"]);
             // The job code is optional in the same way as the tax rate.
             if (JobCode == string.Empty) return;
 
@@ -110,7 +110,7 @@ namespace Document_Import
 
         private void CheckPeriod(RowCellStyleEventArgs e)
         {
-            string value = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["7"]);
+            string value = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["7"]);
             try
             {
                 // The date must match the configured format exactly under the invariant culture.
@@ -126,7 +126,7 @@ namespace Document_Import
 
         private void CheckInventoryItem(RowCellStyleEventArgs e)
         {
-            string value = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["30"]);
+            string value = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["30"]);
             if (!InventoryItemExist(value))
             {
                 ErrorFunction("Invalid Item Code [" + value + "]", e);
@@ -151,8 +151,8 @@ namespace Document_Import
         /// </summary>
         private int? CheckWarehouse(RowCellStyleEventArgs e)
         {
-            string DocType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
-            string warehouse = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["29"]);
+            string DocType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["0"]);
+            string warehouse = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["29"]);
             if (warehouse.Trim() == "") return default;
             DataTable dt = dtWhseInfo.FilterByColumn("Code", warehouse);
             if (dt.Rows.Count == 0)
@@ -183,9 +183,9 @@ namespace Document_Import
 
         private void CheckItemBelongsToWarehouse(RowCellStyleEventArgs e, int? whseLink)
         {
-            string DocType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
-            string quantity = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["1"]);
-            string item = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["30"]);
+            string DocType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["0"]);
+            string quantity = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["1"]);
+            string item = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["30"]);
             if (item.Trim() == "") return;
             InventoryItem stk = new InventoryItem(item);
             if (stk == null) return;
@@ -213,7 +213,7 @@ namespace Document_Import
                 double qtyOnHand = double.Parse(dt.Rows[0]["QtyOnHand"].ToString());
                 // The needed quantity comes from column 32. For example, 4 on hand and 5 needed
                 // raises the error, while 5 needed against 5 on hand passes.
-                if (!double.TryParse(gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["32"]), out double qtyNeeded)) return;
+                if (!double.TryParse(gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["32"]), out double qtyNeeded)) return;
                 if (qtyOnHand < qtyNeeded)
                 {
                     ErrorFunction($"Insufficient quantity on hand; [{qtyOnHand}], needed [{qtyNeeded}] ", e);
@@ -223,7 +223,7 @@ namespace Document_Import
 
         private void CheckGLAccount(RowCellStyleEventArgs e)
         {
-            string GLCode = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["30"]);
+            string GLCode = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["30"]);
             GLAccount acc = GLAccount.GetByCode(GLCode);
             if (acc == null)
             {
@@ -240,13 +240,13 @@ namespace Document_Import
 
         private void CheckSerialNo(RowCellStyleEventArgs e)
         {
-            string warehouse = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["29"]);
-            string item = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["30"]);
-            string DocType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
+            string warehouse = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["29"]);
+            string item = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["30"]);
+            string DocType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["0"]);
             InventoryItem stk = InventoryItem.GetByCode(item);
             if (stk != null && stk.IsSerialTracked)
             {
-                string serialnos = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["42"]);
+                string serialnos = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["42"]);
                 if (serialnos.Trim() == string.Empty)
                 {
                     ErrorFunction("No serial numbers were specified for item; ", e);
@@ -256,7 +256,7 @@ namespace Document_Import
                 // counts as three.
                 string[] values = serialnos.Split(';');
                 // check that the no of serial numbers is correct
-                if (values.Length.ToString() != gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["32"]))
+                if (values.Length.ToString() != gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["32"]))
                 {
                     ErrorFunction("Incorrect number of serial number(s) were specified for item; ", e);
                     return;
@@ -327,12 +327,12 @@ namespace Document_Import
 
         private void CheckLotNoAgainstItem(RowCellStyleEventArgs e)
         {
-            string qty = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["40"]);
+            string qty = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["40"]);
             // A value of "1" in column 40 skips the lot check entirely, and a blank lot is also
             // accepted.
             if (qty == "1") return;
-            string item = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["30"]);
-            string lotno = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["41"]);
+            string item = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["30"]);
+            string lotno = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["41"]);
             if (lotno == string.Empty) return;
             int stk = InventoryItem.FindByCode(item);
             // FindByCode returns -1 for an unknown item, and Lot.Find then fails to match, so an
@@ -340,8 +340,8 @@ namespace Document_Import
             int lotNo = Lot.Find(stk, lotno);
             if (lotNo == -1)
             {
-                e.Appearance.BackColor = Color1;
-                e.Appearance.BackColor2 = Color2;
+                e.Appearance.BackColor = ColorError;
+                e.Appearance.BackColor2 = ColorError2;
                 ErrorFunction("Invalid lot or lot not linked to stock item; ", e);
             }
         }
@@ -374,9 +374,9 @@ namespace Document_Import
 
         private void CheckHeaderUDFs(RowCellStyleEventArgs e)
         {
-            string docType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
-            string DocNumber = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["3"]);
-            string UDFs = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["39"]);
+            string docType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["0"]);
+            string DocNumber = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["3"]);
+            string UDFs = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["39"]);
             // A blank or out-of-range type has no UDF prefix, so the cell is flagged instead.
             if (!int.TryParse(docType, out int docTypeNo) || docTypeNo < 0 || docTypeNo > 6) { ErrorFunction("Invalid Document Type; Header UDFs cannot be checked; ", e); return; }
 
@@ -505,9 +505,9 @@ namespace Document_Import
 
         private void CheckLineUDFs(RowCellStyleEventArgs e)
         {
-            string costType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["40"]);
-            string UDFs = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["43"]);
-            string docType = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["0"]);
+            string costType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["40"]);
+            string UDFs = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["43"]);
+            string docType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["0"]);
             string forcedCol = "Inv";
             if (docType == "1") forcedCol = "Crn";
             if (docType == "2") forcedCol = "Rts";
@@ -533,8 +533,8 @@ namespace Document_Import
                 {
                     // The cell is coloured directly here as well as through ErrorFunction, so the
                     // forced list can be reported as its own message.
-                    e.Appearance.BackColor = Color1;
-                    e.Appearance.BackColor2 = Color2;
+                    e.Appearance.BackColor = ColorError;
+                    e.Appearance.BackColor2 = ColorError2;
 
                     string fieldsList = string.Empty;
                     foreach (DataRow udfRow in dtUDFLine.Rows)
@@ -641,7 +641,7 @@ namespace Document_Import
 
         private void CheckOrderStatusUDFs(RowCellStyleEventArgs e)
         {
-            string orderStatus = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["51"]);
+            string orderStatus = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["51"]);
             if (orderStatus.Trim() == string.Empty) return;
             // The status is matched by its description, not a code, with quotes doubled for the
             // filter.
@@ -654,7 +654,7 @@ namespace Document_Import
 
         private void CheckBranch(RowCellStyleEventArgs e)
         {
-            string branch = gridView1.GetRowCellDisplayText(e.RowHandle, gridView1.Columns["Branch"]);
+            string branch = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["Branch"]);
             // The branch is optional; only a non-blank code is looked up.
             if (branch.Trim() == string.Empty) return;
             int intBranchLink = Pastel.Evolution.Branch.FindByCode(branch);
@@ -672,11 +672,11 @@ namespace Document_Import
             // empty for each run.
             ChecksDone = false;
             InvalidDocumentNumbers= new List<string>();
-            progressBar1.UpdateProgressBarThreadSafe(1, 1, gridView1.Columns.Count, 1);
+            progressBar.UpdateProgressBarThreadSafe(1, 1, gridViewDocuments.Columns.Count, 1);
             int i = 0;
-            while (i < gridView1.Columns.Count)
+            while (i < gridViewDocuments.Columns.Count)
             {
-                GridColumn col = gridView1.Columns[i];
+                GridColumn col = gridViewDocuments.Columns[i];
                 // The Line and Type columns carry no data to check and also add no progress step.
                 if (col.Caption == "Line" || col.Caption == "Type")
                 {
@@ -686,14 +686,14 @@ namespace Document_Import
                 {
                     Log($"Checking column [{i:00} - {col.Caption}], for errors...", Color.Gray);
                     //Loop rows
-                    for (int ii = 0; ii < gridView1.RowCount; ii++)
+                    for (int ii = 0; ii < gridViewDocuments.RowCount; ii++)
                     {
                         // A styling event argument is built for each cell so the same CheckCells
                         // code used for grid painting can validate off-screen rows.
                         RowCellStyleEventArgs e = new(ii, col, DevExpress.XtraGrid.Views.Base.GridRowCellState.Dirty, new DevExpress.Utils.AppearanceObject());
-                        CheckCells(gridView1, e);
+                        CheckCells(gridViewDocuments, e);
                     }
-                    progressBar1.PerformStepThreadSafe();
+                    progressBar.PerformStepThreadSafe();
                     // DoEvents keeps the form responsive and the log painting between columns,
                     // since this loop runs on the UI thread.
                     Application.DoEvents();
@@ -701,13 +701,13 @@ namespace Document_Import
                 i += 1;
             }
             // The bar is set to full because the skipped columns never stepped it.
-            progressBar1.Value = progressBar1.Maximum;
+            progressBar.Value = progressBar.Maximum;
             Application.DoEvents();
             ChecksDone = true;
             // The refresh comes after ChecksDone is set, so the repaint can use the completed
             // results.
-            gridView1.RefreshEditor(true);
-            gridView1.BestFitColumns();
+            gridViewDocuments.RefreshEditor(true);
+            gridViewDocuments.BestFitColumns();
         }
     }
 }

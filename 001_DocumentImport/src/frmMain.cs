@@ -35,20 +35,20 @@ namespace Document_Import
     public partial class frmMain : Form
     {
         /// <summary>
-        /// Set in Form1_Load when the database lists no branches, and read by SetupDataGridColumns.
-        /// Form1_Load must therefore run before the columns are built, or the Branch Code column
+        /// Set in frmMain_Load when the database lists no branches, and read by SetupDataGridColumns.
+        /// frmMain_Load must therefore run before the columns are built, or the Branch Code column
         /// stays visible.
         /// </summary>
         private bool _hideBranchColumn;
         /// <summary>
-        /// Used only by CheckModule, which writes Color1 and Color2 into the row appearance
+        /// Used only by CheckModule, which writes ColorError and ColorError2 into the row appearance
         /// arguments. Both hold the same colour.
         /// </summary>
-        private readonly Color Color1 = Color.Red;
-        private readonly Color Color2 = Color.Red;
+        private readonly Color ColorError = Color.Red;
+        private readonly Color ColorError2 = Color.Red;
         private readonly Color ColorWarning = Color.Orange;
         /// <summary>
-        /// Log folder under the executable's folder. Form1_Load creates it when it is missing.
+        /// Log folder under the executable's folder. frmMain_Load creates it when it is missing.
         /// </summary>
         private readonly DirectoryInfo diLogs = new DirectoryInfo(Application.StartupPath + "\\Logs");
         private bool blnChangingBranchContextShown;
@@ -65,7 +65,7 @@ namespace Document_Import
         private DataTable dtColors;
         private string evolutionConnectionString;
         public string @file;
-        private StreamWriter fiLogFile;
+        private StreamWriter swLogFile;
         private string autoCreateSalesRep;
         private string autoCreateProjectCodes;
         private string strLocalRoot;
@@ -113,56 +113,56 @@ namespace Document_Import
         private readonly List<Warehouse> LoadedWarehouses = new List<Warehouse>();
 
         private IContainer components;
-        private DataGridView gridControl1;
-        private MenuStrip menuStrip1;
+        private DataGridView gridDocuments;
+        private MenuStrip menuStripMain;
         private ToolStripMenuItem fileToolStripMenuItem;
-        private ToolStripMenuItem barButtonItem3;
+        private ToolStripMenuItem bbiOpenFile;
         private ToolStripMenuItem bbiScheduleImports;
         private ToolStripMenuItem barButtonItem9;
-        private ToolStripMenuItem barButtonItem10;
+        private ToolStripMenuItem bbiExit;
         private ToolStripMenuItem helpToolStripMenuItem;
         private ToolStripMenuItem barButtonItem11;
         private ToolStripMenuItem bbiFileSpecification;
         private ToolStripMenuItem bbiPatchNotes;
-        private ToolStrip toolStrip1;
+        private ToolStrip toolStripMain;
         private ToolStripButton bbiReloadFile;
         private ToolStripButton cmdImport;
         private ToolStripButton bbiBeginScheduledRun;
         private ToolStripButton bbiBestFitColumns;
-        private GroupBox groupControl2;
+        private GroupBox grpLogHistory;
         private Button cmdRefreshLogHistory;
         private ListBox lstRunTimes;
-        private GroupBox groupControl3;
-        private Panel panel1;
-        private Label label2;
-        private TextBox txtRightOF;
-        private TextBox txtLeftOF;
-        private Label label1;
-        private Panel panel2;
-        private Label label3;
-        private TextBox txtLineRightOF;
-        private TextBox txtLineLeftOF;
-        private Label label4;
+        private GroupBox grpImportProgress;
+        private Panel pnlDocumentCount;
+        private Label lblDocumentOf;
+        private TextBox txtDocumentCount;
+        private TextBox txtDocumentNo;
+        private Label lblDocument;
+        private Panel pnlLineCount;
+        private Label lblLineOf;
+        private TextBox txtLineCount;
+        private TextBox txtLineNo;
+        private Label lblLine;
         private GroupBox grpScheduledImport;
         private Label lblProgress;
         private Label lblFileName;
         private TextBox txtDemonstration;
-        private StatusStrip statusStrip1;
-        private ToolStripStatusLabel toolStripStatusLabel1;
+        private StatusStrip statusStripMain;
+        private ToolStripStatusLabel toolStripDate;
         private ToolStripStatusLabel toolStripBranch;
-        private ToolStripStatusLabel toolStripStatusLabel2;
-        private ToolStripStatusLabel toolStripStatusLabel3;
-        private ToolStripStatusLabel toolStripStatusLabel4;
-        private ToolStripStatusLabel toolStripStatusLabel5;
-        private ToolStripStatusLabel toolStripStatusLabel6;
-        private ProgressBar progressBar1;
+        private ToolStripStatusLabel toolStripAgent;
+        private ToolStripStatusLabel toolStripCompany;
+        private ToolStripStatusLabel toolStripCommonDatabase;
+        private ToolStripStatusLabel toolStripServerDatabase;
+        private ToolStripStatusLabel toolStripDeveloper;
+        private ProgressBar progressBar;
         private TextBox txtProgress;
         private RichTextBox txtLog;
-        private System.Windows.Forms.Timer timer1;
+        private System.Windows.Forms.Timer tmrSchedule;
         private TextBox txtTime;
 
         /// <summary>
-        /// Either connection string may be null. Form1_Load then offers a database picker when a
+        /// Either connection string may be null. frmMain_Load then offers a database picker when a
         /// debugger is attached, and otherwise Connect exits the application.
         /// </summary>
         public frmMain(string evolutionConnectionString, string commonConnectionString)
@@ -175,7 +175,7 @@ namespace Document_Import
 
         /// <summary>
         /// True while the registration for "DI" reports more than zero days left. When false,
-        /// Form1_Load shows the demonstration text box and disables scheduled imports.
+        /// frmMain_Load shows the demonstration text box and disables scheduled imports.
         /// </summary>
         private bool Registered => Registration.DaysLeft("DI", "", true) > 0;
 
@@ -225,8 +225,8 @@ namespace Document_Import
         {
             // Turning off generated columns stops binding from adding a second copy of each dtMain
             // column next to the ones created below.
-            gridControl1.AutoGenerateColumns = false;
-            gridControl1.Columns.Clear();
+            gridDocuments.AutoGenerateColumns = false;
+            gridDocuments.Columns.Clear();
 
             // Unbound column with no DataPropertyName. CellFormatting fills it with the row
             // number, and being frozen it stays visible during horizontal scrolling.
@@ -240,7 +240,7 @@ namespace Document_Import
             };
             lineColumn.DefaultCellStyle.BackColor = Color.LightGray;
             lineColumn.DefaultCellStyle.Font = new Font("Tahoma", 8.25f, FontStyle.Bold);
-            gridControl1.Columns.Add(lineColumn);
+            gridDocuments.Columns.Add(lineColumn);
 
             // Unbound column filled by CellFormatting from the row's "Document Type" value.
             var typeColumn = new DataGridViewTextBoxColumn
@@ -252,7 +252,7 @@ namespace Document_Import
                 ReadOnly = true
             };
             typeColumn.DefaultCellStyle.BackColor = Color.LightGray;
-            gridControl1.Columns.Add(typeColumn);
+            gridDocuments.Columns.Add(typeColumn);
 
             foreach (DataColumn dataColumn in dtMain.Columns)
             {
@@ -279,26 +279,26 @@ namespace Document_Import
                     gridColumn.DefaultCellStyle.BackColor = Color.LightYellow;
                 }
 
-                gridControl1.Columns.Add(gridColumn);
+                gridDocuments.Columns.Add(gridColumn);
             }
 
             // DoubleBuffered is a protected property of the grid, so it is set through reflection
             // to reduce flicker while many cells repaint.
             typeof(DataGridView).InvokeMember("DoubleBuffered",
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.SetProperty,
-                null, gridControl1, new object[] { true });
+                null, gridDocuments, new object[] { true });
         }
 
         /// <summary>
         /// Fills the two unbound columns, then applies error or warning colours. Cells stay
         /// uncoloured until checks are done and dtColors has exactly one row per dtMain row.
         /// </summary>
-        private void gridControl1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+        private void gridDocuments_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0)
                 return;
 
-            var column = gridControl1.Columns[e.ColumnIndex];
+            var column = gridDocuments.Columns[e.ColumnIndex];
             if (column.Name == "LineNo")
             {
                 // Shows a 1-based line number: grid row index 0 displays "1".
@@ -337,8 +337,8 @@ namespace Document_Import
                 // Selection colour is set too, so a selected error cell keeps its colour instead
                 // of the default highlight.
                 case "Red":
-                    e.CellStyle.BackColor = Color1;
-                    e.CellStyle.SelectionBackColor = Color1;
+                    e.CellStyle.BackColor = ColorError;
+                    e.CellStyle.SelectionBackColor = ColorError;
                     break;
                 case "Orange":
                     e.CellStyle.BackColor = ColorWarning;
@@ -350,7 +350,7 @@ namespace Document_Import
         /// <summary>
         /// Writes a timestamped line to the log file and flushes it, then appends the same text to
         /// the on-screen log. An empty message adds only a line break on screen. Any exception is
-        /// swallowed. With no log file open yet (fiLogFile null) the message still reaches the
+        /// swallowed. With no log file open yet (swLogFile null) the message still reaches the
         /// screen.
         /// </summary>
         private void Log(string message, Color c)
@@ -358,8 +358,8 @@ namespace Document_Import
             try
             {
                 // No log file is open before the first load (schedules are read on Shown).
-                fiLogFile?.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
-                fiLogFile?.Flush();
+                swLogFile?.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
+                swLogFile?.Flush();
                 if (message == string.Empty)
                     AppendTrace("\r\n", c);
                 else
@@ -405,7 +405,7 @@ namespace Document_Import
         {
             if (commonConnectionString == null || evolutionConnectionString == null)
             {
-                // Application.Exit does not stop the calling method. Form1_Load keeps running
+                // Application.Exit does not stop the calling method. frmMain_Load keeps running
                 // after Connect returns, which is why it checks DBConnection for null afterwards.
                 Application.Exit();
                 return;
@@ -527,7 +527,7 @@ namespace Document_Import
         /// optional database picker, Connect, backup prompt, status labels, branch detection, then
         /// the SDK agent.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void frmMain_Load(object sender, EventArgs e)
         {
             // Import stays disabled until a file has been loaded and checked.
             cmdImport.Enabled = false;
@@ -541,15 +541,15 @@ namespace Document_Import
             if (!diLogs.Exists)
                 diLogs.Create();
             config = new ConfigFile();
-            gridControl1.Visible = false;
+            gridDocuments.Visible = false;
             txtProgress.Text = "Select file to import.";
             Text = Text + " v" + Application.ProductVersion + " - " + DatabaseContext.CompatibleDatabaseVersion;
-            toolStripStatusLabel6.Text =
+            toolStripDeveloper.Text =
                 $"Developed by: Example Software (2006 - {DateTime.Now.Year}) - build: {Assembly.GetExecutingAssembly().GetName().Version}";
             txtDemonstration.Visible = !Registered;
             bbiScheduleImports.Enabled = Registered;
 
-            gridControl1.CellFormatting += gridControl1_CellFormatting;
+            gridDocuments.CellFormatting += gridDocuments_CellFormatting;
 
             // With a debugger attached and no connection strings, the picker supplies them.
             // Without a debugger, Connect then sees null strings and exits.
@@ -576,15 +576,15 @@ namespace Document_Import
             if (DatabaseContext.DBConnection == null)
                 return;
 
-            toolStripStatusLabel5.Text =
+            toolStripServerDatabase.Text =
                 DatabaseContext.DBConnection.DataSource + "\\" + DatabaseContext.DBConnection.Database;
-            toolStripStatusLabel4.Text = DatabaseContext.CommonDBConnection.Database;
+            toolStripCommonDatabase.Text = DatabaseContext.CommonDBConnection.Database;
             // Ampersands are doubled because label text treats a single & as a mnemonic prefix and
             // would hide it.
-            toolStripStatusLabel3.Text = DatabaseContext.CompanyName.Replace("&", "&&");
-            toolStripStatusLabel2.Text = "SDK";
+            toolStripCompany.Text = DatabaseContext.CompanyName.Replace("&", "&&");
+            toolStripAgent.Text = "SDK";
             // DateFormat is day/month/year when no format is set.
-            toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
+            toolStripDate.Text = DateTime.Now.ToString(DateFormat);
 
             if (!DatabaseContext.IsConnectionOpen)
             {
@@ -675,18 +675,18 @@ namespace Document_Import
             if (!txtLog.Text.Contains(Error))
                 Log(Error, Color.Red);
 
-            if (fiLogFile != null)
+            if (swLogFile != null)
             {
                 // Converts the 0-based row to the row number in the source file. Without a header,
                 // row 0 is reported as Row [1]; with a header line, row 0 is Row [2].
                 if (!containsHeaderLine)
-                    fiLogFile.WriteLine(
+                    swLogFile.WriteLine(
                         "Error Occured on Column [" + e.Column.Caption + "] Row [" + (e.RowHandle + 1) + "]");
                 else
-                    fiLogFile.WriteLine(
+                    swLogFile.WriteLine(
                         "Error Occured on Column [" + e.Column.Caption + "] Row [" + (e.RowHandle + 2) + "]");
 
-                fiLogFile.Flush();
+                swLogFile.Flush();
             }
 
             // Uses the column handle as the dtColors column index, so it must match the column's
@@ -727,8 +727,8 @@ namespace Document_Import
             }
             catch (Exception)
             {
-                e.Appearance.BackColor = Color1;
-                e.Appearance.BackColor2 = Color2;
+                e.Appearance.BackColor = ColorError;
+                e.Appearance.BackColor2 = ColorError2;
                 ErrorFunction("Invalid Module; ", e);
             }
         }

@@ -62,7 +62,7 @@ namespace Document_Import
             }
 
             txtTime.Visible = true;
-            timer1.Start();
+            tmrSchedule.Start();
         }
 
         private void frmMain_Shown(object sender, EventArgs e)
@@ -71,17 +71,17 @@ namespace Document_Import
             LoadSchedulingAndStartIfRequired();
         }
 
-        private async void barButtonItem3_ItemClick(object sender, EventArgs e)
+        private async void bbiOpenFile_ItemClick(object sender, EventArgs e)
         {
-            gridControl1.DataSource = null;
+            gridDocuments.DataSource = null;
 
             Invoke(new Action(() =>
             {
                 txtLog.Clear();
             }));
 
-            progressBar1.Minimum = 0;
-            progressBar1.Value = 0;
+            progressBar.Minimum = 0;
+            progressBar.Value = 0;
 
             // Stays false until LoadFile reaches its end.
             Loaded = false;
@@ -171,13 +171,13 @@ namespace Document_Import
             // Each load writes to its own log file, named by a timestamp to the second, and the
             // previous writer is flushed and closed first. The Logs folder under the startup path
             // has to exist.
-            if (this.fiLogFile != null)
+            if (this.swLogFile != null)
             {
-                this.fiLogFile.Flush();
-                this.fiLogFile.Close();
+                this.swLogFile.Flush();
+                this.swLogFile.Close();
             }
 
-            this.fiLogFile = new StreamWriter(Application.StartupPath + @"\Logs\" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log");
+            this.swLogFile = new StreamWriter(Application.StartupPath + @"\Logs\" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log");
 
             Log("File Name: [" + this.file + "]", Color.Black);
             Log("SQL Server: [" + DatabaseContext.DBConnection.DataSource + "]", Color.Black);
@@ -586,8 +586,8 @@ namespace Document_Import
 
                 }
 
-                progressBar1.Minimum = 0;
-                progressBar1.Maximum = dtMain.Rows.Count;
+                progressBar.Minimum = 0;
+                progressBar.Maximum = dtMain.Rows.Count;
 
                 for (var index = 0; index < dtMain.Rows.Count; index++)
                 {
@@ -596,7 +596,7 @@ namespace Document_Import
 
                     var currentDataRowBeingProcessed = dtMain.Rows[index];
 
-                    progressBar1.Value = index;
+                    progressBar.Value = index;
 
                     // Every row gets the first row's column 44, so the whole file is treated as
                     // one branch whatever later lines carry.
@@ -849,7 +849,7 @@ namespace Document_Import
                 // the same order, and every cell starting as "White". It is built here, after the
                 // demo trim, so row indexes match.
                 this.SetupDataGridColumns();
-                gridControl1.DataSource = dtMain;
+                gridDocuments.DataSource = dtMain;
 
                 //Setup Colours
                 dtColors = new DataTable();
@@ -880,7 +880,7 @@ namespace Document_Import
                 return;
             }
 
-            gridControl1.Visible = true;
+            gridDocuments.Visible = true;
 
             // RunChecks runs after the grid and colour table are ready, and ErrorCount then
             // decides below whether import is allowed.

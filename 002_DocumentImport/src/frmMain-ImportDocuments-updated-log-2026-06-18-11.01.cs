@@ -81,11 +81,11 @@ namespace Document_Import {
                 }
 
                 // This counter shows customer documents only.
-                txtRightOF.Text = lstCusAccounts.Count.ToString();
-                progressBar1.Minimum = 0;
-                progressBar1.Value = 0;
+                txtDocumentCount.Text = lstCusAccounts.Count.ToString();
+                progressBar.Minimum = 0;
+                progressBar.Value = 0;
                 // Maximum counts every file row, including rows of types neither loop imports.
-                progressBar1.Maximum = dtMain.Rows.Count;
+                progressBar.Maximum = dtMain.Rows.Count;
 
                 Log(string.Format("Importing [{0}] Customer Documents...", lstCusAccounts.Count), Color.Blue);
 
@@ -98,8 +98,8 @@ namespace Document_Import {
                     try {
                         int intLineCount = 0;
 
-                        txtLeftOF.Text = (i + 1).ToString();
-                        txtLineLeftOF.Text = intLineCount.ToString();
+                        txtDocumentNo.Text = (i + 1).ToString();
+                        txtLineNo.Text = intLineCount.ToString();
 
                         DataRow[] rowMain = SelectDocumentRows(lstCusAccounts[i], blnScheduledRun);
                         if (rowMain == null) {
@@ -299,13 +299,13 @@ namespace Document_Import {
                         // PROCESS ORDER LINES IN HERE
                         //============================================
                         foreach (DataRow docLine in rowMain) {
-                            txtLineRightOF.Text = rowMain.Length.ToString();
+                            txtLineCount.Text = rowMain.Length.ToString();
                             intLineCount++;
-                            txtLineLeftOF.Text = intLineCount.ToString();
+                            txtLineNo.Text = intLineCount.ToString();
 
                             // protect from "invalid argument" error
-                            if (progressBar1.Value + 1 <= progressBar1.Maximum) {
-                                progressBar1.Value++;
+                            if (progressBar.Value + 1 <= progressBar.Maximum) {
+                                progressBar.Value++;
                             } else {
                                 ConvertDataRowToDataTable(docLine);
                             }
@@ -714,8 +714,8 @@ namespace Document_Import {
                     try {
                         int intLineCount = 0;
 
-                        txtLeftOF.Text = (i + 1).ToString();
-                        txtLineLeftOF.Text = intLineCount.ToString();
+                        txtDocumentNo.Text = (i + 1).ToString();
+                        txtLineNo.Text = intLineCount.ToString();
 
                         DataRow[] rowMain = SelectDocumentRows(lstSupAccounts[i], blnScheduledRun);
                         if (rowMain == null) {
@@ -904,10 +904,10 @@ namespace Document_Import {
                         //PROCESS ORDER LINES IN HERE
                         //============================================
                         foreach (DataRow docLine in rowMain) {
-                            txtLineRightOF.Text = rowMain.Length.ToString();
+                            txtLineCount.Text = rowMain.Length.ToString();
                             intLineCount++;
-                            txtLineLeftOF.Text = intLineCount.ToString();
-                            progressBar1.Value++;
+                            txtLineNo.Text = intLineCount.ToString();
+                            progressBar.Value++;
 
                             Application.DoEvents();
 

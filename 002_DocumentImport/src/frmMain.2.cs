@@ -54,7 +54,7 @@ namespace Document_Import
             // The timer and clock only start when at least one schedule was added.
             if (dtSchedules.Rows.Count == 0) return;
             txtTime.Visible = true;
-            timer1.Start();
+            tmrSchedule.Start();
         }
 
         private void frmMain_Shown(object sender, EventArgs e)
@@ -67,14 +67,14 @@ namespace Document_Import
         /// <summary>
         /// Select file clicked
         /// </summary>
-        private async void barButtonItem3_ItemClick(object sender, EventArgs e)
+        private async void bbiOpenFile_ItemClick(object sender, EventArgs e)
         {
-            gridControl1.DataSource = null;
+            gridDocuments.DataSource = null;
 
             // The clear is marshalled onto the UI thread.
             this.Invoke(new Action(() => { txtLog.Clear(); }));
-            progressBar1.Minimum = 0;
-            progressBar1.Value = 0;
+            progressBar.Minimum = 0;
+            progressBar.Value = 0;
             Loaded = false;
             frmSelectCSVFile frm = new frmSelectCSVFile(this, this.config);
             frm.ShowDialog();
@@ -137,12 +137,12 @@ namespace Document_Import
             // The previous run's log is flushed and closed before a new file is opened. One log is
             // kept per load, named to the second with dots because colons are not allowed in file
             // names.
-            if (fiLogFile != null)
+            if (swLogFile != null)
             {
-                fiLogFile.Flush();
-                fiLogFile.Close();
+                swLogFile.Flush();
+                swLogFile.Close();
             }
-            fiLogFile = new StreamWriter(Application.StartupPath + @"\Logs\" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log");
+            swLogFile = new StreamWriter(Application.StartupPath + @"\Logs\" + DateTime.Now.ToString("yyyy.MM.dd HH.mm.ss") + ".log");
             Log("File Name: [" + file + "]", Color.Black);
             Log("SQL Server: [" + DatabaseContext.DBConnection.DataSource + "]", Color.Black);
             Log("SQL Database: [" + DatabaseContext.DBConnection.Database + "]", Color.Black);
@@ -492,8 +492,8 @@ namespace Document_Import
                     }
                 }
 
-                progressBar1.Minimum = 0;
-                progressBar1.Maximum = dtMain.Rows.Count;
+                progressBar.Minimum = 0;
+                progressBar.Maximum = dtMain.Rows.Count;
 
                 for (int i = 0; i < dtMain.Rows.Count; i++) //validate the file.
                 {
@@ -501,7 +501,7 @@ namespace Document_Import
 
                     DataRow dr = dtMain.Rows[i];
                     // Value runs from 0 to Count - 1 inside this loop.
-                    progressBar1.Value = i;
+                    progressBar.Value = i;
 
                     // The branch is always taken from column 44 of the first row, so every
                     // document in the file is imported under one branch.
@@ -730,7 +730,7 @@ namespace Document_Import
 
                 SetupDataGridColumns();
 
-                gridControl1.DataSource = dtMain;
+                gridDocuments.DataSource = dtMain;
 
                 // dtColors mirrors dtMain's column names and has one row per data row, all
                 // starting as "White". Its rows and columns must stay in step with dtMain.
@@ -761,7 +761,7 @@ namespace Document_Import
                 return;
             }
 
-            gridControl1.Visible = true;
+            gridDocuments.Visible = true;
 
             RunChecks();
 

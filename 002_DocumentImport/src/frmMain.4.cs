@@ -88,7 +88,7 @@ namespace Document_Import
 
         #region events
 
-        private void bbiImportDocuments(object sender, EventArgs e)
+        private void cmdImport_Click(object sender, EventArgs e)
         {
             try
             {
@@ -116,7 +116,7 @@ namespace Document_Import
             }
         }
 
-        private void barButtonItem10_ItemClick(object sender, EventArgs e)
+        private void bbiExit_ItemClick(object sender, EventArgs e)
         {
             Application.Exit();
         }
@@ -135,10 +135,10 @@ namespace Document_Import
         private async void bbiReloadFile_ItemClick(object sender, EventArgs e)
         {
             LoadEvoDefaults();
-            progressBar1.Minimum = 0;
-            progressBar1.Value = 0;
+            progressBar.Minimum = 0;
+            progressBar.Value = 0;
             ErrorCount = 0;
-            gridControl1.DataSource = null;
+            gridDocuments.DataSource = null;
             
             this.Invoke(new Action(() =>
             {
@@ -149,7 +149,7 @@ namespace Document_Import
             await LoadFile(false);
         }
 
-        private void richTextBox_RTCevents_TextChanged(object sender, EventArgs e)
+        private void txtLog_TextChanged(object sender, EventArgs e)
         {
             try
             {
@@ -173,7 +173,7 @@ namespace Document_Import
         {
             // The clock is stopped while schedules are edited, and it is started again, if
             // required, after the dialog closes.
-            timer1.Stop();
+            tmrSchedule.Stop();
             txtTime.Visible = false;
 
             frmSchedule fm = new frmSchedule(config);
@@ -326,7 +326,7 @@ namespace Document_Import
 
             // After a run, the grid is hidden and the log cleared, so no results from the last
             // file remain on screen.
-            gridControl1.Visible = false;
+            gridDocuments.Visible = false;
 
             this.Invoke(new Action(() =>
             {
@@ -342,7 +342,7 @@ namespace Document_Import
         
         #region csv
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void tmrSchedule_Tick(object sender, EventArgs e)
         {
 
             txtTime.Text = DateTime.Now.ToString("HH:mm:ss");

@@ -323,8 +323,8 @@ namespace Document_Import
             if (Lot.Find(item, lotNumber) == -1)
             {
                 // The cell colours are set before ErrorFunction.
-                e.Appearance.BackColor = Color1;
-                e.Appearance.BackColor2 = Color2;
+                e.Appearance.BackColor = ColorError;
+                e.Appearance.BackColor2 = ColorError2;
 
                 ErrorFunction("Invalid lot or lot not linked to stock item; ", e);
             }
@@ -493,8 +493,8 @@ namespace Document_Import
             {
                 if (lineUdfs == string.Empty)
                 {
-                    e.Appearance.BackColor = Color1;
-                    e.Appearance.BackColor2 = Color2;
+                    e.Appearance.BackColor = ColorError;
+                    e.Appearance.BackColor2 = ColorError2;
                     string udfNames = string.Empty;
                     foreach (DataRow dr in mandatoryUdfs.Rows)
                     {
@@ -615,7 +615,7 @@ namespace Document_Import
             // rebuilt on every run.
             ChecksDone = false;
             InvalidDocumentNumbers = new List<string>();
-            progressBar1.UpdateProgressBarThreadSafe(1, 1, dtMain.Columns.Count);
+            progressBar.UpdateProgressBarThreadSafe(1, 1, dtMain.Columns.Count);
 
             // Checks run column by column, so progress advances once per column, not once per
             // cell.
@@ -633,18 +633,18 @@ namespace Document_Import
                     CheckCells(null, e);
                 }
 
-                progressBar1.PerformStepThreadSafe();
+                progressBar.PerformStepThreadSafe();
                 // The checks run on the UI thread. DoEvents lets the progress bar and log repaint
                 // between columns.
                 Application.DoEvents();
             }
 
-            progressBar1.Value = progressBar1.Maximum;
+            progressBar.Value = progressBar.Maximum;
             Application.DoEvents();
 
             ChecksDone = true;
-            gridControl1.Refresh();
-            gridControl1.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
+            gridDocuments.Refresh();
+            gridDocuments.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
         }
 
         private void CheckCells(object sender, RowCellStyleEventArgs e)
@@ -921,7 +921,7 @@ namespace Document_Import
             // The grid is bound to the empty table before schedules are added, so rows appear as
             // they load.
             dtSchedules = CreateScheduleTable();
-            gridControl1.DataSource = dtSchedules;
+            gridDocuments.DataSource = dtSchedules;
             // The section name must match the configuration file exactly.
             strLocalRoot = config.ReadValue("Syncronisation", "Local Root");
 

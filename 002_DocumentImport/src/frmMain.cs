@@ -21,8 +21,8 @@ namespace Document_Import
 {
     public partial class frmMain : Form
     {
-        private readonly Color Color1 = Color.Red;
-        private readonly Color Color2 = Color.Red;
+        private readonly Color ColorError = Color.Red;
+        private readonly Color ColorError2 = Color.Red;
         private readonly Color ColorWarning = Color.Orange;
         private readonly DirectoryInfo diLogs = new DirectoryInfo(Application.StartupPath + @"\Logs");
         private bool _hideBranchColumn;
@@ -40,7 +40,7 @@ namespace Document_Import
         private DataTable dtColors;
         private string evolutionConnectionString;
         public string file;
-        private StreamWriter fiLogFile;
+        private StreamWriter swLogFile;
         private string autoCreateSalesRep;
         private string autoCreateProjectCodes;
         private string strLocalRoot;
@@ -65,52 +65,52 @@ namespace Document_Import
         private static DataTable dtAgentInfo;
         private int? _evolutionVersion;
         private IContainer components;
-        private DataGridView gridControl1;
-        private MenuStrip menuStrip1;
+        private DataGridView gridDocuments;
+        private MenuStrip menuStripMain;
         private ToolStripMenuItem fileToolStripMenuItem;
-        private ToolStripMenuItem barButtonItem3;
+        private ToolStripMenuItem bbiOpenFile;
         private ToolStripMenuItem bbiScheduleImports;
         private ToolStripMenuItem barButtonItem9;
-        private ToolStripMenuItem barButtonItem10;
+        private ToolStripMenuItem bbiExit;
         private ToolStripMenuItem helpToolStripMenuItem;
         private ToolStripMenuItem barButtonItem11;
         private ToolStripMenuItem bbiFileSpecification;
         private ToolStripMenuItem bbiPatchNotes;
-        private ToolStrip toolStrip1;
+        private ToolStrip toolStripMain;
         private ToolStripButton bbiReloadFile;
         private ToolStripButton cmdImport;
         private ToolStripButton bbiBeginScheduledRun;
         private ToolStripButton bbiBestFitColumns;
-        private GroupBox groupControl2;
+        private GroupBox grpLogHistory;
         private Button cmdRefreshLogHistory;
         private ListBox lstRunTimes;
-        private GroupBox groupControl3;
-        private Panel panel1;
-        private Label label2;
-        private TextBox txtRightOF;
-        private TextBox txtLeftOF;
-        private Label label1;
-        private Panel panel2;
-        private Label label3;
-        private TextBox txtLineRightOF;
-        private TextBox txtLineLeftOF;
-        private Label label4;
+        private GroupBox grpImportProgress;
+        private Panel pnlDocumentCount;
+        private Label lblDocumentOf;
+        private TextBox txtDocumentCount;
+        private TextBox txtDocumentNo;
+        private Label lblDocument;
+        private Panel pnlLineCount;
+        private Label lblLineOf;
+        private TextBox txtLineCount;
+        private TextBox txtLineNo;
+        private Label lblLine;
         private GroupBox grpScheduledImport;
         private Label lblProgress;
         private Label lblFileName;
         private TextBox txtDemonstration;
-        private StatusStrip statusStrip1;
-        private ToolStripStatusLabel toolStripStatusLabel1;
+        private StatusStrip statusStripMain;
+        private ToolStripStatusLabel toolStripDate;
         private ToolStripStatusLabel toolStripBranch;
-        private ToolStripStatusLabel toolStripStatusLabel2;
-        private ToolStripStatusLabel toolStripStatusLabel3;
-        private ToolStripStatusLabel toolStripStatusLabel4;
-        private ToolStripStatusLabel toolStripStatusLabel5;
-        private ToolStripStatusLabel toolStripStatusLabel6;
-        private ProgressBar progressBar1;
+        private ToolStripStatusLabel toolStripAgent;
+        private ToolStripStatusLabel toolStripCompany;
+        private ToolStripStatusLabel toolStripCommonDatabase;
+        private ToolStripStatusLabel toolStripServerDatabase;
+        private ToolStripStatusLabel toolStripDeveloper;
+        private ProgressBar progressBar;
         private TextBox txtProgress;
         private RichTextBox txtLog;
-        private System.Windows.Forms.Timer timer1;
+        private System.Windows.Forms.Timer tmrSchedule;
         private TextBox txtTime;
         private RichTextBox rtbProgressLog;
 
@@ -129,15 +129,15 @@ namespace Document_Import
 
 
         /// <summary>
-        /// The file write comes first, inside the catch. If fiLogFile is null, the exception is
+        /// The file write comes first, inside the catch. If swLogFile is null, the exception is
         /// swallowed and the message does not reach txtLog either.
         /// </summary>
         private void Log(string message, Color c)
         {
             try
             {
-                fiLogFile.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
-                fiLogFile.Flush();
+                swLogFile.WriteLine(DateTime.Now.ToString("[HH:mm:ss] ") + message);
+                swLogFile.Flush();
 
                 if (message == string.Empty)
                 {
@@ -215,8 +215,8 @@ namespace Document_Import
         {
             // Only the columns built here are shown. Auto-generation would add a second copy of
             // every field.
-            gridControl1.AutoGenerateColumns = false;
-            gridControl1.Columns.Clear();
+            gridDocuments.AutoGenerateColumns = false;
+            gridDocuments.Columns.Clear();
 
             // LineNo and DocTypeDesc have no DataPropertyName. Their values are supplied in
             // CellFormatting.
@@ -229,7 +229,7 @@ namespace Document_Import
                 Frozen           = true,
                 DefaultCellStyle = { BackColor = Color.LightGray, Font = new Font("Tahoma", 8.25f, FontStyle.Bold) }
             };
-            gridControl1.Columns.Add(lineNoCol);
+            gridDocuments.Columns.Add(lineNoCol);
 
             var typeDescCol = new DataGridViewTextBoxColumn
             {
@@ -240,7 +240,7 @@ namespace Document_Import
                 ReadOnly         = true,
                 DefaultCellStyle = { BackColor = Color.LightGray }
             };
-            gridControl1.Columns.Add(typeDescCol);
+            gridDocuments.Columns.Add(typeDescCol);
 
             foreach (DataColumn dc in dtMain.Columns)
             {
@@ -262,23 +262,23 @@ namespace Document_Import
                     col.DefaultCellStyle.BackColor = Color.LightYellow;
                 }
 
-                gridControl1.Columns.Add(col);
+                gridDocuments.Columns.Add(col);
             }
 
             // DoubleBuffered is protected, so reflection sets it to cut flicker from per-cell
             // formatting.
             typeof(DataGridView).InvokeMember("DoubleBuffered",
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.SetProperty,
-                null, gridControl1, new object[] { true });
+                null, gridDocuments, new object[] { true });
         }
 
         // Formats the computed columns.
         // Also applies red/orange background tinting from dtColors after checks complete.
-        private void gridControl1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+        private void gridDocuments_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
 
-            var col = gridControl1.Columns[e.ColumnIndex];
+            var col = gridDocuments.Columns[e.ColumnIndex];
 
             if (col.Name == "LineNo")
             {
@@ -309,8 +309,8 @@ namespace Document_Import
             switch (dtColors.Rows[e.RowIndex][fieldIdx].ToString())
             {
                 case "Red":
-                    e.CellStyle.BackColor          = Color1;
-                    e.CellStyle.SelectionBackColor = Color1;
+                    e.CellStyle.BackColor          = ColorError;
+                    e.CellStyle.SelectionBackColor = ColorError;
                     break;
                 case "Orange":
                     e.CellStyle.BackColor          = ColorWarning;
@@ -436,7 +436,7 @@ namespace Document_Import
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void frmMain_Load(object sender, EventArgs e)
         {
             cmdImport.Enabled = false;
             if (Debugger.IsAttached)
@@ -450,15 +450,15 @@ namespace Document_Import
 
             config = new ConfigFile();
 
-            gridControl1.Visible = false;
+            gridDocuments.Visible = false;
 
             txtProgress.Text = "Select file to import.";
             Text += " v" + Application.ProductVersion + " - " + DatabaseContext.CompatibleDatabaseVersion;
-            toolStripStatusLabel6.Text = $"Developed by: Sample Software (2006 - {DateTime.Now.Year}) - build: {Assembly.GetExecutingAssembly().GetName().Version}";
+            toolStripDeveloper.Text = $"Developed by: Sample Software (2006 - {DateTime.Now.Year}) - build: {Assembly.GetExecutingAssembly().GetName().Version}";
             txtDemonstration.Visible = !Registered;
             bbiScheduleImports.Enabled = Registered;
 
-            gridControl1.CellFormatting += gridControl1_CellFormatting;
+            gridDocuments.CellFormatting += gridDocuments_CellFormatting;
 
             if (commonConnectionString == null || evolutionConnectionString == null)
             {
@@ -490,13 +490,13 @@ namespace Document_Import
             if (DatabaseContext.DBConnection == null) // some error occured, the app is going to shutdown
                 return;
 
-            toolStripStatusLabel5.Text = DatabaseContext.DBConnection.DataSource + "\\" + DatabaseContext.DBConnection.Database;
-            toolStripStatusLabel4.Text = DatabaseContext.CommonDBConnection.Database;
+            toolStripServerDatabase.Text = DatabaseContext.DBConnection.DataSource + "\\" + DatabaseContext.DBConnection.Database;
+            toolStripCommonDatabase.Text = DatabaseContext.CommonDBConnection.Database;
             // ToolStrip text treats & as a mnemonic prefix, so it is doubled to show literally.
-            toolStripStatusLabel3.Text = DatabaseContext.CompanyName.Replace("&", "&&");
-            toolStripStatusLabel2.Text = "SDK";
+            toolStripCompany.Text = DatabaseContext.CompanyName.Replace("&", "&&");
+            toolStripAgent.Text = "SDK";
 
-            toolStripStatusLabel1.Text = DateTime.Now.ToString(DateFormat);
+            toolStripDate.Text = DateTime.Now.ToString(DateFormat);
 
             if (!DatabaseContext.IsConnectionOpen)
             {
@@ -573,17 +573,17 @@ namespace Document_Import
                 if (!txtLog.Text.Contains(Error))
                     Log(Error, Color.Red);
 
-                if (fiLogFile != null)
+                if (swLogFile != null)
                 {
                     // This is used in case we load an excel file to get the line row correct
                     if (!containsHeaderLine)
-                        fiLogFile.WriteLine("Error Occured on Column [" + e.Column.Caption +
+                        swLogFile.WriteLine("Error Occured on Column [" + e.Column.Caption +
                                             "] Row [" + (e.RowHandle + 1) + "]");
                     else
-                        fiLogFile.WriteLine("Error Occured on Column [" + e.Column.Caption +
+                        swLogFile.WriteLine("Error Occured on Column [" + e.Column.Caption +
                                             "] Row [" + (e.RowHandle + 2) + "]");
 
-                    fiLogFile.Flush();
+                    swLogFile.Flush();
                 }
 
                 // ColumnHandle must be the dtMain column index, because CellFormatting reads
@@ -604,8 +604,8 @@ namespace Document_Import
             }
             catch (Exception)
             {
-                e.Appearance.BackColor = Color1;
-                e.Appearance.BackColor2 = Color2;
+                e.Appearance.BackColor = ColorError;
+                e.Appearance.BackColor2 = ColorError2;
                 ErrorFunction("Invalid Module; ", e);
             }
         }
