@@ -143,7 +143,7 @@ namespace Document_Import
 					DocumentHeader header = ReadDocumentHeader(rows);
 					string docType = header.DocType;
 					string docState = header.DocState;
-					string documentIsRaw = header.GenerateDocNumber;
+					string generateDocNumber = header.GenerateDocNumber;
 					string docNumber = header.DocNumber;
 					string accountCode = header.accountCode;
 					string description = header.description;
@@ -216,7 +216,7 @@ namespace Document_Import
 					}
 					// An order with this number already exists but is still open, so add the lines
 					// to it instead of creating a duplicate order with the same number.
-					int existingOrderID = documentIsRaw == "0" && orderNumber.Trim() != "" ? FindExistingOpenOrderID(orderNumber, docType) : 0;
+					int existingOrderID = generateDocNumber == "0" && orderNumber.Trim() != "" ? FindExistingOpenOrderID(orderNumber, docType) : 0;
 					// The existing order is reopened when one was found, otherwise a new one is
 					// started; in both cases every header field below is set again.
 					SalesOrder SO = existingOrderID > 0 ? new SalesOrder(existingOrderID) : new SalesOrder();
@@ -273,7 +273,7 @@ namespace Document_Import
 					// A GenerateDocNumber value of "0" uses the sheet's order and invoice numbers
 					// as given. Any other value builds both numbers through GenOrderNo, using the
 					// header's agent or the current agent when none is named.
-					if (documentIsRaw == "0")
+					if (generateDocNumber == "0")
 					{
 						SO.OrderNo = orderNumber;
 						SO.RawFieldData["InvNumber"] = docNumber;
@@ -360,11 +360,11 @@ namespace Document_Import
 						string documentJobCode = line[36].ToString();
 						string documentNote = line[37].ToString();
 						string documentUnitPrice = line[33].ToString();
-						string documentIsStockLine = line[40].ToString();
+						string lineModule = line[40].ToString();
 						// A blank flag counts as a stock line; any value other than "0" makes it a
 						// GL line.
-						if (documentIsStockLine == string.Empty)
-							documentIsStockLine = "0";
+						if (lineModule == string.Empty)
+							lineModule = "0";
 
 						string documentLot = line[41].ToString();
 						// Serial numbers and line user fields are both lists separated by ';'.
@@ -373,22 +373,22 @@ namespace Document_Import
 						string[] UDFsArray = UDFs.Split(new char[] { ';' });
 						string lineRepCode = line["Line Rep Code"].ToString();
 						string lineProjectCode = line["Line Project Code"].ToString();
-						OrderDetail ORderDetailLine = new OrderDetail();
+						OrderDetail orderDetailLine = new OrderDetail();
 
 						// The tax type is resolved once per line from the tax cell, the document
 						// type, the line kind, the code and the account; a null result leaves
 						// TaxType unset further down.
-						TaxRate evoTaxType = ResolveTaxRate(documentTax, docType, documentIsStockLine, documentStockCode, SO.AccountID);
+						TaxRate evoTaxType = ResolveTaxRate(documentTax, docType, lineModule, documentStockCode, SO.AccountID);
 
-						if (documentIsStockLine == "0")
+						if (lineModule == "0")
 						{
 							Log("Adding line with Item Code: [" + documentStockCode + "]", Color.Gray);
 							// A stock line takes its item from the code, and a blank description
 							// falls back to the item's description.
-							ORderDetailLine.InventoryItem = new InventoryItem(documentStockCode);
+							orderDetailLine.InventoryItem = new InventoryItem(documentStockCode);
 
 							if (documentStockDescription.Trim() == string.Empty)
-								documentStockDescription = ORderDetailLine.InventoryItem.Description;
+								documentStockDescription = orderDetailLine.InventoryItem.Description;
 						}
 						else
 						{
@@ -396,11 +396,11 @@ namespace Document_Import
 							// GL lines carry the shared SDK service item and are added to the
 							// document here, before their other fields are set. A failure in Add
 							// is shown and rethrown, so the document fails and is counted.
-							ORderDetailLine.InventoryItem = new InventoryItem("SDK");
+							orderDetailLine.InventoryItem = new InventoryItem("SDK");
 							try
 							{
-								ORderDetailLine.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
-								SO.Detail.Add(ORderDetailLine);
+								orderDetailLine.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
+								SO.Detail.Add(orderDetailLine);
 							}
 							catch (Exception ex)
 							{
@@ -409,17 +409,17 @@ namespace Document_Import
 							}
 							// The GL account's description is the fallback when the sheet gives
 							// none.
-							ORderDetailLine.GLAccount = GLAccount.GetByCode(documentStockCode);
+							orderDetailLine.GLAccount = GLAccount.GetByCode(documentStockCode);
 
 							if (documentStockDescription.Trim() == string.Empty)
-								documentStockDescription = ORderDetailLine.GLAccount.Description;
+								documentStockDescription = orderDetailLine.GLAccount.Description;
 						}
 
-						ORderDetailLine.Description = documentStockDescription;
+						orderDetailLine.Description = documentStockDescription;
 
 						// ## warehouse code mapping
 						if (documentWarehouse != string.Empty)
-							ORderDetailLine.Warehouse = Warehouse.GetByCode(documentWarehouse);
+							orderDetailLine.Warehouse = Warehouse.GetByCode(documentWarehouse);
 
 						// Both codes are passed so that the line code can take part in the result.
 						// The only exception swallowed is the company setting that allows projects
@@ -430,7 +430,7 @@ namespace Document_Import
 
 							if (projectIDLine > 0)
 							{
-								ORderDetailLine.ProjectID = projectIDLine;
+								orderDetailLine.ProjectID = projectIDLine;
 							}
 						}
 						catch (Exception e)
@@ -440,29 +440,29 @@ namespace Document_Import
 						}
 
 						// Serial numbers only apply to stock lines.
-						if (documentIsStockLine == "0")
+						if (lineModule == "0")
 						{
 							// Blank entries are dropped, so S1;;S2 adds S1 and S2.
 							foreach (var serialNumber in documentSerialNumbers)
 							{
 								if (serialNumber.Trim() != string.Empty)
-									ORderDetailLine.SerialNumbers.Add(serialNumber);
+									orderDetailLine.SerialNumbers.Add(serialNumber);
 							}
 						}
 
 						// The quantity must parse as a number. ToProcess is set to the full
 						// quantity when maximum confirmation was chosen or the header state is not
 						// "0"; otherwise the SDK default is left.
-						ORderDetailLine.Quantity = double.Parse(documentQuantity);
+						orderDetailLine.Quantity = double.Parse(documentQuantity);
 						if (confirmMaximum || docState != "0")
 						{
-							ORderDetailLine.ToProcess = double.Parse(documentQuantity);
+							orderDetailLine.ToProcess = double.Parse(documentQuantity);
 						}
 
 						// ## tax mapping
 						if (evoTaxType != null)
 						{
-							ORderDetailLine.TaxType = evoTaxType;
+							orderDetailLine.TaxType = evoTaxType;
 						}
 
 						// A blank cost falls back to the item's unit cost for stock lines,
@@ -470,15 +470,15 @@ namespace Document_Import
 						// warehouse is set; GL lines use 0.
 						if (documentUnitCost.Trim() == string.Empty)
 						{
-							if (documentIsStockLine == "0")
+							if (lineModule == "0")
 							{
-								documentUnitCost = ORderDetailLine.InventoryItem.UnitCost.ToString();
-								if (ORderDetailLine.InventoryItem.IsWarehouseTracked)
+								documentUnitCost = orderDetailLine.InventoryItem.UnitCost.ToString();
+								if (orderDetailLine.InventoryItem.IsWarehouseTracked)
 								{
-									if (ORderDetailLine.Warehouse != null)
+									if (orderDetailLine.Warehouse != null)
 									{
-										WarehouseContext _WarehouseContext = new WarehouseContext(ORderDetailLine.InventoryItem, ORderDetailLine.Warehouse);
-										documentUnitCost = _WarehouseContext.UnitCost.ToString();
+										WarehouseContext warehouseContext = new WarehouseContext(orderDetailLine.InventoryItem, orderDetailLine.Warehouse);
+										documentUnitCost = warehouseContext.UnitCost.ToString();
 									}
 								}
 							}
@@ -492,9 +492,9 @@ namespace Document_Import
 						// lines and to 0 for GL lines.
 						if (documentUnitPrice.Trim() == "")
 						{
-							if (documentIsStockLine == "0")
+							if (lineModule == "0")
 							{
-								documentUnitPrice = ORderDetailLine.InventoryItem.DefaultSellingPrice.ToString();
+								documentUnitPrice = orderDetailLine.InventoryItem.DefaultSellingPrice.ToString();
 							}
 							else
 							{
@@ -506,29 +506,29 @@ namespace Document_Import
 						if (documentDiscount.Trim() == "")
 							documentDiscount = "0";
 
-						ORderDetailLine.DiscountPercent = double.Parse(documentDiscount);
-						ORderDetailLine.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
+						orderDetailLine.DiscountPercent = double.Parse(documentDiscount);
+						orderDetailLine.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
 
 						// Sales orders and quotes carry no cost price; invoices, credit notes and
 						// any other code keep both price and cost.
 						switch (docType)
 						{
 							case "0":
-								ORderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
-								ORderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
+								orderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
+								orderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
 								break;
 							case "1":
-								ORderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
-								ORderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
+								orderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
+								orderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
 								break;
 							case "4":
 							case "6":
-								ORderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
-								ORderDetailLine.UnitCostPrice = 0;
+								orderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
+								orderDetailLine.UnitCostPrice = 0;
 								break;
 							default:
-								ORderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
-								ORderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
+								orderDetailLine.UnitSellingPrice = double.Parse(documentUnitPrice);
+								orderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
 								break;
 
 						}
@@ -540,16 +540,16 @@ namespace Document_Import
 
 						if (jobID > 0)
 						{
-							ORderDetailLine.JobID = jobID;
+							orderDetailLine.JobID = jobID;
 						}
 
-						ORderDetailLine.Note = documentNote;
+						orderDetailLine.Note = documentNote;
 
 						int lot = Lot.Find("cLotDescription = '" + EscapeSqlLiteral(documentLot) + "'");
 
 						if (lot > 0)
 						{
-							ORderDetailLine.Lot = new Lot(lot);
+							orderDetailLine.Lot = new Lot(lot);
 						}
 
 						// Each ';' entry must be name=value. An entry without '=' throws and fails
@@ -562,7 +562,7 @@ namespace Document_Import
 								string fieldName = UDF.Split('=')[0];
 								string fieldValue = UDF.Split('=')[1];
 
-								ORderDetailLine.UserFields[fieldName] = fieldValue;
+								orderDetailLine.UserFields[fieldName] = fieldValue;
 							}
 						}
 
@@ -570,13 +570,13 @@ namespace Document_Import
 						if (lineRepCode != "" || headerRepCode != "")
 						{
 							// ## if the rep was provided set it, otherwise the header one will be mapped.
-							ORderDetailLine.Representative = lineRepCode != "" ? new SalesRepresentative(lineRepCode) : new SalesRepresentative(headerRepCode);
+							orderDetailLine.Representative = lineRepCode != "" ? new SalesRepresentative(lineRepCode) : new SalesRepresentative(headerRepCode);
 						}
 
 						// GL lines were added above; stock lines are added here.
-						if (documentIsStockLine == "0")
+						if (lineModule == "0")
 						{
-							SO.Detail.Add(ORderDetailLine);
+							SO.Detail.Add(orderDetailLine);
 						}
 					}
 
@@ -784,7 +784,7 @@ namespace Document_Import
 
 					DocumentHeader header = ReadDocumentHeader(rows);
 					string docType = header.DocType;
-					string documentIsRaw = header.GenerateDocNumber;
+					string generateDocNumber = header.GenerateDocNumber;
 					string docNumber = header.DocNumber;
 					string accountCode = header.accountCode;
 					string description = header.description;
@@ -855,7 +855,7 @@ namespace Document_Import
 					}
 					// An order with this number already exists but is still open, so add the lines
 					// to it instead of creating a duplicate order with the same number.
-					int existingSupplierOrderID = documentIsRaw == "0" && orderNumber.Trim() != "" ? FindExistingOpenOrderID(orderNumber, docType) : 0;
+					int existingSupplierOrderID = generateDocNumber == "0" && orderNumber.Trim() != "" ? FindExistingOpenOrderID(orderNumber, docType) : 0;
 					PurchaseOrder SO = existingSupplierOrderID > 0 ? new PurchaseOrder(existingSupplierOrderID) : new PurchaseOrder();
 					if (existingSupplierOrderID > 0)
 					{
@@ -908,7 +908,7 @@ namespace Document_Import
 					SO.RawFieldData["PAddress5"] = tbpAddress5;
 					SO.RawFieldData["PAddress6"] = tbpAddress6;
 
-					if (documentIsRaw == "0")
+					if (generateDocNumber == "0")
 					{
 						SO.OrderNo = orderNumber;
 						SO.RawFieldData["InvNumber"] = docNumber;
@@ -987,10 +987,10 @@ namespace Document_Import
 						string documentJobCode = line[36].ToString();
 						string documentNote = line[37].ToString();
 						string documentUnitCost = line[38].ToString();
-						string documentIsStockLine = line[40].ToString();
+						string lineModule = line[40].ToString();
 
-						if (documentIsStockLine == string.Empty)
-							documentIsStockLine = "0";
+						if (lineModule == string.Empty)
+							lineModule = "0";
 
 						string documentLot = line[41].ToString();
 						string[] documentSerialNumbers = line[42].ToString().Split(new char[] { ';' });
@@ -998,9 +998,9 @@ namespace Document_Import
 						string[] UDFsArray = UDFs.Split(new char[] { ';' });
 						string lineRepCode = line["Line Rep Code"].ToString();
 						string lineProjectCode = line["Line Project Code"].ToString();
-						OrderDetail ORderDetailLine = new OrderDetail();
+						OrderDetail orderDetailLine = new OrderDetail();
 
-						TaxRate evoTaxType = ResolveTaxRate(documentTax, docType, documentIsStockLine, documentStockCode, SO.AccountID);
+						TaxRate evoTaxType = ResolveTaxRate(documentTax, docType, lineModule, documentStockCode, SO.AccountID);
 
 						try
 						{
@@ -1008,7 +1008,7 @@ namespace Document_Import
 
 							if (projectIDLine > 0)
 							{
-								ORderDetailLine.ProjectID = projectIDLine;
+								orderDetailLine.ProjectID = projectIDLine;
 							}
 						}
 						catch (Exception e)
@@ -1017,19 +1017,19 @@ namespace Document_Import
 								throw;
 						}
 
-						ORderDetailLine.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
+						orderDetailLine.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
 
 						// Every supplier line, stock or GL, is added to the order before its item,
 						// account and amounts are set.
-						SO.Detail.Add(ORderDetailLine);
+						SO.Detail.Add(orderDetailLine);
 
-						if (documentIsStockLine == "0")
+						if (lineModule == "0")
 						{
 							Log("Adding line with Item Code: [" + documentStockCode + "]", Color.Gray);
-							ORderDetailLine.InventoryItem = InventoryItem.GetByCode(documentStockCode);
+							orderDetailLine.InventoryItem = InventoryItem.GetByCode(documentStockCode);
 
 							if (documentStockDescription.Trim() == string.Empty)
-								documentStockDescription = ORderDetailLine.InventoryItem.Description;
+								documentStockDescription = orderDetailLine.InventoryItem.Description;
 						}
 						else
 						{
@@ -1037,15 +1037,15 @@ namespace Document_Import
 							// A GL line sets the account as its override stock account and also as
 							// its GL account; a failure in the second assignment is ignored. The
 							// override account's description is the fallback description.
-							ORderDetailLine.OverrideStockAccount = GLAccount.GetByCode(documentStockCode);
+							orderDetailLine.OverrideStockAccount = GLAccount.GetByCode(documentStockCode);
 
 							if (documentStockDescription.Trim() == string.Empty)
-								documentStockDescription = ORderDetailLine.OverrideStockAccount.Description;
+								documentStockDescription = orderDetailLine.OverrideStockAccount.Description;
 
-							ORderDetailLine.InventoryItem = new InventoryItem("SDK");
+							orderDetailLine.InventoryItem = new InventoryItem("SDK");
 							try
 							{
-								ORderDetailLine.GLAccount = GLAccount.GetByCode(documentStockCode);
+								orderDetailLine.GLAccount = GLAccount.GetByCode(documentStockCode);
 							}
 							catch
 							{
@@ -1053,71 +1053,71 @@ namespace Document_Import
 						}
 
 
-						ORderDetailLine.Description = documentStockDescription;
+						orderDetailLine.Description = documentStockDescription;
 
 						// ## warehouse code mapping
 						if (documentWarehouse != string.Empty)
-							ORderDetailLine.Warehouse = Warehouse.GetByCode(documentWarehouse);
+							orderDetailLine.Warehouse = Warehouse.GetByCode(documentWarehouse);
 
-						if (documentIsStockLine == "0")
+						if (lineModule == "0")
 						{
 							foreach (var serialNumber in documentSerialNumbers)
 							{
 								if (serialNumber.Trim() != string.Empty)
-									ORderDetailLine.SerialNumbers.Add(serialNumber);
+									orderDetailLine.SerialNumbers.Add(serialNumber);
 							}
 						}
 
-						ORderDetailLine.Quantity = double.Parse(documentQuantity);
+						orderDetailLine.Quantity = double.Parse(documentQuantity);
 						// Only confirmMaximum sets ToProcess here; the header state is not
 						// checked.
 						if (confirmMaximum)
 						{
-							ORderDetailLine.ToProcess = double.Parse(documentQuantity);
+							orderDetailLine.ToProcess = double.Parse(documentQuantity);
 						}
 
 						// ## tax mapping
 						if (evoTaxType != null)
 						{
-							ORderDetailLine.TaxType = evoTaxType;
+							orderDetailLine.TaxType = evoTaxType;
 						}
 
-						ORderDetailLine.DiscountPercent = (documentDiscount.Trim() == "") ? 0 : double.Parse(documentDiscount);
+						orderDetailLine.DiscountPercent = (documentDiscount.Trim() == "") ? 0 : double.Parse(documentDiscount);
 
 						int jobID = JobCard.Find("cJobCode = '" + EscapeSqlLiteral(documentJobCode) + "'");
 
 						if (jobID > 0)
 						{
-							ORderDetailLine.JobID = jobID;
+							orderDetailLine.JobID = jobID;
 						}
 
-						ORderDetailLine.Note = documentNote;
+						orderDetailLine.Note = documentNote;
 
 						// A blank cost falls back to the line item's cost, using the warehouse
 						// cost when the item is tracked and a warehouse is set; for GL lines this
 						// is the SDK service item's cost.
 						if (documentUnitCost.Trim() == string.Empty)
 						{
-							documentUnitCost = ORderDetailLine.InventoryItem.UnitCost.ToString();
-							if (ORderDetailLine.InventoryItem.IsWarehouseTracked)
+							documentUnitCost = orderDetailLine.InventoryItem.UnitCost.ToString();
+							if (orderDetailLine.InventoryItem.IsWarehouseTracked)
 							{
-								if (ORderDetailLine.Warehouse != null)
+								if (orderDetailLine.Warehouse != null)
 								{
-									WarehouseContext _WarehouseContext = new WarehouseContext(ORderDetailLine.InventoryItem, ORderDetailLine.Warehouse);
-									documentUnitCost = _WarehouseContext.UnitCost.ToString();
+									WarehouseContext warehouseContext = new WarehouseContext(orderDetailLine.InventoryItem, orderDetailLine.Warehouse);
+									documentUnitCost = warehouseContext.UnitCost.ToString();
 								}
 							}
 						}
 
-						ORderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
+						orderDetailLine.UnitCostPrice = double.Parse(documentUnitCost);
 						// Purchase documents use the one cost value for both prices.
-						ORderDetailLine.UnitSellingPrice = double.Parse(documentUnitCost);
+						orderDetailLine.UnitSellingPrice = double.Parse(documentUnitCost);
 
 						int lot = Lot.Find("cLotDescription = '" + EscapeSqlLiteral(documentLot) + "'");
 
 						if (lot > 0)
 						{
-							ORderDetailLine.Lot = new Lot(lot);
+							orderDetailLine.Lot = new Lot(lot);
 						}
 
 						if (UDFs.Trim() != string.Empty)
@@ -1127,14 +1127,14 @@ namespace Document_Import
 								string fieldName = UDF.Split('=')[0];
 								string fieldValue = UDF.Split('=')[1];
 
-								ORderDetailLine.UserFields[fieldName] = fieldValue;
+								orderDetailLine.UserFields[fieldName] = fieldValue;
 							}
 						}
 
 						if (lineRepCode != "" || headerRepCode != "")
 						{
 							// ## if the rep was provided set it, otherwise the header one will be mapped.
-							ORderDetailLine.Representative = lineRepCode != "" ? new SalesRepresentative(lineRepCode) : new SalesRepresentative(headerRepCode);
+							orderDetailLine.Representative = lineRepCode != "" ? new SalesRepresentative(lineRepCode) : new SalesRepresentative(headerRepCode);
 						}
 					}
 

@@ -574,7 +574,7 @@ namespace Document_Import
             }
         }
 
-        private void CheckOrderStatusUDFs(RowCellStyleEventArgs e)
+        private void CheckOrderStatus(RowCellStyleEventArgs e)
         {
             string statusDesc = GetCellValue(e.RowHandle, "51");
             if (statusDesc.Trim() == string.Empty) return;
@@ -673,7 +673,7 @@ namespace Document_Import
             if (e.Column.FieldName == "42") { CheckSerialNo(e); return; }   // Serial numbers
             if (e.Column.FieldName == "41") { CheckLotNoAgainstItem(e); return; }   // Lot number
             if (e.Column.FieldName == "43") { CheckLineUDFs(e); return; }   // Line UDFs
-            if (e.Column.FieldName == "51") { CheckOrderStatusUDFs(e); return; }   // Order status
+            if (e.Column.FieldName == "51") { CheckOrderStatus(e); return; }   // Order status
             if (e.Column.FieldName == "Branch") { CheckBranch(e); return; }   // Branch (name-based)
             if (e.Column.FieldName == "5") { CheckAccountName(e); return; }   // Account name
             if (e.Column.FieldName == "6") { CheckDescription(e); return; }   // Description

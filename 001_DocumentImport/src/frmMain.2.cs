@@ -567,11 +567,11 @@ namespace Document_Import
         /// </summary>
         private void CheckHeaderUDFs(RowCellStyleEventArgs e)
         {
-            String module = GetCellValue(e.RowHandle, "Document Type");
+            String docTypeText = GetCellValue(e.RowHandle, "Document Type");
             String docNumber = GetCellValue(e.RowHandle, "Document Number");
             String udfs = GetCellValue(e.RowHandle, "User Defined Fields");
             // A blank or out-of-range type has no UDF prefix; the Document Type check reports it.
-            if (!int.TryParse(module, out int docType) || docType < 0 || docType > 6)
+            if (!int.TryParse(docTypeText, out int docType) || docType < 0 || docType > 6)
                 return;
 
             String sql = $@"SELECT cFieldName, 
@@ -579,15 +579,15 @@ namespace Document_Import
                          FROM _rtblUserDict 
                          WHERE cTableName = 'InvNum' 
                            AND bForceValue = 1 
-                           AND (cFieldName LIKE '{UDFPrefix(module)}%') ";
+                           AND (cFieldName LIKE '{UDFPrefix(docTypeText)}%') ";
 
             // The query has a single ')', so splitting on it drops that parenthesis and reopens
             // the group. For type "0" the condition becomes (cFieldName LIKE 'ucIDInv%' OR
             // cFieldName LIKE 'ucIDSOrd%'), which adds the order's forced UDFs.
-            if (module == "0" || module == "1") // INV / CRN
+            if (docTypeText == "0" || docTypeText == "1") // INV / CRN
                 sql = sql.Split(')')[0] + $" OR cFieldName LIKE '{UDFPrefix(4)}%')"; // SOrd UDF's;
 
-            if (module == "2" || module == "3") // RTS / GRV
+            if (docTypeText == "2" || docTypeText == "3") // RTS / GRV
                 sql = sql.Split(')')[0] + $" OR cFieldName LIKE '{UDFPrefix(5)}%')"; // POrd UDF's
 
             var forcedUdfs = DatabaseContext.ExecuteCommandDataTable(sql);
@@ -701,9 +701,9 @@ namespace Document_Import
 
         /// <summary>
         /// Same two-stage check as CheckHeaderUDFs, but against _btblInvoiceLines. The prefix is
-        /// built from the document type and module; types other than "1" to "5", including "6",
-        /// keep "Inv". For example, type "3" with module "0" gives "GrvTxST", matched anywhere in
-        /// cFieldName, while any other module gives "GrvTxGL".
+        /// built from the document type and docTypeText; types other than "1" to "5", including "6",
+        /// keep "Inv". For example, type "3" with docTypeText "0" gives "GrvTxST", matched anywhere in
+        /// cFieldName, while any other docTypeText gives "GrvTxGL".
         /// </summary>
         private void CheckLineUDFs(RowCellStyleEventArgs e)
         {
@@ -843,7 +843,7 @@ namespace Document_Import
         /// The status is matched by its description text, not by a code, with quotes doubled for
         /// the filter literal. A blank cell is allowed.
         /// </summary>
-        private void CheckOrderStatusUDFs(RowCellStyleEventArgs e)
+        private void CheckOrderStatus(RowCellStyleEventArgs e)
         {
             var status = GetCellValue(e.RowHandle, "Order Status");
             if (status.Trim() == string.Empty) return;
@@ -1055,7 +1055,7 @@ namespace Document_Import
 
             if (e.Column.FieldName == "Order Status")
             {
-                CheckOrderStatusUDFs(e);
+                CheckOrderStatus(e);
                 return;
             }
 

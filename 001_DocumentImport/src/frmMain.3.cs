@@ -193,8 +193,8 @@ namespace Document_Import
         private void StartFileCleanupThread()
         {
             // Start file cleanup thread
-            Thread backupThread = new Thread(FileCleanup) { IsBackground = true };
-            backupThread.Start();
+            Thread cleanupThread = new Thread(FileCleanup) { IsBackground = true };
+            cleanupThread.Start();
         }
 
         /// <summary>
@@ -381,7 +381,7 @@ namespace Document_Import
 
             // This single setting controls creating missing customers, suppliers, warehouses and
             // items further down, and only the exact text "true" enables it.
-            var autoCreateInventoryItemsAsServiceItems = config.ReadValue("Open File", "Create Missing");
+            var autoCreateMissing = config.ReadValue("Open File", "Create Missing");
             bool blnCashCustomer;
             // A missing or unparsable Cash Customer setting falls back to true, which makes
             // auto-created customers cash debtors.
@@ -435,7 +435,7 @@ namespace Document_Import
                 return;
             }
 
-            Log(autoCreateInventoryItemsAsServiceItems == "true" ? "Auto create missing customers and items has been selected." : "Auto create missing customers and items has not been selected.", Color.Green);
+            Log(autoCreateMissing == "true" ? "Auto create missing customers and items has been selected." : "Auto create missing customers and items has not been selected.", Color.Green);
             Log(autoCreateSalesRep == "true" ? "Auto create missing Sales Reps has been selected." : "Auto create missing Sales Reps has not been selected.", Color.Green);
             // Try and open file as a text file
 
@@ -558,12 +558,12 @@ namespace Document_Import
                             if (SalesRepresentative.FindByCode(strSalesRep) == -1)
                             {
                                 Log("Sales Rep [" + strSalesRep + "] not found, auto-creating...", Color.Black);
-                                var newProject = new SalesRepresentative()
+                                var newSalesRep = new SalesRepresentative()
                                 {
                                     Code = strSalesRep,
                                     Description = strSalesRep
                                 };
-                                newProject.Save();
+                                newSalesRep.Save();
                             }
                             else
                             {
@@ -603,16 +603,16 @@ namespace Document_Import
                     }
                 }
 
-                if (autoCreateInventoryItemsAsServiceItems == "true")
+                if (autoCreateMissing == "true")
                 {
                     // Auto create inventory items as service items, only when we are processing module 0
-                    foreach (var moduleWarehouseMerged in GetDistinctValuesInColumn(new[] {"Item Code", "Warehouse Code"}, '|',"[Module] = '0'"))
+                    foreach (var itemWarehouseMerged in GetDistinctValuesInColumn(new[] {"Item Code", "Warehouse Code"}, '|',"[Module] = '0'"))
                     {
-                        if (moduleWarehouseMerged == null || moduleWarehouseMerged == "|") continue;
+                        if (itemWarehouseMerged == null || itemWarehouseMerged == "|") continue;
                         // Merged text such as "A1|W2|" splits into A1, W2 and an empty tail, so
                         // index 0 is the item and index 1 is the warehouse.
-                        var itemCode = moduleWarehouseMerged.Split('|')[0];
-                        var warehouseCode = moduleWarehouseMerged.Split('|')[1];
+                        var itemCode = itemWarehouseMerged.Split('|')[0];
+                        var warehouseCode = itemWarehouseMerged.Split('|')[1];
                         // A blank warehouse code skips warehouse creation, and the new item below
                         // is then not warehouse-tracked.
                         if (warehouseCode != string.Empty && GetWarehouse(warehouseCode) == null)
@@ -771,7 +771,7 @@ namespace Document_Import
                         // "true"; otherwise an error is logged and the row is still prepared.
                         if (documentType == "0" || documentType == "1" || documentType == "4" || documentType == "6")
                         {
-                            if (autoCreateInventoryItemsAsServiceItems == "true")
+                            if (autoCreateMissing == "true")
                             {
                                 Log("Customer [" + itemRow["Account Code"] + "] not found, auto-creating...", Color.Black);
                                 var newCustomer = new Customer()
@@ -816,7 +816,7 @@ namespace Document_Import
                         }
                         else
                         {
-                            if (autoCreateInventoryItemsAsServiceItems == "true")
+                            if (autoCreateMissing == "true")
                             {
                                 Log("Supplier [" + itemRow["Account Code"] + "] not found, auto-creating...", Color.Black);
                                 // Suppliers are built from the same name and address columns as
@@ -1000,7 +1000,7 @@ namespace Document_Import
             Log("File: [" + file + "]", Color.Black);
             Log($"Has Header Line: [{containsHeaderLine}]", Color.Black);
             Log("From Warehouse: [" + FromWarehouseCode + "]", Color.Black);
-            Log($"Auto Create Missing Customers/Items/Warehouses: [{autoCreateInventoryItemsAsServiceItems == "true"}]", Color.Black);
+            Log($"Auto Create Missing Customers/Items/Warehouses: [{autoCreateMissing == "true"}]", Color.Black);
             Log($"Cash Customer: [{blnCashCustomer}]", Color.Black);
             Log($"Auto Create Sales Reps: [{autoCreateSalesRep == "true"}]", Color.Black);
             Log($"Auto Create Project Codes: [{autoCreateProjectCodes == "true"}]", Color.Black);

@@ -189,7 +189,7 @@ namespace Document_Import
             }
         }
 
-        private async Task Run(string Task, string Process, string ConfirmMaximumQuantities)
+        private async Task Run(string task, string process, string confirmMaximumQuantities)
         {
             // Only one run at a time. A call made while blnRunning is set returns at once and is
             // not queued or retried.
@@ -199,7 +199,7 @@ namespace Document_Import
 
             #region Import - CSV
 
-            if (Task == "Import - CSV (Default)")
+            if (task == "Import - CSV (Default)")
             {
                 DirectoryInfo di = new DirectoryInfo(strLocalRoot);
                 string strHasHeader = config.ReadValue("Open File", "Has Header");
@@ -243,11 +243,11 @@ namespace Document_Import
                         // writes; any other log text sends the file to the error folder.
                         if (txtLog.Text.Contains(@"No errors found while validating documents, you may now import them by clicking import documents"))
                         {
-                            // The argument order is ConfirmMaximumQuantities first, then Process.
+                            // The argument order is confirmMaximumQuantities first, then process.
                             // bool.Parse accepts only "True" or "False" in any case; other values
                             // throw, the outer catch logs it, and the file stays in the folder for
                             // the next run.
-                            ImportDocuments(true, bool.Parse(ConfirmMaximumQuantities), bool.Parse(Process));
+                            ImportDocuments(true, bool.Parse(confirmMaximumQuantities), bool.Parse(process));
                             try
                             {
                                 // Read before the move, while the file is still at its source
@@ -304,7 +304,7 @@ namespace Document_Import
 
             #region Import - CSV (Net-Stock PO)
 
-            if (Task == "Netstock (PO)")
+            if (task == "Netstock (PO)")
             {
             }
 
@@ -312,7 +312,7 @@ namespace Document_Import
 
             #region Import - CSV (Net-Stock IBT)
 
-            if (Task == "Netstock (IBT)")
+            if (task == "Netstock (IBT)")
             {
             }
 
@@ -320,7 +320,7 @@ namespace Document_Import
 
             #region Import - CSV (About Face QO)
 
-            if (Task == "About Face")
+            if (task == "About Face")
             {
             }
 

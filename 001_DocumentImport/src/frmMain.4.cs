@@ -137,11 +137,11 @@ namespace Document_Import
         }
 
         // Flattens the doc-header row into a DocumentHeader so downstream code doesn't re-cast Evo columns
-        private DocumentHeader ReadDocumentHeader(DataRow[] dtCurrentDocumentDetails)
+        private DocumentHeader ReadDocumentHeader(DataRow[] documentRows)
         {
             // Only the first matching row supplies header values; header columns on later rows of
             // the same document are not read.
-            DataRow currentDocumentHeader = dtCurrentDocumentDetails[0];
+            DataRow currentDocumentHeader = documentRows[0];
             // Document Date must match DateFormat exactly or ParseExact throws; the parsed date is
             // the fallback passed for the optional dates below.
             DateTime orderDate = DateTime.ParseExact(currentDocumentHeader["Document Date"].ToString(), DateFormat, CultureInfo.InvariantCulture);
@@ -215,9 +215,9 @@ namespace Document_Import
 
             // The key has the form "DocNumber||AccountCode", for example "INV001||CUST01", and
             // quotes are doubled for the DataTable filter expression.
-            DataRow[] dtCurrentDocumentDetails = dtMain.Select("[Document Number] + '||' + [Account Code] = '" + docKey.Replace("'", "''") + "'");
+            DataRow[] documentRows = dtMain.Select("[Document Number] + '||' + [Account Code] = '" + docKey.Replace("'", "''") + "'");
             // Indexing [0] requires at least one matching row; an unknown key throws here.
-            string strBranchCode = dtCurrentDocumentDetails[0]["Branch Code"].ToString();
+            string strBranchCode = documentRows[0]["Branch Code"].ToString();
             if (toolStripBranch.Visible)
             {
                 int intBranchID = Branch.FindByCode(strBranchCode);
@@ -248,7 +248,7 @@ namespace Document_Import
                     DatabaseContext.SetBranchContext(intBranchID);
                 }
             }
-            return dtCurrentDocumentDetails;
+            return documentRows;
         }
 
         // Higher-order wrapper so the customer off-hold dance can wrap either of the two process paths without repeating code.

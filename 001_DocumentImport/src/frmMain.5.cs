@@ -235,8 +235,8 @@ namespace Document_Import
             {
                 string task = dr["Task"].ToString();
                 string process = dr["Process"].ToString();
-                string confirmmax = dr["ConfirmMaximumQuantities"].ToString();
-                await Run(task, process, confirmmax);
+                string confirmMaximumQuantities = dr["ConfirmMaximumQuantities"].ToString();
+                await Run(task, process, confirmMaximumQuantities);
             }
         }
 
@@ -244,19 +244,18 @@ namespace Document_Import
         /// Scheduled run for one schedule row. The timer does not await it, so blnRunning is the
         /// only guard against two runs overlapping.
         /// </summary>
-        private async Task Run(string Task, string Process, string ConfirmMaximumQuantities)
+        private async Task Run(string task, string process, string confirmMaximumQuantities)
         {
             if (blnRunning) return;
             blnRunning = true;
             grpScheduledImport.Visible = true;
             // Only the "Import - CSV (Default)" task does any work; any other task text just shows
             // and then hides the progress group.
-            if (Task == "Import - CSV (Default)")
+            if (task == "Import - CSV (Default)")
             {
                 var di = new DirectoryInfo(strLocalRoot);
 
-                string tmp = config.ReadValue("Open File", "Has Header");
-                containsHeaderLine = tmp == "true";
+                containsHeaderLine = config.ReadValue("Open File", "Has Header") == "true";
 
                 var fiList = new List<FileInfo>();
                 // Only the top folder is scanned, so files already moved into its subfolders are
@@ -298,10 +297,10 @@ namespace Document_Import
                          // that message where it is written stops scheduled imports.
                          if (txtLog.Text.Contains("No errors found while validating documents, you may now import them by clicking import documents"))
                          {
-                             // ConfirmMaximumQuantities and Process are schedule strings;
+                             // confirmMaximumQuantities and process are schedule strings;
                              // bool.Parse throws on anything other than true or false, and the
                              // outer catch logs that.
-                             ImportDocuments(true, bool.Parse(ConfirmMaximumQuantities), bool.Parse(Process));
+                             ImportDocuments(true, bool.Parse(confirmMaximumQuantities), bool.Parse(process));
 
                              try
                              {
@@ -389,7 +388,7 @@ namespace Document_Import
                     string startTime = dr["StartTime"].ToString();
                     string endTime = dr["EndTime"].ToString();
                     int intMinutesInterval = int.Parse(dr["Interval"].ToString());
-                    string confirmma = dr["ConfirmMaximumQuantities"].ToString();
+                    string confirmMaximumQuantities = dr["ConfirmMaximumQuantities"].ToString();
 
                     // Start and end are compared by time of day only, so a window like 22:00 to
                     // 02:00 never matches.
@@ -407,7 +406,7 @@ namespace Document_Import
                                 // Run
                                 if (DateTime.Now.Second == 0)
                                 {
-                                    Run(task, process, confirmma);
+                                    Run(task, process, confirmMaximumQuantities);
                                 }
                             }
                         }
@@ -522,40 +521,40 @@ namespace Document_Import
             // OrdersDf auto-number flag decides instead.
             if (dt.Rows.Count == 0)
             {
-                int iMod = 0;
-                string PreFil = "";
+                int autoCustNo = 0;
+                string autoCustNoQuery = "";
 
                 // Doc types 2, 3 and 5 read the flag for module 1, and doc types 0, 1, 4 and 6
-                // read it for module 0. Any other type leaves iMod at 0 and keeps the file number.
+                // read it for module 0. Any other type leaves autoCustNo at 0 and keeps the file number.
                 if (docType == 2 || docType == 3 || docType == 5)
                 {
                     /*customer invoice document */
-                    PreFil = "SELECT CAST(AutoCustNo AS int) FROM OrdersDf WHERE iModule = 1";
+                    autoCustNoQuery = "SELECT CAST(AutoCustNo AS int) FROM OrdersDf WHERE iModule = 1";
 
                     if (CurrentBranchID != 0)
                     {
-                        PreFil += string.Format(" AND OrdersDf_iBranchID = {0}", CurrentBranchID);
+                        autoCustNoQuery += string.Format(" AND OrdersDf_iBranchID = {0}", CurrentBranchID);
                     }
 
-                    iMod = int.Parse(DatabaseContext.ExecuteCommandScalar(PreFil).ToString());
+                    autoCustNo = int.Parse(DatabaseContext.ExecuteCommandScalar(autoCustNoQuery).ToString());
                 }
 
                 if (docType == 0 || docType == 1 || docType == 4 || docType == 6)
                 {
                     /*supplier invoice document */
-                    PreFil = "SELECT CAST(AutoCustNo AS int) FROM OrdersDf WHERE iModule = 0";
+                    autoCustNoQuery = "SELECT CAST(AutoCustNo AS int) FROM OrdersDf WHERE iModule = 0";
 
                     if (CurrentBranchID != 0)
                     {
-                        PreFil += string.Format(" AND OrdersDf_iBranchID = {0}", CurrentBranchID);
+                        autoCustNoQuery += string.Format(" AND OrdersDf_iBranchID = {0}", CurrentBranchID);
                     }
 
-                    iMod = int.Parse(DatabaseContext.ExecuteCommandScalar(PreFil).ToString());
+                    autoCustNo = int.Parse(DatabaseContext.ExecuteCommandScalar(autoCustNoQuery).ToString());
                 }
 
                 // An empty string is returned when the module flag is 1, and the file's order
                 // number is returned otherwise.
-                if (iMod == 1)
+                if (autoCustNo == 1)
                 {
                     Log($"Agent [{agent.Name}] has no numbering rule for doc type [{docType}] - using Evolution's global auto-numbering.", System.Drawing.Color.Gray);                    
                     return "";

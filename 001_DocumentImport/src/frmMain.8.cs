@@ -639,7 +639,7 @@ namespace Document_Import
             }//udf check
         }
 
-        private void CheckOrderStatusUDFs(RowCellStyleEventArgs e)
+        private void CheckOrderStatus(RowCellStyleEventArgs e)
         {
             string orderStatus = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["51"]);
             if (orderStatus.Trim() == string.Empty) return;

@@ -447,10 +447,10 @@ namespace Document_Import
                     MessageBoxIcon.Error);
                 Application.Exit();
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 MessageBox.Show(
-                    $"An error occurred while connecting to Pastel Evolution:\n\n{ex2.Message}\n\nThe application will now close.",
+                    $"An error occurred while connecting to Pastel Evolution:\n\n{ex.Message}\n\nThe application will now close.",
                     "Connection Error",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -615,9 +615,9 @@ namespace Document_Import
                 agent.SetPassword(System.Configuration.ConfigurationManager.AppSettings["SDKAgentPassword"]);
                 agent.Save();
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                MessageBox.Show(ex3.Message);
+                MessageBox.Show(ex.Message);
             }
 
             DatabaseContext.CurrentAgent = Agent.GetByName("Admin");
@@ -936,7 +936,7 @@ namespace Document_Import
 
                 // The account clash is recorded on the Account Code column, with the document or
                 // order number column marked as the second column.
-                var orderNoArgs = new RowCellStyleEventArgs(i, "Account Code", "Account Code", accountColumn);
+                var accountArgs = new RowCellStyleEventArgs(i, "Account Code", "Account Code", accountColumn);
                 if (!sameAccount)
                 {
                     // Same document number but a different customer / supplier - there is no supported way to re-point / change
@@ -944,12 +944,12 @@ namespace Document_Import
                     if (sameDocument)
                         ErrorFunction($"Document [{documentNumber}] already used customer / supplier: [{accountCodes[key]}], but this line " +
                                       $"supplied: [{accountCode}] - a document cannot change accounts partway through; ",
-                            orderNoArgs, "Document Number");
+                            accountArgs, "Document Number");
                     else
                         ErrorFunction($"Order Number [{orderNo}] on Document [{documentNumber}] was already used by Document " +
                                       $"[{existingDocumentNumber}] for customer / supplier: [{accountCodes[key]}], but you " +
                                       $"supplied: [{accountCode}]; ",
-                            orderNoArgs, "Order Number");
+                            accountArgs, "Order Number");
                 }
                 else
                 {
@@ -958,8 +958,8 @@ namespace Document_Import
                     var orderNoError = $"Order Number [{orderNo}] on Document [{documentNumber}] is already used by Document [{existingDocumentNumber}] " + $"for the same Document Type [{docType}] - duplicate order numbers across different documents are not permitted; ";
                     // A repeat under a different document but the same account is recorded on the
                     // Order Number column instead.
-                    var orderNoArgs2 = new RowCellStyleEventArgs(i, "Order Number", "Order Number", orderNumberColumn);
-                    ErrorFunction(orderNoError, orderNoArgs2);
+                    var orderNoArgs = new RowCellStyleEventArgs(i, "Order Number", "Order Number", orderNumberColumn);
+                    ErrorFunction(orderNoError, orderNoArgs);
                 }
             }
         }

@@ -188,7 +188,7 @@ namespace Document_Import
             cmdRefreshLogHistory_Click(null, null);
 
 
-            string autoCreateInventoryItemsAsServiceItems = config.ReadValue("Open File", "Create Missing");
+            string autoCreateMissing = config.ReadValue("Open File", "Create Missing");
 
             // A missing or unparsable "Cash Customer" setting counts as true, so new customers are
             // cash debtors unless the setting reads false. bool.Parse ignores case.
@@ -288,7 +288,7 @@ namespace Document_Import
 
             // These switches are on only for the exact lowercase text "true"; "True" counts as
             // off.
-            if (autoCreateInventoryItemsAsServiceItems == "true")
+            if (autoCreateMissing == "true")
             {
                 Log("Auto create missing customers and items has been selected.", Color.Green);
             }
@@ -498,7 +498,7 @@ namespace Document_Import
                     #endregion
                 }
 
-                if (autoCreateInventoryItemsAsServiceItems == "true")
+                if (autoCreateMissing == "true")
                 {
                     #region auto create inventory items
 
@@ -684,7 +684,7 @@ namespace Document_Import
                         // whether or not it gets created, since the foreign flag stays "0".
                         if (DocType == "0" || DocType == "1" || DocType == "4" || DocType == "6")
                         {
-                            if (autoCreateInventoryItemsAsServiceItems == "true")
+                            if (autoCreateMissing == "true")
                             {
                                 Log("Customer [" + currentDataRowBeingProcessed["4"].ToString() + "] not found, auto-creating...", Color.Black);
 
@@ -729,7 +729,7 @@ namespace Document_Import
                         }
                         else
                         {
-                            if (autoCreateInventoryItemsAsServiceItems == "true")
+                            if (autoCreateMissing == "true")
                             {
                                 //do auto create
                                 Log("Supplier [" + currentDataRowBeingProcessed["4"].ToString() + "] not found, auto-creating...", Color.Black);
@@ -890,7 +890,7 @@ namespace Document_Import
             Log("File: [" + this.file + "]", Color.Black);
             Log($"Has Header Line: [{this.containsHeaderLine}]", Color.Black);
             Log("From Warehouse: [" + FromWarehouseCode + "]", Color.Black);
-            Log($"Auto Create Missing Customers/Items/Warehouses: [{autoCreateInventoryItemsAsServiceItems == "true"}]", Color.Black);
+            Log($"Auto Create Missing Customers/Items/Warehouses: [{autoCreateMissing == "true"}]", Color.Black);
             Log($"Cash Customer: [{blnCashCustomer}]", Color.Black);
             Log($"Auto Create Sales Reps: [{autoCreateSalesRep == "true"}]", Color.Black);
             Log($"Auto Create Project Codes: [{autoCreateProjectCodes == "true"}]", Color.Black);
@@ -982,9 +982,9 @@ namespace Document_Import
         /// invoice dates are given the document date as fallback, and the GRV date is also given
         /// the invoice date text.
         /// </summary>
-        private DocumentHeader ReadDocumentHeader(DataRow[] dtCurrentDocumentDetails)
+        private DocumentHeader ReadDocumentHeader(DataRow[] documentRows)
         {
-            DataRow dr = dtCurrentDocumentDetails[0];
+            DataRow dr = documentRows[0];
 
             DateTime docDate = DateTime.ParseExact(dr[7].ToString(), this.DateFormat, CultureInfo.InvariantCulture);
 

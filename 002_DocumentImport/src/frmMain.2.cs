@@ -153,7 +153,7 @@ namespace Document_Import
 
             // This one setting governs auto-creation of customers, suppliers, items and
             // warehouses, and it is enabled only by the exact lowercase text "true".
-            string autoCreateInventoryItemsAsServiceItems = config.ReadValue("Open File", "Create Missing");
+            string autoCreateMissing = config.ReadValue("Open File", "Create Missing");
             bool blnCashCustomer;
             try
             {
@@ -246,7 +246,7 @@ namespace Document_Import
             // With no file, dtMain is left with its columns and no rows.
             if (String.IsNullOrEmpty(file)) return;
 
-            string strMessage = autoCreateInventoryItemsAsServiceItems == "true" ? "Auto create missing customers and items has been selected." : "Auto create missing customers and items has not been selected.";
+            string strMessage = autoCreateMissing == "true" ? "Auto create missing customers and items has been selected." : "Auto create missing customers and items has not been selected.";
             Log(strMessage, Color.Green);
 
             strMessage = autoCreateSalesRep == "true" ? "Auto create missing Sales Reps has been selected." : "Auto create missing Sales Reps has not been selected.";
@@ -411,7 +411,7 @@ namespace Document_Import
                     }
                 }
 
-                if (autoCreateInventoryItemsAsServiceItems == "true")
+                if (autoCreateMissing == "true")
                 {
                     // Only rows whose column 40 is '0' are considered. Each entry pairs the item
                     // code (column 30) with the warehouse (column 29) as "code|warehouse|". For
@@ -578,7 +578,7 @@ namespace Document_Import
                     }
                     else if (strMode == "0" || strMode == "1" || strMode == "4" || strMode == "6")
                     {
-                        if (autoCreateInventoryItemsAsServiceItems == "true")
+                        if (autoCreateMissing == "true")
                         {
                             Log("Customer [" + dr["4"] + "] not found, auto-creating...", Color.Black);
 
@@ -618,7 +618,7 @@ namespace Document_Import
                     }
                     else // Suppiler
                     {
-                        if (autoCreateInventoryItemsAsServiceItems == "true")
+                        if (autoCreateMissing == "true")
                         {
                             Log("Supplier [" + dr["4"] + "] not found, auto-creating...", Color.Black);
 
@@ -769,7 +769,7 @@ namespace Document_Import
             Log("File: [" + file + "]", Color.Black);
             Log("Has Header Line: [" + containsHeaderLine + "]", Color.Black);
             Log("From Warehouse: [" + FromWarehouseCode + "]", Color.Black);
-            Log("Auto Create Missing Customers/Items/Warehouses: [" + (autoCreateInventoryItemsAsServiceItems == "true") + "]", Color.Black);
+            Log("Auto Create Missing Customers/Items/Warehouses: [" + (autoCreateMissing == "true") + "]", Color.Black);
             Log("Cash Customer: [" + blnCashCustomer + "]", Color.Black);
             Log("Auto Create Sales Reps: [" + (autoCreateSalesRep == "true") + "]", Color.Black);
             Log("Auto Create Project Codes: [" + (autoCreateProjectCodes == "true") + "]", Color.Black);
@@ -849,9 +849,9 @@ namespace Document_Import
         // -----------------------------------------------------------------------------
         // Parse a single doc header row from dtMain."0..60" indexes
         // -----------------------------------------------------------------------------
-        private DocumentHeader ReadDocumentHeader(DataRow[] dtCurrentDocumentDetails)
+        private DocumentHeader ReadDocumentHeader(DataRow[] documentRows)
         {
-            DataRow row = dtCurrentDocumentDetails[0];
+            DataRow row = documentRows[0];
 
             // The integer indexes used here reach the same columns as the string names "0" to "55"
             // only because LoadFile adds those columns first, in order, each named after its

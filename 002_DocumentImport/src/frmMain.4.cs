@@ -193,7 +193,7 @@ namespace Document_Import
             }
         }
 
-        private async Task Run(string Task, string Process, string ConfirmMaximumQuantities)
+        private async Task Run(string task, string process, string confirmMaximumQuantities)
         {
             if (blnRunning == true) return;
 
@@ -202,7 +202,7 @@ namespace Document_Import
             blnRunning = true;
             grpScheduledImport.Visible = true;
 
-            if (Task == "Import - CSV (Default)")
+            if (task == "Import - CSV (Default)")
             {
                 //-------------------- load csv files --------------------
             
@@ -263,7 +263,7 @@ namespace Document_Import
                         if (isClean)
                         {
                             // ---- Import ----
-                            ImportDocuments(true, bool.Parse(ConfirmMaximumQuantities), bool.Parse(Process));
+                            ImportDocuments(true, bool.Parse(confirmMaximumQuantities), bool.Parse(process));
 
                             // ---- Move to processed folder ----
                             try

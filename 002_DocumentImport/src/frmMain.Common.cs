@@ -578,7 +578,7 @@ namespace Document_Import
             }
         }
 
-        private void CheckOrderStatusUDFs(RowCellStyleEventArgs e)
+        private void CheckOrderStatus(RowCellStyleEventArgs e)
         {
             var value = GetCellValue(e.RowHandle, "51");
             if (value.Trim() == string.Empty)
@@ -696,7 +696,7 @@ namespace Document_Import
             if (e.Column.FieldName == "42") { CheckSerialNo(e); return; }
             if (e.Column.FieldName == "41") { CheckLotNoAgainstItem(e); return; }
             if (e.Column.FieldName == "43") { CheckLineUDFs(e); return; }
-            if (e.Column.FieldName == "51") { CheckOrderStatusUDFs(e); return; }
+            if (e.Column.FieldName == "51") { CheckOrderStatus(e); return; }
             if (e.Column.FieldName == "Branch") { CheckBranch(e); return; }
             if (e.Column.FieldName == "5") { CheckAccountName(e); return; }
             if (e.Column.FieldName == "6") { CheckDescription(e); return; }
