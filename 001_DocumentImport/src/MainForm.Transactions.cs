@@ -308,7 +308,7 @@ namespace Document_Import
 					
 					SO.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
 
-					// ## header rep code mapping
+					// Header rep code mapping
 					SO.Representative = SalesRepresentative.GetByCode(headerRepCode);
 
 					// The header project is resolved from the header code alone; a result of 0 or
@@ -417,7 +417,7 @@ namespace Document_Import
 
 						orderDetailLine.Description = documentStockDescription;
 
-						// ## warehouse code mapping
+						// Warehouse code mapping
 						if (documentWarehouse != string.Empty)
 							orderDetailLine.Warehouse = Warehouse.GetByCode(documentWarehouse);
 
@@ -459,7 +459,7 @@ namespace Document_Import
 							orderDetailLine.ToProcess = double.Parse(documentQuantity);
 						}
 
-						// ## tax mapping
+						// Tax mapping
 						if (evoTaxType != null)
 						{
 							orderDetailLine.TaxType = evoTaxType;
@@ -569,7 +569,7 @@ namespace Document_Import
 						// When both codes are blank, the line keeps its default representative.
 						if (lineRepCode != "" || headerRepCode != "")
 						{
-							// ## if the rep was provided set it, otherwise the header one will be mapped.
+							// If the rep was provided set it, otherwise the header one will be mapped.
 							orderDetailLine.Representative = lineRepCode != "" ? new SalesRepresentative(lineRepCode) : new SalesRepresentative(headerRepCode);
 						}
 
@@ -856,114 +856,114 @@ namespace Document_Import
 					// An order with this number already exists but is still open, so add the lines
 					// to it instead of creating a duplicate order with the same number.
 					int existingSupplierOrderID = generateDocNumber == "0" && orderNumber.Trim() != "" ? FindExistingOpenOrderID(orderNumber, docType) : 0;
-					PurchaseOrder SO = existingSupplierOrderID > 0 ? new PurchaseOrder(existingSupplierOrderID) : new PurchaseOrder();
+					PurchaseOrder PO = existingSupplierOrderID > 0 ? new PurchaseOrder(existingSupplierOrderID) : new PurchaseOrder();
 					if (existingSupplierOrderID > 0)
 					{
 						Log($"Order Number [{orderNumber}] matches an existing open order [{existingSupplierOrderID}] - adding lines to it instead of creating a new one.", Color.Gray);
 					}
 					// This supplier drives the currency and address fallbacks below.
-					SO.Supplier = Supplier.GetByCode(accountCode);
+					PO.Supplier = Supplier.GetByCode(accountCode);
 
 					if (orderStatus.Trim() != string.Empty)
-						SO.OrderStatusID = OrderStatus.Find("StatusDescrip = '" + EscapeSqlLiteral(orderStatus) + "'");
+						PO.OrderStatusID = OrderStatus.Find("StatusDescrip = '" + EscapeSqlLiteral(orderStatus) + "'");
 
-					if (SO.Supplier.IsForeignCurrencyAccount)
+					if (PO.Supplier.IsForeignCurrencyAccount)
 					{
 						// Unlike the customer pass, a blank rate becomes 1 instead of failing to
 						// parse.
 						if (exchangeRate == "")
 							exchangeRate = "1";
 
-						SO.ExchangeRate = double.Parse(exchangeRate);
+						PO.ExchangeRate = double.Parse(exchangeRate);
 					}
 
 					if (tbAddress1.Trim() == string.Empty && tbAddress2.Trim() == string.Empty && tbAddress3.Trim() == string.Empty && tbAddress4.Trim() == string.Empty && tbAddress5.Trim() == string.Empty)
 					{
-						tbAddress1 = SO.Supplier.PhysicalAddress.Line1;
-						tbAddress2 = SO.Supplier.PhysicalAddress.Line2;
-						tbAddress3 = SO.Supplier.PhysicalAddress.Line3;
-						tbAddress4 = SO.Supplier.PhysicalAddress.Line4;
-						tbAddress5 = SO.Supplier.PhysicalAddress.Line5;
+						tbAddress1 = PO.Supplier.PhysicalAddress.Line1;
+						tbAddress2 = PO.Supplier.PhysicalAddress.Line2;
+						tbAddress3 = PO.Supplier.PhysicalAddress.Line3;
+						tbAddress4 = PO.Supplier.PhysicalAddress.Line4;
+						tbAddress5 = PO.Supplier.PhysicalAddress.Line5;
 
 					}
-					SO.RawFieldData["Address1"] = tbAddress1;
-					SO.RawFieldData["Address2"] = tbAddress2;
-					SO.RawFieldData["Address3"] = tbAddress3;
-					SO.RawFieldData["Address4"] = tbAddress4;
-					SO.RawFieldData["Address5"] = tbAddress5;
-					SO.RawFieldData["Address6"] = tbAddress6;
+					PO.RawFieldData["Address1"] = tbAddress1;
+					PO.RawFieldData["Address2"] = tbAddress2;
+					PO.RawFieldData["Address3"] = tbAddress3;
+					PO.RawFieldData["Address4"] = tbAddress4;
+					PO.RawFieldData["Address5"] = tbAddress5;
+					PO.RawFieldData["Address6"] = tbAddress6;
 
 					if (tbpAddress1.Trim() == string.Empty && tbpAddress2.Trim() == string.Empty && tbpAddress3.Trim() == string.Empty && tbpAddress4.Trim() == string.Empty && tbpAddress5.Trim() == string.Empty)
 					{
-						tbpAddress1 = SO.Supplier.PostalAddress.Line1;
-						tbpAddress2 = SO.Supplier.PostalAddress.Line2;
-						tbpAddress3 = SO.Supplier.PostalAddress.Line3;
-						tbpAddress4 = SO.Supplier.PostalAddress.Line4;
-						tbpAddress5 = SO.Supplier.PostalAddress.Line5;
+						tbpAddress1 = PO.Supplier.PostalAddress.Line1;
+						tbpAddress2 = PO.Supplier.PostalAddress.Line2;
+						tbpAddress3 = PO.Supplier.PostalAddress.Line3;
+						tbpAddress4 = PO.Supplier.PostalAddress.Line4;
+						tbpAddress5 = PO.Supplier.PostalAddress.Line5;
 					}
-					SO.RawFieldData["PAddress1"] = tbpAddress1;
-					SO.RawFieldData["PAddress2"] = tbpAddress2;
-					SO.RawFieldData["PAddress3"] = tbpAddress3;
-					SO.RawFieldData["PAddress4"] = tbpAddress4;
-					SO.RawFieldData["PAddress5"] = tbpAddress5;
-					SO.RawFieldData["PAddress6"] = tbpAddress6;
+					PO.RawFieldData["PAddress1"] = tbpAddress1;
+					PO.RawFieldData["PAddress2"] = tbpAddress2;
+					PO.RawFieldData["PAddress3"] = tbpAddress3;
+					PO.RawFieldData["PAddress4"] = tbpAddress4;
+					PO.RawFieldData["PAddress5"] = tbpAddress5;
+					PO.RawFieldData["PAddress6"] = tbpAddress6;
 
 					if (generateDocNumber == "0")
 					{
-						SO.OrderNo = orderNumber;
-						SO.RawFieldData["InvNumber"] = docNumber;
+						PO.OrderNo = orderNumber;
+						PO.RawFieldData["InvNumber"] = docNumber;
 					}
 					else
 					{
 						Agent agent = !string.IsNullOrEmpty(EvolutionAgent) ? new Agent(EvolutionAgent) : DatabaseContext.CurrentAgent;
-						SO.OrderNo = GenOrderNo(SO, DocSubTypes.Document, agent, orderNumber);
-						SO.RawFieldData["InvNumber"] = GenOrderNo(SO, DocSubTypes.Invoice, agent, docNumber);
+						PO.OrderNo = GenOrderNo(PO, DocSubTypes.Document, agent, orderNumber);
+						PO.RawFieldData["InvNumber"] = GenOrderNo(PO, DocSubTypes.Invoice, agent, docNumber);
 					}
 
 					// Code 2 keeps the purchase order's default DocType; codes 3 and 5 are written
 					// to the raw field.
 					if (int.Parse(docType) != 2)
-						SO.RawFieldData["DocType"] = int.Parse(docType);
+						PO.RawFieldData["DocType"] = int.Parse(docType);
 
-					SO.Description = description;
+					PO.Description = description;
 					// The order date is parsed from the raw date text with DateFormat, and text in
 					// any other format throws and fails the document. The invoice date comes from
 					// the header's GRV date instead.
 					DateTime orderDate = DateTime.ParseExact(documentDate, DateFormat, CultureInfo.InvariantCulture);
-					SO.InvoiceDate = header.GRVDate;
-					SO.OrderDate = orderDate;
-					SO.DeliveryDate = header.DeliveryDate;
-					SO.DueDate = header.DueDate;
-					SO.SupplierInvoiceNo = supplierInvoiceNumber;
-					SO.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
+					PO.InvoiceDate = header.GRVDate;
+					PO.OrderDate = orderDate;
+					PO.DeliveryDate = header.DeliveryDate;
+					PO.DueDate = header.DueDate;
+					PO.SupplierInvoiceNo = supplierInvoiceNumber;
+					PO.TaxMode = (taxInclusive == "1") ? TaxMode.Inclusive : TaxMode.Exclusive;
 
 					int projectID = ResolveProjectID(headerProjectCode, "");
 					if (projectID > 0)
 					{
-						SO.ProjectID = projectID;
+						PO.ProjectID = projectID;
 					}
 
-					SO.ExternalOrderNo = externalOrderNumber;
+					PO.ExternalOrderNo = externalOrderNumber;
 
-					SO.TaxNumber = taxNumber;
+					PO.TaxNumber = taxNumber;
 
 					// Store the order number mapping for this file.
-					SaveFileOrderMapping(file, orderNumber, SO.OrderNo, rows);
+					SaveFileOrderMapping(file, orderNumber, PO.OrderNo, rows);
 
 					// The header is saved and its user fields applied before any line exists; from
 					// version 9 on, they are written again after the final save.
-					SO.Save();
+					PO.Save();
 
 					if (udfields.Trim() != string.Empty)
 					{
 						if (EvolutionVersion >= 9)
 						{
-							ApplyHeaderUDFsV9Plus(SO.LongID, udffieldsArray);
+							ApplyHeaderUDFsV9Plus(PO.LongID, udffieldsArray);
 						}
 						else
 						{
-							ApplyLegacyHeaderUDFs(SO, udffieldsArray);
-							SO.Save();
+							ApplyLegacyHeaderUDFs(PO, udffieldsArray);
+							PO.Save();
 						}
 					}
 
@@ -1000,7 +1000,7 @@ namespace Document_Import
 						string lineProjectCode = line["Line Project Code"].ToString();
 						OrderDetail orderDetailLine = new OrderDetail();
 
-						TaxRate evoTaxType = ResolveTaxRate(documentTax, docType, lineModule, documentStockCode, SO.AccountID);
+						TaxRate evoTaxType = ResolveTaxRate(documentTax, docType, lineModule, documentStockCode, PO.AccountID);
 
 						try
 						{
@@ -1021,7 +1021,7 @@ namespace Document_Import
 
 						// Every supplier line, stock or GL, is added to the order before its item,
 						// account and amounts are set.
-						SO.Detail.Add(orderDetailLine);
+						PO.Detail.Add(orderDetailLine);
 
 						if (lineModule == "0")
 						{
@@ -1055,7 +1055,7 @@ namespace Document_Import
 
 						orderDetailLine.Description = documentStockDescription;
 
-						// ## warehouse code mapping
+						// Warehouse code mapping
 						if (documentWarehouse != string.Empty)
 							orderDetailLine.Warehouse = Warehouse.GetByCode(documentWarehouse);
 
@@ -1076,7 +1076,7 @@ namespace Document_Import
 							orderDetailLine.ToProcess = double.Parse(documentQuantity);
 						}
 
-						// ## tax mapping
+						// Tax mapping
 						if (evoTaxType != null)
 						{
 							orderDetailLine.TaxType = evoTaxType;
@@ -1133,20 +1133,20 @@ namespace Document_Import
 
 						if (lineRepCode != "" || headerRepCode != "")
 						{
-							// ## if the rep was provided set it, otherwise the header one will be mapped.
+							// If the rep was provided set it, otherwise the header one will be mapped.
 							orderDetailLine.Representative = lineRepCode != "" ? new SalesRepresentative(lineRepCode) : new SalesRepresentative(headerRepCode);
 						}
 					}
 
 					Log("Document Date: [" + documentDate + "]", Color.Gray);
 					// Saves the header and all the lines together.
-					SO.Save();
+					PO.Save();
 
 					// Re-apply v9+ header UDFs after the detail Save() above.
 					if (EvolutionVersion >= 9 && udfields.Trim() != string.Empty)
-						ApplyHeaderUDFsV9Plus(SO.LongID, udffieldsArray);
+						ApplyHeaderUDFsV9Plus(PO.LongID, udffieldsArray);
 
-					long resultID = SO.LongID;
+					long resultID = PO.LongID;
 					if (process)
 					{
 						switch (docType)
@@ -1162,26 +1162,26 @@ namespace Document_Import
 									{
 										// An empty stored invoice number uses the Process form
 										// without arguments; otherwise the number is passed in.
-										string grvInvoiceNumber = SO.RawFieldData["InvNumber"].ToString();
+										string grvInvoiceNumber = PO.RawFieldData["InvNumber"].ToString();
 										if (grvInvoiceNumber == string.Empty)
 										{
-											SO.Process();
+											PO.Process();
 										}
 										else
 										{
-											SO.Process(grvInvoiceNumber);
+											PO.Process(grvInvoiceNumber);
 										}
 										// Re-apply v9+ header UDFs after every SDK call.
 										if (EvolutionVersion >= 9 && udfields.Trim() != string.Empty)
-											ReapplyHeaderUDFsAfterProcess(SO.LongID, udffieldsArray, docType);
+											ReapplyHeaderUDFsAfterProcess(PO.LongID, udffieldsArray, docType);
 										// These sit inside the try, so they run only when
 										// processing succeeded. They set DocType 2, re-tag the
 										// stock and payables postings as 'Grv', and move GL rows
 										// from 'OGrv' where the reference matches.
-										DatabaseContext.ExecuteCommandScalar("update InvNum set DocType = 2 where AutoIndex = " + SO.LongID.ToString());
-										DatabaseContext.ExecuteCommandScalar("update PostST set [Id] = 'Grv' WHERE InvNumKey = " + SO.LongID.ToString());
-										DatabaseContext.ExecuteCommandScalar("update PostGL set [Id] = 'Grv' WHERE [Id] = 'OGrv' AND Reference = '" + EscapeSqlLiteral(SO.RawFieldData["InvNumber"]?.ToString()) + "' ");
-										DatabaseContext.ExecuteCommandScalar("update PostAP set [Id] = 'Grv' WHERE InvNumKey = " + SO.LongID.ToString());
+										DatabaseContext.ExecuteCommandScalar("update InvNum set DocType = 2 where AutoIndex = " + PO.LongID.ToString());
+										DatabaseContext.ExecuteCommandScalar("update PostST set [Id] = 'Grv' WHERE InvNumKey = " + PO.LongID.ToString());
+										DatabaseContext.ExecuteCommandScalar("update PostGL set [Id] = 'Grv' WHERE [Id] = 'OGrv' AND Reference = '" + EscapeSqlLiteral(PO.RawFieldData["InvNumber"]?.ToString()) + "' ");
+										DatabaseContext.ExecuteCommandScalar("update PostAP set [Id] = 'Grv' WHERE InvNumKey = " + PO.LongID.ToString());
 										Log("GRV Processed Successfully", Color.Green);
 									}
 									catch (Exception e)
@@ -1193,7 +1193,7 @@ namespace Document_Import
 
 							case "3":
 								// Return to supplier
-								ReturnToSupplier RTS = new ReturnToSupplier(SO.ID);
+								ReturnToSupplier RTS = new ReturnToSupplier(PO.ID);
 								RTS.Save();
 								resultID = RTS.LongID;
 								try
@@ -1225,17 +1225,17 @@ namespace Document_Import
 									{
 										// Same choice of Process form as for GRVs, but no SQL
 										// re-tagging follows.
-										string poInvoiceNumber = SO.RawFieldData["InvNumber"].ToString();
+										string poInvoiceNumber = PO.RawFieldData["InvNumber"].ToString();
 										if (poInvoiceNumber == string.Empty)
 										{
-											SO.Process();
+											PO.Process();
 										}
 										else
 										{
-											SO.Process(poInvoiceNumber);
+											PO.Process(poInvoiceNumber);
 										}
 										if (EvolutionVersion >= 9 && udfields.Trim() != string.Empty)
-											ReapplyHeaderUDFsAfterProcess(SO.LongID, udffieldsArray, docType);
+											ReapplyHeaderUDFsAfterProcess(PO.LongID, udffieldsArray, docType);
 										Log("PO Processed Successfully", Color.Green);
 									}
 									catch (Exception e)

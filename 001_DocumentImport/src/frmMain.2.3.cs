@@ -352,7 +352,7 @@ namespace Document_Import
             // A blank or out-of-range type has no UDF prefix, so the cell is flagged instead.
             if (!int.TryParse(docType, out int docTypeNo) || docTypeNo < 0 || docTypeNo > 6) { ErrorFunction("Invalid Document Type; Header UDFs cannot be checked; ", e); return; }
 
-            // 1. Find mandatory (forced) UDFs for this document type
+            // Find mandatory (forced) UDFs for this document type
             string sql = @"SELECT cFieldName, 
                                 cFieldDescription                               
                          FROM _rtblUserDict 
@@ -393,7 +393,7 @@ namespace Document_Import
                 }
             }
 
-            // 2. Validate every supplied UDF=value pair
+            // Validate every supplied UDF=value pair
             if (raw != string.Empty)
             {
                 // Header pairs keep empty entries, so a trailing ';' yields an empty pair and a
@@ -429,19 +429,19 @@ namespace Document_Import
                     {
                         case "0": break;                            // free text
                         case "1": // Int32
-                            try { int _ = int.Parse(value); }
+                            try { int.Parse(value); }
                             catch (Exception) { ErrorFunction($"Header UDF field name [{fieldName}] is not a valid integer value; ", e); }
                             break;
 
                         case "2": // Double
-                            try { double _ = double.Parse(value); }
+                            try { double.Parse(value); }
                             catch (Exception) { ErrorFunction($"Header UDF field name [{fieldName}] is not a valid double value; ", e); }
                             break;
 
                         case "3": // DateTime
                             // DateTime.Parse uses the current culture, not the DateFormat used for
                             // the date columns.
-                            try { DateTime _ = DateTime.Parse(value); }
+                            try { DateTime.Parse(value); }
                             catch (Exception) { ErrorFunction($"Header UDF field name [{fieldName}] is not a valid datetime value; ", e); }
                             break;
 
@@ -546,17 +546,17 @@ namespace Document_Import
                     {
                         case "0": break;
                         case "1": // Int32
-                            try { int _ = int.Parse(value); }
+                            try { int.Parse(value); }
                             catch (Exception) { ErrorFunction($"UDF field name [{fieldName}] is not a valid integer value; ", e); }
                             break;
 
                         case "2": // Double
-                            try { double _ = double.Parse(value); }
+                            try { double.Parse(value); }
                             catch (Exception) { ErrorFunction($"UDF field name [{fieldName}] is not a valid double value; ", e); }
                             break;
 
                         case "3": // DateTime
-                            try { DateTime _ = DateTime.Parse(value); }
+                            try { DateTime.Parse(value); }
                             catch (Exception) { ErrorFunction($"UDF field name [{fieldName}] is not a valid datetime value; ", e); }
                             break;
 

@@ -650,7 +650,7 @@ namespace Document_Import
                     {
                         try
                         {
-                            var x = int.Parse(fieldValue);
+                            int.Parse(fieldValue);
                         }
                         catch (Exception ex)
                         {
@@ -662,7 +662,7 @@ namespace Document_Import
                     {
                         try
                         {
-                            var x = double.Parse(fieldValue);
+                            double.Parse(fieldValue);
                         }
                         catch (Exception ex)
                         {
@@ -676,7 +676,7 @@ namespace Document_Import
                         {
                             // Unlike the document dates, this parses with DateTime.Parse under the
                             // current culture, not DateFormat.
-                            var x = DateTime.Parse(fieldValue);
+                            DateTime.Parse(fieldValue);
                         }
                         catch (Exception ex)
                         {
@@ -794,7 +794,7 @@ namespace Document_Import
                     {
                         try
                         {
-                            var x = int.Parse(fieldValue);
+                            int.Parse(fieldValue);
                         }
                         catch (Exception ex)
                         {
@@ -806,7 +806,7 @@ namespace Document_Import
                     {
                         try
                         {
-                            var x = double.Parse(fieldValue);
+                            double.Parse(fieldValue);
                         }
                         catch (Exception ex)
                         {
@@ -818,7 +818,7 @@ namespace Document_Import
                     {
                         try
                         {
-                            var x = DateTime.Parse(fieldValue);
+                            DateTime.Parse(fieldValue);
                         }
                         catch (Exception ex)
                         {
@@ -1199,7 +1199,7 @@ namespace Document_Import
         /// </summary>
         private void CheckEvolutionAgent(RowCellStyleEventArgs e)
         {
-            // ── 1. Empty value – allowed (user can clear the field) ───────────
+            // A blank agent is allowed.
             var evolutionAgent = GetCellValue(e.RowHandle, "EvolutionAgent").Trim();
 
             if (!string.IsNullOrEmpty(evolutionAgent))
@@ -1213,7 +1213,7 @@ namespace Document_Import
                 }
             }
 
-            // ── 2. Consistency across shared document numbers ─────────────────
+            // Every line of the same document number must carry the same agent.
             var documentNumber = GetCellValue(e.RowHandle, "Document Number").Trim();
 
             if (string.IsNullOrEmpty(documentNumber))

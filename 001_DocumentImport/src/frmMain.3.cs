@@ -279,11 +279,7 @@ namespace Document_Import
             // Unbinding first stops the grid from showing the previous dtMain while a new file is
             // chosen and loaded.
             gridDocuments.DataSource = null;
-            var action = new Action(() =>
-            {
-                txtLog.Clear();
-            });
-            this.Invoke(action);
+            this.Invoke(new Action(() => txtLog.Clear()));
             progressBar.Minimum = 0;
             progressBar.Value = 0;
             // Loaded stays false unless LoadFile runs to its end, so an early return inside
@@ -347,16 +343,14 @@ namespace Document_Import
         }
 
         /// <summary>
-        /// The scheduled flag arrives as object and is cast to bool, so callers must pass a boxed
-        /// bool. When it is true, a file with the wrong layout or with errors is moved aside
+        /// When the scheduled flag is true, a file with the wrong layout or with errors is moved aside
         /// instead of prompting the user.
         /// </summary>
-        private async Task LoadFile(object objScheduledImport)
+        private async Task LoadFile(bool blnScheduledImport)
         {
             // Yielding first returns control to the caller before any loading work begins; the
             // rest of the method then resumes as a continuation.
             await Task.Yield();
-            bool blnScheduledImport = (bool)objScheduledImport;
             // Import stays disabled until this file has passed its checks.
             cmdImport.Enabled = false;
 
@@ -408,11 +402,7 @@ namespace Document_Import
             // A new list is created for each load, so serial numbers collected from a previous
             // file do not carry over.
             usedSerialNumbersInThisImportDocument = new ArrayList();
-            var action = new Action(() =>
-            {
-                txtLog.Clear();
-            });
-            this.Invoke(action);
+            this.Invoke(new Action(() => txtLog.Clear()));
             txtProgress.Text = "Loading file...";
             dtMain = new DataTable();
             // The CSV columns come first, in list order, because file fields are assigned by
@@ -969,7 +959,6 @@ namespace Document_Import
                 }
                 foreach (var row in dtMain.Rows)
                 {
-                    var dataRow = (DataRow)row;
                     var colorRow = dtColors.NewRow();
                     dtColors.Rows.Add(colorRow);
                 }

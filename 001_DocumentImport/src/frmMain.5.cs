@@ -567,7 +567,7 @@ namespace Document_Import
                 // Only the first matching profile row is used when several match.
                 string genOrderNo = dt.Rows[0][0].ToString();
 
-                if ((int)docSubType == 0)
+                if (docSubType == DocSubTypes.Document)
                 {
                     Log("Next order no for agent [" + agent.Name + "] is: [" + genOrderNo + "]", Color.Gray);
                 }
@@ -774,11 +774,10 @@ namespace Document_Import
                 // instead of breaking the row markup.
                 string fileName   = fi.Name.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
                 string sourceDir  = fi.DirectoryName.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
-                string sortable   = $"<td>{waitStr}</td>";
                 string newRow     = $"<tr><td>{fileName}</td><td>{sourceDir}</td>" +
                                     $"<td>{arrived:yyyy-MM-dd HH:mm:ss}</td>" +
                                     $"<td>{processedAt:yyyy-MM-dd HH:mm:ss}</td>" +
-                                    sortable +
+                                    $"<td>{waitStr}</td>" +
                                     $"<td class='{cssClass}'>{result}</td></tr>\r\n";
 
                 // The whole file is read and rewritten for each entry. Inserting before the

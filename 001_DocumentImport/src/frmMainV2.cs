@@ -155,16 +155,15 @@ namespace Document_Import
         #endregion
 
         /// <summary>
-        /// objScheduledImport must hold a bool. false means an interactive load that may show
+        /// blnScheduledImport false means an interactive load that may show
         /// dialogs; true means a scheduled run that moves bad files aside instead. Task.Yield lets
         /// the message loop run first. When called from the UI thread the method resumes there,
         /// which is why controls are updated directly.
         /// </summary>
-        private async Task LoadFile(object objScheduledImport)
+        private async Task LoadFile(bool blnScheduledImport)
         {
             await Task.Yield();
 
-            bool blnScheduledImport = (bool)objScheduledImport;
             // Import stays disabled until this file has passed its checks.
             cmdImport.Enabled = false;
 

@@ -124,13 +124,11 @@ namespace Document_Import
             return dtMain.Select(whereClause).Select(row => row.Field<string>(columnName)).Distinct();
         }
 
-        private async Task LoadFile(object objScheduledImport)
+        private async Task LoadFile(bool blnScheduledImport)
         {
             // Yield hands control back to the caller before any file or database work starts.
             await Task.Yield();
 
-            // The argument must be a boxed bool, or the cast throws.
-            bool blnScheduledImport = (bool)objScheduledImport;
             // Import stays disabled until this file has passed its checks.
             cmdImport.Enabled = false;
 
