@@ -29,8 +29,8 @@ namespace Document_Import
 
             // Owning the method by the declaring type lets it call a non-public constructor of
             // that type.
-            DynamicMethod dynamic = new DynamicMethod(string.Empty, typeof(object), new Type[0], target.DeclaringType);
-            ILGenerator il = dynamic.GetILGenerator();
+            DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, typeof(object), Type.EmptyTypes, target.DeclaringType);
+            ILGenerator il = dynamicMethod.GetILGenerator();
 
             // IL
             il.DeclareLocal(target.DeclaringType);
@@ -40,7 +40,7 @@ namespace Document_Import
             il.Emit(OpCodes.Ldloc_0);
             il.Emit(OpCodes.Ret);
 
-            methodHandler = (MethodInvoker)dynamic.CreateDelegate(typeof(MethodInvoker));
+            methodHandler = (MethodInvoker)dynamicMethod.CreateDelegate(typeof(MethodInvoker));
         }
 
         public object CreateInstance()

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using BankStatementProcessor.Classes.IO;
 using ClosedXML.Excel;
 using Document_Import.DataAccess;
-using Evolution;
+using Pastel.Evolution;
 using Resources = Document_Import.Properties.Resources;
 
 namespace Document_Import

@@ -100,7 +100,7 @@ namespace Document_Import
 
         private int? CheckWarehouse(RowCellStyleEventArgs e)
         {
-            string moduleType = GetCellValue(e.RowHandle, "0");
+            string docType = GetCellValue(e.RowHandle, "0");
             string warehouse  = GetCellValue(e.RowHandle, "29");
 
             // Warehouse is optional: blank returns null with no error.
@@ -115,13 +115,13 @@ namespace Document_Import
 
             // The sell-from rule applies to types 0, 1 and 4, and the buy-into rule to types 2, 3
             // and 5. Type 6 is checked for neither.
-            if ((moduleType == "0" || moduleType == "1" || moduleType == "4")
+            if ((docType == "0" || docType == "1" || docType == "4")
                 && info[0]["bAllowToSellFrom"].ToString() == "0")
             {
                 ErrorFunction("You are not permitted to sell from the warehouse [" + warehouse + "]", e);
             }
 
-            if ((moduleType == "2" || moduleType == "3" || moduleType == "5")
+            if ((docType == "2" || docType == "3" || docType == "5")
                 && info[0]["bAllowToBuyInto"].ToString() == "0")
             {
                 ErrorFunction("You are not permitted to buy into the warehouse [" + warehouse + "]", e);
@@ -134,39 +134,39 @@ namespace Document_Import
         private void CheckItemBelongsToWarehouse(RowCellStyleEventArgs e, int? whseLink)
         {
             string docType = GetCellValue(e.RowHandle, "0");
-            string qty     = GetCellValue(e.RowHandle, "1");
-            string stock   = GetCellValue(e.RowHandle, "30");
+            string docState     = GetCellValue(e.RowHandle, "1");
+            string itemCode   = GetCellValue(e.RowHandle, "30");
 
-            if (stock.Trim() == "") return;
+            if (itemCode.Trim() == "") return;
 
-            DataRow[] inf = ExactMatch(dtStockInfo, "Code", stock);
-            if (inf.Length == 0) return;   // GL account lines won’t be in dtStockInfo
+            DataRow[] stockRows = ExactMatch(dtStockInfo, "Code", itemCode);
+            if (stockRows.Length == 0) return;   // GL account lines won’t be in dtStockInfo
 
             long stockID;
             // A non-numeric StockLink skips the check silently.
-            if (!long.TryParse(inf[0]["StockLink"]?.ToString(), out stockID)) return;
+            if (!long.TryParse(stockRows[0]["StockLink"]?.ToString(), out stockID)) return;
 
             // Flags may come back as "1" or as a boolean's text, so both forms are accepted.
-            bool whTracked  = inf[0]["WhseItem"].ToString()    == "1"
-                              || inf[0]["WhseItem"].ToString().ToLower() == "true";
-            bool serviceItem = inf[0]["ServiceItem"].ToString() == "1"
-                               || inf[0]["ServiceItem"].ToString().ToLower() == "true";
+            bool whTracked  = stockRows[0]["WhseItem"].ToString()    == "1"
+                              || stockRows[0]["WhseItem"].ToString().ToLower() == "true";
+            bool serviceItem = stockRows[0]["ServiceItem"].ToString() == "1"
+                               || stockRows[0]["ServiceItem"].ToString().ToLower() == "true";
 
             // A blank or unknown warehouse arrives as null and is looked up as WHWhseID 0.
             int whID = whseLink ?? 0;   // use cached value
 
-            DataRow[] examine = dtWhseStkInfo.Select(
+            DataRow[] warehouseStockRows = dtWhseStkInfo.Select(
                 $"WHWhseID = '{whID}' AND WHStockLink = '{stockID}'");
             // CopyToDataTable throws on an empty array, hence the length guard. The empty table
             // then drives the not-found branch only for warehouse-tracked items.
-            DataTable whseStockInfo = (whTracked && examine.Length != 0)
-                ? examine.CopyToDataTable()
+            DataTable whseStockInfo = (whTracked && warehouseStockRows.Length != 0)
+                ? warehouseStockRows.CopyToDataTable()
                 : new DataTable();
 
             if (whTracked && whseStockInfo.Rows.Count == 0)
             {
                 string warehouse = GetCellValue(e.RowHandle, "29");
-                ErrorFunction("Item [" + stock + "] not found in warehouse [" + warehouse + "]; ", e);
+                ErrorFunction("Item [" + itemCode + "] not found in warehouse [" + warehouse + "]; ", e);
             }
             else
             {
@@ -175,8 +175,8 @@ namespace Document_Import
                 if (docType == "1" || docType == "5") return;
 
                 // Stock on hand is only compared when bWHAllowNegStock is "0" and the Document
-                // State (column 1, read into qty) is not "0".
-                if (whseStockInfo.Rows[0]["bWHAllowNegStock"].ToString() != "0" || qty == "0") return;
+                // State (column 1, read into docState) is not "0".
+                if (whseStockInfo.Rows[0]["bWHAllowNegStock"].ToString() != "0" || docState == "0") return;
 
                 double qtyOnHand = double.Parse(whseStockInfo.Rows[0]["QtyOnHand"].ToString());
                 if (!double.TryParse(GetCellValue(e.RowHandle, "32"), out double qtyNeeded)) return;
@@ -464,7 +464,7 @@ namespace Document_Import
 
         private void CheckLineUDFs(RowCellStyleEventArgs e)
         {
-            string taxRate   = GetCellValue(e.RowHandle, "40");
+            string module   = GetCellValue(e.RowHandle, "40");
             string rawLines  = GetCellValue(e.RowHandle, "43");
             string docType   = GetCellValue(e.RowHandle, "0");
 
@@ -480,7 +480,7 @@ namespace Document_Import
 
             // Example: type "3" with column 40 = "1" gives "GrvTxGL". Type 6 keeps the "Inv"
             // default.
-            tableSuffix += taxRate == "0" ? "TxST" : "TxGL";
+            tableSuffix += module == "0" ? "TxST" : "TxGL";
 
             string sql = $@"SELECT cFieldName, cFieldDescription FROM _rtblUserDict WHERE cTableName = '_btblInvoiceLines' AND bForceValue = 1AND cFieldName LIKE '%{tableSuffix}%' ";
 
@@ -640,7 +640,7 @@ namespace Document_Import
         {
             // Column 40 is read for every cell because it routes columns 29 and 30: "0" means
             // inventory, anything else GL.
-            string taxRate = GetCellValue(e.RowHandle, "40");
+            string module = GetCellValue(e.RowHandle, "40");
             // ── Fixed-position columns ────────────────────────────────────────────
             if (e.Column.FieldName == "40") { CheckModule(e); return; }   // Type (module)
             if (e.Column.FieldName == "0") { CheckDocTypes(e); return; }   // Document type
@@ -658,7 +658,7 @@ namespace Document_Import
             if (e.Column.FieldName == "7") { CheckPeriod(e); return; }   // Document date
             // For any other column 40 value the warehouse column falls through to the later tests,
             // normally ending at the generic 50-character length check.
-            if (e.Column.FieldName == "29" && taxRate == "0")
+            if (e.Column.FieldName == "29" && module == "0")
             {
                 int? whseLink = CheckWarehouse(e);
                 // Runs even when CheckWarehouse returned null; the stock check then uses warehouse
@@ -666,7 +666,7 @@ namespace Document_Import
                 CheckItemBelongsToWarehouse(e, whseLink);
                 return;
             }   // Warehouse
-            if (e.Column.FieldName == "30") { if (taxRate == "0") CheckInventoryItem(e); else CheckGLAccount(e); return; }   // Item / GL code
+            if (e.Column.FieldName == "30") { if (module == "0") CheckInventoryItem(e); else CheckGLAccount(e); return; }   // Item / GL code
             if (e.Column.FieldName == "34") { CheckDouble(e, "Discount Percent is not a valid number; ", false); return; }   // Discount
             if (e.Column.FieldName == "38") { CheckDouble(e, "Unit Cost must be numeric; ", false); return; }   // Unit cost
             if (e.Column.FieldName == "39") { CheckHeaderUDFs(e); return; }   // Header UDFs

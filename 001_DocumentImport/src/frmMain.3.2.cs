@@ -7,7 +7,6 @@ using System.IO;
 
 using Pastel.Evolution;
 
-using CODE = Pastel.Evolution;
 using ThymeTech_x64;
 using System.Linq;
 
@@ -66,44 +65,44 @@ namespace Document_Import
 
             Log("Importing Documents...", Color.Black);
 
-            var saleAccounts = new List<string>();
-            var purchAccounts = new List<string>();
+            var customerDocumentKeys = new List<string>();
+            var supplierDocumentKeys = new List<string>();
 
             // The prompts and the SDK item check have already run by this point.
             if (dtMain == null) { MessageBoxShow("Please select a valid file to import documents from", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error, blnScheduledRun); return; }
 
-            // Rows with the same account (column 3) and document number (column 4), compared
-            // upper-case, form one document. For example, "acc01"/"inv5" and "ACC01"/"INV5" both
-            // give "ACC01||INV5". Keys keep first-seen order, and rows of other types are skipped.
+            // Rows with the same document number (column 3) and account (column 4), compared
+            // upper-case, form one document. For example, "inv5"/"acc01" and "INV5"/"ACC01" both
+            // give "INV5||ACC01". Keys keep first-seen order, and rows of other types are skipped.
             foreach (DataRow dr in dtMain.Rows)
             {
                 var docType = dr[0].ToString();
 
                 // Group sales and purchase documents by account code + document number.
-                if (!saleAccounts.Contains(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper())
+                if (!customerDocumentKeys.Contains(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper())
                     && (docType == "0" || docType == "1" || docType == "4" || docType == "6")) //sales documents
-                    saleAccounts.Add(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper());
+                    customerDocumentKeys.Add(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper());
 
-                if (!purchAccounts.Contains(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper())
+                if (!supplierDocumentKeys.Contains(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper())
                     && (docType == "2" || docType == "3" || docType == "5")) //purchase documents
-                    purchAccounts.Add(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper());
+                    supplierDocumentKeys.Add(dr[3].ToString().ToUpper() + "||" + dr[4].ToString().ToUpper());
             }
 
-            txtDocumentCount.Text = saleAccounts.Count.ToString();
+            txtDocumentCount.Text = customerDocumentKeys.Count.ToString();
 
             progressBar.Minimum = 0;
             progressBar.Value = 0;
             // Maximum counts every row, including rows of types neither pass imports.
             progressBar.Maximum = dtMain.Rows.Count;
 
-            Log(string.Format("Importing [{0}] Customer Documents...", saleAccounts.Count), Color.Blue);
+            Log(string.Format("Importing [{0}] Customer Documents...", customerDocumentKeys.Count), Color.Blue);
 
             var errorCount = 0;
 
             var sdkCounter = 0;
 
             // Each document has its own try, so one bad document does not stop the rest.
-            while (sdkCounter < saleAccounts.Count)
+            while (sdkCounter < customerDocumentKeys.Count)
             {
                 try
                 {
@@ -111,7 +110,7 @@ namespace Document_Import
                     txtDocumentNo.Text = (sdkCounter + 1).ToString();
                     txtLineNo.Text = lineOf.ToString();
 
-                    var drs = SelectDocumentRows(saleAccounts[sdkCounter], blnScheduledRun);
+                    var drs = SelectDocumentRows(customerDocumentKeys[sdkCounter], blnScheduledRun);
 
                     // A null row set stops the whole import at once. Remaining documents, the
                     // supplier pass and the final error check are skipped, and the import button
@@ -241,10 +240,10 @@ namespace Document_Import
                     }
                     else
                     {
-                        var agnt = !string.IsNullOrEmpty(evolutionAgent) ? new Agent(evolutionAgent) : DatabaseContext.CurrentAgent;
+                        var agent = !string.IsNullOrEmpty(evolutionAgent) ? new Agent(evolutionAgent) : DatabaseContext.CurrentAgent;
 
-                        Doc.OrderNo = GenOrderNo(true, Doc, DocSubTypes.Document, agnt, orderNumber); 
-                        Doc.RawFieldData["InvNumber"] = GenOrderNo(true, Doc, DocSubTypes.Invoice, agnt, strDocNumber);
+                        Doc.OrderNo = GenOrderNo(true, Doc, DocSubTypes.Document, agent, orderNumber); 
+                        Doc.RawFieldData["InvNumber"] = GenOrderNo(true, Doc, DocSubTypes.Invoice, agent, strDocNumber);
                     }
 
                     // An invoice (type 0) is not written here, so it is saved with the type a
@@ -268,7 +267,7 @@ namespace Document_Import
                     Doc.InvoiceDate = int.Parse(docType) == 6 ? hdr.OrderDate : hdr.InvoiceDate;
                     Doc.DeliveryDate = hdr.DeliveryDate;
                     Doc.DueDate = hdr.DueDate;
-                    Doc.TaxMode = (TaxMode)(taxInclusive == "1" ? 1 : 0);
+                    Doc.TaxMode = taxInclusive == "1" ? TaxMode.Inclusive : TaxMode.Exclusive;
 
                     Doc.Representative = SalesRepresentative.GetByCode(headerRepCode);
                     var projectID = ResolveProjectID(headerProjectCode, "");
@@ -320,20 +319,19 @@ namespace Document_Import
                             var Job = dr[36].ToString();
                             var LineNote = dr[37].ToString();
                             var UnitCost = dr[38].ToString();
-                            var GLAccount = dr[40].ToString();
+                            var lineModule = dr[40].ToString();
 
                             // A blank GL column marks a stock-item line. Any other value only
                             // flags a GL line: the account itself is looked up by the item code
                             // column.
-                            if (GLAccount == string.Empty) GLAccount = "0";
+                            if (lineModule == string.Empty) lineModule = "0";
                             var LotNumber = dr[41].ToString();
-                            var LinesuserFields = dr[42].ToString();
+                            var serialNumbers = dr[42].ToString();
 
                             // Column 42 is split on ';' and used as serial numbers for stock
                             // lines. Column 43 holds the line's name=value user fields.
-                            string[] cUserfieldName = LinesuserFields.Split(';');
-                            var cUserFieldValue = dr[43].ToString();
-                            string[] cFieldValue = cUserFieldValue.Split(';');
+                            string[] serialNumberList = serialNumbers.Split(';');
+                            var lineUdfs = dr[43].ToString();
 
                             var LineRepCode = dr["Line Rep Code"].ToString();
                             var LineProjectCode = dr["Line Project Code"].ToString();
@@ -341,9 +339,9 @@ namespace Document_Import
                             // ---
 
                             var OrderDetail = new OrderDetail();
-                            var Tax = ResolveTaxRate(TaxCode, docType, GLAccount, ItemCode, Doc.AccountID);
+                            var Tax = ResolveTaxRate(TaxCode, docType, lineModule, ItemCode, Doc.AccountID);
                             // let's check if this item is a GL code or an InventoryItem
-                            if (GLAccount == "0")
+                            if (lineModule == "0")
                             {
                                 Log("Adding line with Item Code: [" + ItemCode + "]", Color.Gray);
                                 OrderDetail.InventoryItem = new InventoryItem(ItemCode);
@@ -355,12 +353,12 @@ namespace Document_Import
                                 // GL-account lines carry the "SDK" service item and are added to
                                 // Doc.Detail at once, before their other fields are set. Stock
                                 // lines are added only at the end of the loop, which is why that
-                                // final Add checks GLAccount == "0". If this Add throws, the error
+                                // final Add checks lineModule == "0". If this Add throws, the error
                                 // is reported and rethrown, so the document fails and is counted.
                                 OrderDetail.InventoryItem = new InventoryItem("SDK");
                                 try
                                 {
-                                    OrderDetail.TaxMode = (TaxMode)(taxInclusive == "1" ? 1 : 0);
+                                    OrderDetail.TaxMode = taxInclusive == "1" ? TaxMode.Inclusive : TaxMode.Exclusive;
                                     Doc.Detail.Add(OrderDetail);
                                 }
                                 catch (Exception ex)
@@ -390,9 +388,9 @@ namespace Document_Import
                                     throw;
                             }
 
-                            if (GLAccount == "0")
+                            if (lineModule == "0")
                             {
-                                foreach (String strSerialNumber in cUserfieldName)
+                                foreach (String strSerialNumber in serialNumberList)
                                     if (strSerialNumber.Trim() != string.Empty)
                                         OrderDetail.SerialNumbers.Add(strSerialNumber);
                             }
@@ -412,7 +410,7 @@ namespace Document_Import
                             // 0.
                             if (UnitCost.Trim() == string.Empty)
                             {
-                                if (GLAccount == "0")
+                                if (lineModule == "0")
                                 {
                                     UnitCost = OrderDetail.InventoryItem.UnitCost.ToString();
                                     if (OrderDetail.InventoryItem.IsWarehouseTracked && OrderDetail.Warehouse != null)
@@ -428,14 +426,14 @@ namespace Document_Import
                             }
                             if (UnitPrice.Trim() == "")
                             {
-                                if (GLAccount == "0")
+                                if (lineModule == "0")
                                     UnitPrice = OrderDetail.InventoryItem.DefaultSellingPrice.ToString();
                                 else
                                     UnitPrice = "0";
                             }
                             if (Discount.Trim() == "") Discount = "0";
                             OrderDetail.DiscountPercent = double.Parse(Discount);
-                            OrderDetail.TaxMode = (TaxMode)(taxInclusive == "1" ? 1 : 0);
+                            OrderDetail.TaxMode = taxInclusive == "1" ? TaxMode.Inclusive : TaxMode.Exclusive;
 
                             // Orders and quotes always carry a zero cost price. Invoices and
                             // credit notes take the sheet cost or the fallback above.
@@ -475,9 +473,9 @@ namespace Document_Import
                             // IndexOutOfRangeException and fails the whole document. Text after a
                             // second '=' is dropped. Example: "Colour=Red;Size=L" sets two fields,
                             // while "Colour=Red;" fails.
-                            if (cUserFieldValue.Trim() != string.Empty)
+                            if (lineUdfs.Trim() != string.Empty)
                             {
-                                foreach (String sV in cUserFieldValue.Split(';'))
+                                foreach (String sV in lineUdfs.Split(';'))
                                 {
                                     String strUserField = sV.Split('=')[0];
                                     String strUserValue = sV.Split('=')[1];
@@ -491,7 +489,7 @@ namespace Document_Import
                                 OrderDetail.Representative =
                                     LineRepCode != "" ? new SalesRepresentative(LineRepCode) : new SalesRepresentative(headerRepCode);
 
-                            if (GLAccount == "0") Doc.Detail.Add(OrderDetail);
+                            if (lineModule == "0") Doc.Detail.Add(OrderDetail);
                         }
 
                         Doc.Save();
@@ -692,14 +690,14 @@ namespace Document_Import
 
             }
 
-            Log(string.Format("Importing [{0}] Supplier Documents...", purchAccounts.Count), Color.Blue);
+            Log(string.Format("Importing [{0}] Supplier Documents...", supplierDocumentKeys.Count), Color.Blue);
 
             int purchCounter = 0;
 
             // The supplier pass mirrors the customer one, with these differences: a blank rate
             // becomes 1, the document date is parsed exactly, header UDFs come before the lines,
             // and each line is added before it is filled.
-            while (purchCounter < purchAccounts.Count)
+            while (purchCounter < supplierDocumentKeys.Count)
             {
                 try
                 {
@@ -707,7 +705,7 @@ namespace Document_Import
                     txtDocumentNo.Text = (purchCounter + 1).ToString();
                     txtLineNo.Text = lineOf.ToString();
 
-                    var drs = SelectDocumentRows(purchAccounts[purchCounter], blnScheduledRun);
+                    var drs = SelectDocumentRows(supplierDocumentKeys[purchCounter], blnScheduledRun);
 
                     if (drs == null) return;
 
@@ -831,10 +829,10 @@ namespace Document_Import
                     }
                     else
                     {
-                        var agnt = !string.IsNullOrEmpty(evolutionAgent) ? new Agent(evolutionAgent) : DatabaseContext.CurrentAgent;
+                        var agent = !string.IsNullOrEmpty(evolutionAgent) ? new Agent(evolutionAgent) : DatabaseContext.CurrentAgent;
 
-                        Doc.OrderNo = GenOrderNo(true, Doc, DocSubTypes.Document, agnt, orderNumber);
-                        Doc.RawFieldData["InvNumber"] = GenOrderNo(true, Doc, DocSubTypes.Invoice, agnt, strDocNumber);
+                        Doc.OrderNo = GenOrderNo(true, Doc, DocSubTypes.Document, agent, orderNumber);
+                        Doc.RawFieldData["InvNumber"] = GenOrderNo(true, Doc, DocSubTypes.Invoice, agent, strDocNumber);
                     }
 
                     // Type 2 is not written, so a GRV keeps the PurchaseOrder default type until
@@ -852,7 +850,7 @@ namespace Document_Import
                     Doc.DeliveryDate = hdr.DeliveryDate;
                     Doc.DueDate = hdr.DueDate;
                     Doc.SupplierInvoiceNo = cInvNumber;
-                    Doc.TaxMode = (TaxMode)(taxInclusive == "1" ? 1 : 0);
+                    Doc.TaxMode = taxInclusive == "1" ? TaxMode.Inclusive : TaxMode.Exclusive;
 
                     var projectID = ResolveProjectID(headerProjectCode, "");
                     if (projectID > 0) Doc.ProjectID = projectID;
@@ -887,21 +885,20 @@ namespace Document_Import
                             var Job = dr[36].ToString();
                             var LineNote = dr[37].ToString();
                             var UnitCost = dr[38].ToString();
-                            var GLAccount = dr[40].ToString();
+                            var lineModule = dr[40].ToString();
 
-                            if (GLAccount == string.Empty) GLAccount = "0";
+                            if (lineModule == string.Empty) lineModule = "0";
 
                             var LotNumber = dr[41].ToString();
-                            var LinesuserFields = dr[42].ToString();
-                            string[] cUserfieldName = LinesuserFields.Split(';');
-                            var cUserFieldValue = dr[43].ToString();
-                            string[] cFieldValue = cUserFieldValue.Split(';');
+                            var serialNumbers = dr[42].ToString();
+                            string[] serialNumberList = serialNumbers.Split(';');
+                            var lineUdfs = dr[43].ToString();
 
                             var LineRepCode = dr["Line Rep Code"].ToString();
                             var LineProjectCode = dr["Line Project Code"].ToString();
 
                             var OrderDetail = new OrderDetail();
-                            var Tax = ResolveTaxRate(TaxCode, docType, GLAccount, ItemCode, Doc.AccountID);
+                            var Tax = ResolveTaxRate(TaxCode, docType, lineModule, ItemCode, Doc.AccountID);
 
                             try
                             {
@@ -915,11 +912,11 @@ namespace Document_Import
                                     "Cannot set project per line when company defaults are setup to post project per document")
                                     throw;
                             }
-                            OrderDetail.TaxMode = (TaxMode)(taxInclusive == "1" ? 1 : 0);
+                            OrderDetail.TaxMode = taxInclusive == "1" ? TaxMode.Inclusive : TaxMode.Exclusive;
                             // Every supplier line is added to Doc.Detail before its item, quantity
                             // and prices are set.
                             Doc.Detail.Add(OrderDetail);
-                            if (GLAccount == "0")
+                            if (lineModule == "0")
                             {
                                 Log("Adding line with Item Code: [" + ItemCode + "]", Color.Gray);
                                 OrderDetail.InventoryItem = InventoryItem.GetByCode(ItemCode);
@@ -944,9 +941,9 @@ namespace Document_Import
                             if (Warehouse != string.Empty)
                                 OrderDetail.Warehouse = Pastel.Evolution.Warehouse.GetByCode(Warehouse);
 
-                            if (GLAccount == "0")
+                            if (lineModule == "0")
                             {
-                                foreach (String strSerialNumber in cUserfieldName)
+                                foreach (String strSerialNumber in serialNumberList)
                                 {
                                     if (strSerialNumber.Trim() != string.Empty)
                                         OrderDetail.SerialNumbers.Add(strSerialNumber);
@@ -983,9 +980,9 @@ namespace Document_Import
                             var lotID = Lot.Find("cLotDescription = '" + LotNumber.Replace("'", "''") + "'");
                             if (lotID > 0) OrderDetail.Lot = new Lot(lotID);
 
-                            if (cUserFieldValue.Trim() != string.Empty)
+                            if (lineUdfs.Trim() != string.Empty)
                             {
-                                foreach (String sV in cUserFieldValue.Split(';'))
+                                foreach (String sV in lineUdfs.Split(';'))
                                 {
                                     String strUserField = sV.Split('=')[0];
                                     String strUserValue = sV.Split('=')[1];

@@ -343,7 +343,7 @@ namespace Document_Import
                     string Process = dr["Process"].ToString();
                     string StartTime = dr["StartTime"].ToString();
                     string EndTime = dr["EndTime"].ToString();
-                    int TimeInterval = int.Parse(dr["Interval"].ToString());
+                    int intervalMinutes = int.Parse(dr["Interval"].ToString());
                     string ConfirmMaximumQuantities = dr["ConfirmMaximumQuantities"].ToString();
 
                     // Both ends of the window are inclusive and only the time of day is compared.
@@ -354,13 +354,13 @@ namespace Document_Import
                         // Whole minutes since StartTime, rounded by the "0" format. With StartTime
                         // 08:00 and Interval 15, a tick at 08:30:00 gives 30, and 30 % 15 == 0
                         // starts the task; at 08:37:00 it gives 37 and nothing runs.
-                        int val1 = int.Parse((DateTime.Now.TimeOfDay.TotalMinutes - DateTime.Parse(StartTime).TimeOfDay.TotalMinutes).ToString("0"));
+                        int minutesSinceStart = int.Parse((DateTime.Now.TimeOfDay.TotalMinutes - DateTime.Parse(StartTime).TimeOfDay.TotalMinutes).ToString("0"));
 
                         // The task starts only on a tick that lands in second 0 of a qualifying
                         // minute, so the timer must tick during that second. An Interval of 0
                         // throws DivideByZeroException; the catch skips only that row, and the
                         // remaining rows are still checked on this tick.
-                        if (val1 % TimeInterval == 0 && DateTime.Now.Second == 0)
+                        if (minutesSinceStart % intervalMinutes == 0 && DateTime.Now.Second == 0)
                         {
                             Run(Task, Process, ConfirmMaximumQuantities);
                         }
@@ -385,8 +385,7 @@ namespace Document_Import
                     {
                         // Only names that are all digits once dots, spaces and "log" are removed
                         // get listed; the parsed value itself is not used.
-                        string val = fi.Name.Replace(".", "").Replace(" ", "").Replace("log", "");
-                        long val2 = long.Parse(val);
+                        long.Parse(fi.Name.Replace(".", "").Replace(" ", "").Replace("log", ""));
                         FileNames.Add(fi.Name);
                     }
                     catch
@@ -409,8 +408,8 @@ namespace Document_Import
         {
             try
             {
-                string File = ((System.Windows.Forms.ListBox)sender).Text;
-                System.Diagnostics.Process.Start(diLogs.GetFiles(File, SearchOption.AllDirectories)[0].FullName);
+                string logFileName = ((System.Windows.Forms.ListBox)sender).Text;
+                System.Diagnostics.Process.Start(diLogs.GetFiles(logFileName, SearchOption.AllDirectories)[0].FullName);
             }
             catch (Exception ex)
             {
@@ -432,7 +431,7 @@ namespace Document_Import
         private string GenOrderNo(bool autoNumber, Pastel.Evolution.OrderBase ob, DocSubTypes docSubType, Pastel.Evolution.Agent agent, string orderNo) {
             if (!autoNumber) return orderNo;
 
-            DataTable dtOrdeNo;
+            DataTable dtOrderNo;
             object objDocType = ob.RawFieldData["DocType"];
 
             // Builds the prefix plus the counter left-padded to iAutoNumPadLength. Prefix "SO",
@@ -448,12 +447,12 @@ namespace Document_Import
                            AND DP.iDocSubType = {2} 
                            AND DP.bAutoNum = 1 ", agent.ID, objDocType, (int)docSubType);
 
-            dtOrdeNo = Pastel.Evolution.DatabaseContext.ExecuteCommandDataTable(SQL);
+            dtOrderNo = Pastel.Evolution.DatabaseContext.ExecuteCommandDataTable(SQL);
             // With no active auto-number profile for this agent, document type and subtype, the
             // file's number is kept and no counter is incremented.
-            if (dtOrdeNo.Rows.Count == 0) return orderNo;
+            if (dtOrderNo.Rows.Count == 0) return orderNo;
 
-            string suggestedOrderNo = dtOrdeNo.Rows[0][0].ToString();
+            string suggestedOrderNo = dtOrderNo.Rows[0][0].ToString();
 
             if (docSubType == DocSubTypes.Document) { Log("Next order no for agent [" + agent.Name + "] is: [" + suggestedOrderNo + "]", Color.Gray); }
             else                                    { Log("Next InvNumber / GrvNumber for agent [" + agent.Name + "] is: [" + suggestedOrderNo + "]", Color.Gray); }

@@ -256,7 +256,7 @@ namespace Document_Import
         {
             // An empty invNumber selects process(), which takes no number; otherwise
             // processWithNumber receives the sheet's number. The returned strings are discarded.
-            Action defaultAction = invNumber == string.Empty ? new Action(() => { process(); }) : new Action(() => { processWithNumber(invNumber); });
+            Action processAction = invNumber == string.Empty ? new Action(() => { process(); }) : new Action(() => { processWithNumber(invNumber); });
 
             if (customer.IsOnHold)
             {
@@ -268,7 +268,7 @@ namespace Document_Import
                 Log("Customer [" + customer.Code + "] taken off-hold.", Color.Black);
                 try
                 {
-                    defaultAction();
+                    processAction();
                 }
                 finally
                 {
@@ -279,7 +279,7 @@ namespace Document_Import
             }
             else
             {
-                defaultAction();
+                processAction();
             }
         }
 

@@ -162,8 +162,8 @@ namespace Document_Import
 
             // The dynamic method takes no arguments and returns object. Tying it to the
             // constructor's declaring type lets it reach that type's non-public members.
-            System.Reflection.Emit.DynamicMethod dynamic = new System.Reflection.Emit.DynamicMethod(string.Empty, typeof(object), new Type[0], target.DeclaringType);
-            System.Reflection.Emit.ILGenerator il = dynamic.GetILGenerator();
+            System.Reflection.Emit.DynamicMethod dynamicMethod = new System.Reflection.Emit.DynamicMethod(string.Empty, typeof(object), Type.EmptyTypes, target.DeclaringType);
+            System.Reflection.Emit.ILGenerator il = dynamicMethod.GetILGenerator();
             // The emitted code creates the object with the constructor, stores it in local 0,
             // loads it back and returns it.
             il.DeclareLocal(target.DeclaringType);
@@ -174,7 +174,7 @@ namespace Document_Import
 
             // The delegate is bound once here, so each CreateInstance call runs the emitted code
             // directly with no reflection lookup.
-            methodHandler = (MethodInvoker)dynamic.CreateDelegate(typeof(MethodInvoker));
+            methodHandler = (MethodInvoker)dynamicMethod.CreateDelegate(typeof(MethodInvoker));
         }
 
         public object CreateInstance()

@@ -793,7 +793,7 @@ namespace Document_Import
         {
             string cell = GetCellValue(e.RowHandle,"4");
             string docType = GetCellValue(e.RowHandle, "0");
-            bool FourColExRate = false;
+            bool blnForeignCurrencyAccount = false;
             // Types 0, 1, 4 and 6 are customer documents; every other value is checked as a
             // supplier document.
             if (docType == "0" || docType == "1" || docType == "4" || docType == "6")
@@ -815,7 +815,7 @@ namespace Document_Import
 
                 // The flag is accepted as "1" or "True" because a bit column converts to text as
                 // "True".
-                FourColExRate = custRows[0]["bForCurAcc"].ToString() == "1" || custRows[0]["bForCurAcc"].ToString() == "True";
+                blnForeignCurrencyAccount = custRows[0]["bForCurAcc"].ToString() == "1" || custRows[0]["bForCurAcc"].ToString() == "True";
             }
             else
             {
@@ -834,12 +834,12 @@ namespace Document_Import
                 }
 
 
-                FourColExRate = suppRows[0]["bForCurAcc"].ToString() == "1" || suppRows[0]["bForCurAcc"].ToString() == "True";
+                blnForeignCurrencyAccount = suppRows[0]["bForCurAcc"].ToString() == "1" || suppRows[0]["bForCurAcc"].ToString() == "True";
             }
 
             try
             {
-                if (FourColExRate)
+                if (blnForeignCurrencyAccount)
                 {
                     // Using exchange rates
                     string UseExchangeRate = config.ReadValue("Open File", "Use Exchange Rate");

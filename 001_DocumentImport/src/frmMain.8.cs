@@ -29,8 +29,8 @@ namespace Document_Import
 
             // FindByCode returns -1 when the code is unknown. The per-line check below runs
             // regardless, so a row can carry both messages.
-            int GLPeriod = Project.FindByCode(ProjectCode);
-            if (GLPeriod == -1)
+            int projectId = Project.FindByCode(ProjectCode);
+            if (projectId == -1)
             {
                 ErrorFunction("Invalid Project Code; ", e);
             }
@@ -81,8 +81,8 @@ namespace Document_Import
             // is still looked up.
             if (TaxRateCode == string.Empty) return;
 
-            int TaxRatePart = TaxRate.FindByCode(TaxRateCode);
-            if (TaxRatePart == -1)
+            int taxRateId = TaxRate.FindByCode(TaxRateCode);
+            if (taxRateId == -1)
             {
                 ErrorFunction("Invalid Tax Rate Code; ", e);
             }
@@ -94,8 +94,8 @@ namespace Document_Import
             // The job code is optional in the same way as the tax rate.
             if (JobCode == string.Empty) return;
 
-            int Job = JobCard.FindByCode(JobCode);
-            if (Job == -1)
+            int jobCardId = JobCard.FindByCode(JobCode);
+            if (jobCardId == -1)
             {
                 ErrorFunction("Invalid Job Code; ", e);
             }
@@ -184,7 +184,7 @@ namespace Document_Import
         private void CheckItemBelongsToWarehouse(RowCellStyleEventArgs e, int? whseLink)
         {
             string DocType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["0"]);
-            string quantity = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["1"]);
+            string docState = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["1"]);
             string item = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["30"]);
             if (item.Trim() == "") return;
             InventoryItem stk = new InventoryItem(item);
@@ -208,8 +208,8 @@ namespace Document_Import
                 if (DocType == "1" || DocType == "5") return;
                 // The on-hand test only runs when the warehouse does not allow negative stock.
                 if (dt.Rows[0]["bWHAllowNegStock"].ToString() != "0") return;
-                // A Document State (column 1, read into quantity) of "0" skips the test.
-                if (quantity == "0") return; //only for non-0 invoices (and receipts)
+                // A Document State (column 1, read into docState) of "0" skips the test.
+                if (docState == "0") return; //only for non-0 invoices (and receipts)
                 double qtyOnHand = double.Parse(dt.Rows[0]["QtyOnHand"].ToString());
                 // The needed quantity comes from column 32. For example, 4 on hand and 5 needed
                 // raises the error, while 5 needed against 5 on hand passes.
@@ -327,18 +327,18 @@ namespace Document_Import
 
         private void CheckLotNoAgainstItem(RowCellStyleEventArgs e)
         {
-            string qty = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["40"]);
+            string module = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["40"]);
             // A value of "1" in column 40 skips the lot check entirely, and a blank lot is also
             // accepted.
-            if (qty == "1") return;
+            if (module == "1") return;
             string item = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["30"]);
             string lotno = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["41"]);
             if (lotno == string.Empty) return;
-            int stk = InventoryItem.FindByCode(item);
+            int stockId = InventoryItem.FindByCode(item);
             // FindByCode returns -1 for an unknown item, and Lot.Find then fails to match, so an
             // unknown item is reported as a bad lot.
-            int lotNo = Lot.Find(stk, lotno);
-            if (lotNo == -1)
+            int lotId = Lot.Find(stockId, lotno);
+            if (lotId == -1)
             {
                 e.Appearance.BackColor = ColorError;
                 e.Appearance.BackColor2 = ColorError2;
@@ -505,7 +505,7 @@ namespace Document_Import
 
         private void CheckLineUDFs(RowCellStyleEventArgs e)
         {
-            string costType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["40"]);
+            string module = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["40"]);
             string UDFs = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["43"]);
             string docType = gridViewDocuments.GetRowCellDisplayText(e.RowHandle, gridViewDocuments.Columns["0"]);
             string forcedCol = "Inv";
@@ -517,7 +517,7 @@ namespace Document_Import
 
             // Line UDF names are matched by a fragment such as "InvTxST". Cost type "0" selects
             // the "TxST" names and any other value selects "TxGL".
-            if (costType == "0") forcedCol += "TxST"; else forcedCol += "TxGL";
+            if (module == "0") forcedCol += "TxST"; else forcedCol += "TxGL";
             string sql = "SELECT cFieldName, " +
                                "cFieldDescription " +
                         "FROM _rtblUserDict " +

@@ -974,7 +974,7 @@ namespace Document_Import
             var accountCode = GetCellValue(e.RowHandle, "Account Code");
             var documentType = GetCellValue(e.RowHandle, "Document Type");
 
-            var blnForeignUnit = false;
+            var blnForeignCurrencyAccount = false;
             if (documentType == "0" || documentType == "1" || documentType == "4" || documentType == "6")
             {
                 if (accountCode.Trim() == "")
@@ -992,7 +992,7 @@ namespace Document_Import
 
                 // The foreign-currency flag is accepted as either "1" or "True", since a bit
                 // column can convert to either text.
-                blnForeignUnit = customerRows[0]["bForCurAcc"].ToString() == "1" || customerRows[0]["bForCurAcc"].ToString() == "True";
+                blnForeignCurrencyAccount = customerRows[0]["bForCurAcc"].ToString() == "1" || customerRows[0]["bForCurAcc"].ToString() == "True";
             }
             else
             {
@@ -1009,12 +1009,12 @@ namespace Document_Import
                     return;
                 }
 
-                blnForeignUnit = supplierRows[0]["bForCurAcc"].ToString() == "1" || supplierRows[0]["bForCurAcc"].ToString() == "True";
+                blnForeignCurrencyAccount = supplierRows[0]["bForCurAcc"].ToString() == "1" || supplierRows[0]["bForCurAcc"].ToString() == "True";
             }
 
             try
             {
-                if (blnForeignUnit)
+                if (blnForeignCurrencyAccount)
                 {
                     // The "Use Exchange Rate" setting chooses which column is parsed. The parse
                     // only happens when the cell being checked is that column, so the method must

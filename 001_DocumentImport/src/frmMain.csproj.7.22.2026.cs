@@ -31,13 +31,13 @@ namespace Document_Import
                     MessageBoxShow("Unable to find branch with code: " + branch + "\r\nImport Aborted.", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error, blnScheduledRun);
                     return null;
                 }
-                var getCompanyBranchID = @"SELECT cValue
+                var companyBranchIDQuery = @"SELECT cValue
                               FROM _etblSystem
                              WHERE cIdentity = 'CompanyBranchID' ";
-                var lastBranchID = DatabaseContext.ExecuteCommandScalar(getCompanyBranchID).ToString();
+                var companyBranchID = DatabaseContext.ExecuteCommandScalar(companyBranchIDQuery).ToString();
                 // The branch context is set only while the system's CompanyBranchID value reads
                 // "0".
-                if (lastBranchID == "0")
+                if (companyBranchID == "0")
                 {
                     // The context-change message is logged once per form instance, not once per
                     // document.
@@ -57,7 +57,7 @@ namespace Document_Import
         {
             // Any invNumber other than an empty string, null included, goes to processWithNumber.
             // Returned strings are discarded.
-            var p = invNumber != string.Empty ?
+            var processAction = invNumber != string.Empty ?
                 new Action(() => processWithNumber(invNumber)) :
                 new Action(() => process());
 
@@ -71,7 +71,7 @@ namespace Document_Import
                 Log("Customer [" + customer.Code + "] taken off-hold.", Color.Black);
                 try
                 {
-                    p();
+                    processAction();
                 }
                 finally
                 {
@@ -82,7 +82,7 @@ namespace Document_Import
             }
             else
             {
-                p();
+                processAction();
             }
         }
 

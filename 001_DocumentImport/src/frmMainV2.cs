@@ -18,7 +18,7 @@ namespace Document_Import
 {
     public partial class frmMain : Form
     {
-        #region fnAddScheduleToGrid
+        #region Schedules
 
         /// <summary>
         /// Reads "ScheduleN" from the Syncronisation section and splits it on '|'. The fields in
@@ -355,7 +355,7 @@ namespace Document_Import
                             return;
                         }
 
-                        #region Due Dates V2
+                        #region Due Dates
 
                         // Optional trailing fields are 56 due date, 57 invoice date, 58 GRV date,
                         // 59 delivery date and 60 agent name, each trimmed. Shorter lines leave
@@ -438,9 +438,9 @@ namespace Document_Import
                         if (repCode == null) continue;
                         if (repCode.Trim() == "") continue;
 
-                        int SalesRepFound = SalesRepresentative.FindByCode(repCode);
+                        int salesRepID = SalesRepresentative.FindByCode(repCode);
 
-                        if (SalesRepFound == -1)
+                        if (salesRepID == -1)
                         {
                             Log("Sales Rep [" + repCode + "] not found, auto-creating...", Color.Black);
                             //do auto create
@@ -476,9 +476,9 @@ namespace Document_Import
                         if (projectCode == null) continue;
                         if (projectCode.Trim() == "") continue;
 
-                        int projectCodeFound = Pastel.Evolution.Project.FindByCode(projectCode);
+                        int projectID = Pastel.Evolution.Project.FindByCode(projectCode);
 
-                        if (projectCodeFound == -1)
+                        if (projectID == -1)
                         {
                             //found missing project codes
                             Log("Project code [" + projectCode + "] not found, auto-creating...", Color.Black);
@@ -671,11 +671,11 @@ namespace Document_Import
 
                     DataTable dtCustSupp = DatabaseContext.ExecuteCommandDataTable(sql);
 
-                    string blnIsForeignCurrencyCustOrSupp = "0";
+                    string foreignCurrencyFlag = "0";
 
                     if (dtCustSupp.Rows.Count != 0)
                     {
-                        blnIsForeignCurrencyCustOrSupp = dtCustSupp.Rows[0][0].ToString();
+                        foreignCurrencyFlag = dtCustSupp.Rows[0][0].ToString();
                     }
                     else
                     {
@@ -767,13 +767,13 @@ namespace Document_Import
                     if (currentDataRowBeingProcessed["38"].ToString() == "")
                         currentDataRowBeingProcessed["38"] = "0";
 
-                    Foreign = blnIsForeignCurrencyCustOrSupp == "1";
+                    Foreign = foreignCurrencyFlag == "1";
 
                     if (Foreign == true)
                     {
                         if (strUseExchangeRate == "False")
                         {
-                            #region Use Foreign Unit Cost in experimental document import to create imports
+                            #region Use Foreign Unit Cost
 
                             // Foreign unit cost mode derives the rate as local cost over foreign
                             // cost: local 150.00 and foreign 10.00 give 15.000000. Type 4 takes
@@ -798,7 +798,7 @@ namespace Document_Import
                         }
                         else
                         {
-                            #region Use Exchange Rate in experimental document import to create imports
+                            #region Use Exchange Rate
 
                             try
                             {
@@ -942,8 +942,8 @@ namespace Document_Import
 
             string UDFField = "";
             string UDFValue = "";
-            string UDFAutoIndex = "";
-            long UDFudfID_as_long;
+            string UDFudfID = "";
+            long UDFAutoIndex;
 
             foreach (string p in udfFieldNameAndValue)
             {
@@ -963,8 +963,8 @@ namespace Document_Import
                 // doubled; older versions set the raw value on UserFields.
                 if (EvolutionVersion >= 9)     //Version 9 UDF implementation
                 {
-                    SetUDFFieldValueV9Plus(doc, UDFField, UDFValue.Replace("'", "''"), out UDFAutoIndex, out UDFudfID_as_long);
-                    Log(string.Format("Created / updated UDF: [{0}] with value [{1}] on AutoIndex = [{2}] and udfID=[{3}]", UDFField, UDFValue, UDFudfID_as_long, UDFAutoIndex), Color.Blue);
+                    SetUDFFieldValueV9Plus(doc, UDFField, UDFValue.Replace("'", "''"), out UDFudfID, out UDFAutoIndex);
+                    Log(string.Format("Created / updated UDF: [{0}] with value [{1}] on AutoIndex = [{2}] and udfID=[{3}]", UDFField, UDFValue, UDFAutoIndex, UDFudfID), Color.Blue);
                 }
                 else
                 {

@@ -29,15 +29,15 @@ namespace Document_Import
 
             // Making the declaring type the owner lets the method call that type's non-public
             // constructors as well.
-            DynamicMethod dynamic = new DynamicMethod(string.Empty, typeof(object), new Type[0], target.DeclaringType);
-            ILGenerator il = dynamic.GetILGenerator();
+            DynamicMethod dynamicMethod = new DynamicMethod(string.Empty, typeof(object), Type.EmptyTypes, target.DeclaringType);
+            ILGenerator il = dynamicMethod.GetILGenerator();
             il.DeclareLocal(target.DeclaringType);
             il.Emit(OpCodes.Newobj, target);
             il.Emit(OpCodes.Stloc_0);
             il.Emit(OpCodes.Ldloc_0);
             il.Emit(OpCodes.Ret);
 
-            methodHandler = (MethodInvoker)dynamic.CreateDelegate(typeof(MethodInvoker));
+            methodHandler = (MethodInvoker)dynamicMethod.CreateDelegate(typeof(MethodInvoker));
         }
 
         public object CreateInstance()

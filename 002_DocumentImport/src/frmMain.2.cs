@@ -932,14 +932,14 @@ namespace Document_Import
                     return null;
                 }
 
-                var iBranch = DatabaseContext.ExecuteCommandScalar
+                var companyBranchID = DatabaseContext.ExecuteCommandScalar
                     ($@"SELECT cValue
                               FROM _etblSystem
                              WHERE cIdentity = 'CompanyBranchID' ");
                 // The branch context is only switched when the company's CompanyBranchID system
                 // value is "0". The flag makes sure the change is logged once, not once per
                 // document.
-                if (iBranch.ToString() == "0")
+                if (companyBranchID.ToString() == "0")
                 {
                     if (!blnChangingBranchContextShown)
                     {
@@ -960,7 +960,7 @@ namespace Document_Import
         {
             // An empty invNumber runs the unnumbered process; otherwise the number is passed
             // through. The strings both delegates return are discarded.
-            var actionIfOnHold = invNumber == string.Empty ? new Action(() => { process.Invoke(); }) : new Action(() => { processWithNumber.Invoke(invNumber); });
+            var processAction = invNumber == string.Empty ? new Action(() => { process.Invoke(); }) : new Action(() => { processWithNumber.Invoke(invNumber); });
 
             // Customer on hold is taken off hold while the document is processed
             if (customer.IsOnHold)
@@ -971,7 +971,7 @@ namespace Document_Import
 
                 try
                 {
-                    actionIfOnHold.Invoke();
+                    processAction.Invoke();
                 }
                 finally
                 {
@@ -984,7 +984,7 @@ namespace Document_Import
             }
             else
             {
-                actionIfOnHold.Invoke();
+                processAction.Invoke();
             }
         }
 

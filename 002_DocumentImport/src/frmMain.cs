@@ -692,7 +692,7 @@ namespace Document_Import
         {
             string columnValue = GetCellValue(e.RowHandle, "4");
             string transactionType = GetCellValue(e.RowHandle, "0");
-            bool forCurAcc = false;
+            bool blnForeignCurrencyAccount = false;
 
             // Types 0, 1, 4 and 6 (invoice, credit note, sales order, quote) are validated against
             // customers. All other types are validated against suppliers.
@@ -713,7 +713,7 @@ namespace Document_Import
                 }
                 // The flag may be read back as "1" or "True" depending on how the table was
                 // loaded.
-                forCurAcc = rows[0]["bForCurAcc"].ToString() == "1" || rows[0]["bForCurAcc"].ToString() == "True";
+                blnForeignCurrencyAccount = rows[0]["bForCurAcc"].ToString() == "1" || rows[0]["bForCurAcc"].ToString() == "True";
             }
             else
             {
@@ -730,12 +730,12 @@ namespace Document_Import
                     ErrorFunction("Invalid Supplier Code; ", e);
                     return;
                 }
-                forCurAcc = rows[0]["bForCurAcc"].ToString() == "1" || rows[0]["bForCurAcc"].ToString() == "True";
+                blnForeignCurrencyAccount = rows[0]["bForCurAcc"].ToString() == "1" || rows[0]["bForCurAcc"].ToString() == "True";
             }
 
             try
             {
-                if (forCurAcc)
+                if (blnForeignCurrencyAccount)
                 {
                     // Foreign-currency accounts need an exchange rate when the option is on,
                     // otherwise a foreign unit cost. Each is checked only in the event for its own
