@@ -160,7 +160,7 @@ namespace TalneZo.Tests
             OnDialog = f =>
             {
                 if (f.GetType().Name != "frmSelectCSVFile") return false;
-                Get<Button>(f, "cmbOK").PerformClick();
+                Get<Button>(f, "cmdOK").PerformClick();
                 return true;
             };
             Load(form, "bbiOpenFile");

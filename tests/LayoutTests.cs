@@ -21,7 +21,7 @@ namespace TalneZo.Tests
             Harness.OnDialog = f =>
             {
                 if (f.GetType().Name != "frmLayout") return false;
-                grid = Harness.Get<DataGridView>(f, "gridControl1");
+                grid = Harness.Get<DataGridView>(f, "gridLayout");
                 f.BeginInvoke(new Action(() =>
                 {
                     Harness.Click(f, "cmdExport");

@@ -62,7 +62,7 @@ namespace TalneZo.Tests
             bool layoutShown = false;
             Harness.OnDialog = f =>
             {
-                if (f.GetType().Name == "frmSelectCSVFile") Harness.Get<Button>(f, "cmbOK").PerformClick();
+                if (f.GetType().Name == "frmSelectCSVFile") Harness.Get<Button>(f, "cmdOK").PerformClick();
                 else if (f.GetType().Name == "frmLayout") { layoutShown = true; f.Close(); }
                 else return false;
                 return true;
@@ -131,7 +131,7 @@ namespace TalneZo.Tests
             var form = Harness.Start();
             using (var dialog = new Document_Import.frmSelectCSVFile(form, new ThymeTech.ConfigFile()))
             {
-                Harness.Get<RadioButton>(dialog, "rdgDateFormats_1").Checked = true;
+                Harness.Get<RadioButton>(dialog, "rdbCustomDateFormat").Checked = true;
                 Harness.Get<TextBox>(dialog, "txtCustomDateFormat").Text = "/";
                 Assert.StartsWith("Invalid", Harness.Get<Label>(dialog, "lblDateFormatPreview").Text);
             }

@@ -16,30 +16,30 @@ namespace Document_Import
 
         private void InitializeComponent()
         {
-            this.gridControl1 = new DataGridView();
+            this.gridLayout = new DataGridView();
             this.lblError = new Label();
             this.cmdOk = new Button();
             this.txtXML = new TextBox();
             this.cmdExport = new Button();
             this.cmdSample = new Button();
-            ((System.ComponentModel.ISupportInitialize)(this.gridControl1)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.gridLayout)).BeginInit();
             this.SuspendLayout();
             // 
-            // gridControl1
+            // gridLayout
             // 
-            this.gridControl1.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            this.gridControl1.AllowUserToAddRows = false;
-            this.gridControl1.AllowUserToDeleteRows = false;
-            this.gridControl1.AutoGenerateColumns = false;
-            this.gridControl1.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-            this.gridControl1.Location = new System.Drawing.Point(6, 41);
-            this.gridControl1.Name = "gridControl1";
-            this.gridControl1.ReadOnly = true;
-            this.gridControl1.RowHeadersVisible = false;
-            this.gridControl1.ScrollBars = ScrollBars.Both;
-            this.gridControl1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            this.gridControl1.Size = new System.Drawing.Size(1019, 564);
-            this.gridControl1.TabIndex = 0;
+            this.gridLayout.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            this.gridLayout.AllowUserToAddRows = false;
+            this.gridLayout.AllowUserToDeleteRows = false;
+            this.gridLayout.AutoGenerateColumns = false;
+            this.gridLayout.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.gridLayout.Location = new System.Drawing.Point(6, 41);
+            this.gridLayout.Name = "gridLayout";
+            this.gridLayout.ReadOnly = true;
+            this.gridLayout.RowHeadersVisible = false;
+            this.gridLayout.ScrollBars = ScrollBars.Both;
+            this.gridLayout.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            this.gridLayout.Size = new System.Drawing.Size(1019, 564);
+            this.gridLayout.TabIndex = 0;
             // 
             // lblError
             // 
@@ -103,17 +103,17 @@ namespace Document_Import
             this.Controls.Add(this.txtXML);
             this.Controls.Add(this.cmdOk);
             this.Controls.Add(this.lblError);
-            this.Controls.Add(this.gridControl1);
+            this.Controls.Add(this.gridLayout);
             this.Name = "frmLayout";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "File Layout Expected";
             this.Load += new System.EventHandler(this.frmLayout_Load);
-            ((System.ComponentModel.ISupportInitialize)(this.gridControl1)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.gridLayout)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
         }
 
-        private DataGridView gridControl1;
+        private DataGridView gridLayout;
         private Label lblError;
         private Button cmdOk;
         private TextBox txtXML;

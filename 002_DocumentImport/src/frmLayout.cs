@@ -123,7 +123,7 @@ namespace Document_Import
             AddField("61", "Evolution Agent    ", "Alpha Numeric (50)  ", "Optional                    ", "Evolution Agent Code for auto-generated order numbers                                                                        ");
             // This raises the grid above the other controls in z-order, so overlapping controls
             // cannot cover it.
-            gridControl1.BringToFront();
+            gridLayout.BringToFront();
         }
 
         private void frmLayout_Load(object sender, EventArgs e)
@@ -155,24 +155,24 @@ namespace Document_Import
             // Automatic column generation is off and the designer columns are cleared, so only the
             // five columns below appear. Each DataPropertyName must equal a DataTable column name,
             // or that column binds to nothing and shows empty.
-            gridControl1.AutoGenerateColumns = false;
-            gridControl1.Columns.Clear();
+            gridLayout.AutoGenerateColumns = false;
+            gridLayout.Columns.Clear();
 
-            gridControl1.Columns.Add(new DataGridViewTextBoxColumn { Name = "colNo", HeaderText = "No", DataPropertyName = "No", Width = 35, MinimumWidth = 35 });
+            gridLayout.Columns.Add(new DataGridViewTextBoxColumn { Name = "colNo", HeaderText = "No", DataPropertyName = "No", Width = 35, MinimumWidth = 35 });
             // The header reads "Column Name" while the bound data column is "Field Name". The
             // export copies HeaderText, so the spreadsheet shows "Column Name".
-            gridControl1.Columns.Add(new DataGridViewTextBoxColumn { Name = "colFieldName", HeaderText = "Column Name", DataPropertyName = "Field Name", Width = 150, DefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.WhiteSmoke, Font = new Font("Tahoma", 8.25f, FontStyle.Bold) } });
-            gridControl1.Columns.Add(new DataGridViewTextBoxColumn { Name = "colValuesExpected", HeaderText = "Values Expected", DataPropertyName = "Values Expected", Width = 140 });
-            gridControl1.Columns.Add(new DataGridViewTextBoxColumn { Name = "colRequired", HeaderText = "Required / Optional", DataPropertyName = "Required / Optional", Width = 140 });
-            gridControl1.Columns.Add(new DataGridViewTextBoxColumn { Name = "colDetails", HeaderText = "Details", DataPropertyName = "Details", Width = 800 });
+            gridLayout.Columns.Add(new DataGridViewTextBoxColumn { Name = "colFieldName", HeaderText = "Column Name", DataPropertyName = "Field Name", Width = 150, DefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.WhiteSmoke, Font = new Font("Tahoma", 8.25f, FontStyle.Bold) } });
+            gridLayout.Columns.Add(new DataGridViewTextBoxColumn { Name = "colValuesExpected", HeaderText = "Values Expected", DataPropertyName = "Values Expected", Width = 140 });
+            gridLayout.Columns.Add(new DataGridViewTextBoxColumn { Name = "colRequired", HeaderText = "Required / Optional", DataPropertyName = "Required / Optional", Width = 140 });
+            gridLayout.Columns.Add(new DataGridViewTextBoxColumn { Name = "colDetails", HeaderText = "Details", DataPropertyName = "Details", Width = 800 });
 
-            gridControl1.DataSource = dtLayout;
+            gridLayout.DataSource = dtLayout;
 
             // DoubleBuffered is a protected property of DataGridView, so it can only be switched
             // on through reflection with NonPublic binding. It reduces repainting flicker when the
             // wide, 61-row grid is scrolled. If the property name is mistyped, InvokeMember throws
             // at load time.
-            typeof(DataGridView).InvokeMember("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.SetProperty, null, gridControl1, new object[] { true });
+            typeof(DataGridView).InvokeMember("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.SetProperty, null, gridLayout, new object[] { true });
         }
 
         private void cmdExport_Click(object sender, EventArgs e)
@@ -187,15 +187,15 @@ namespace Document_Import
                     var ws = wb.Worksheets.Add("Layout");
                     // Spreadsheet cells are 1-based and row 1 holds the headers. Grid column c
                     // therefore goes to sheet column c + 1.
-                    for (int c = 0; c < gridControl1.Columns.Count; c++)
-                        ws.Cell(1, c + 1).Value = gridControl1.Columns[c].HeaderText;
+                    for (int c = 0; c < gridLayout.Columns.Count; c++)
+                        ws.Cell(1, c + 1).Value = gridLayout.Columns[c].HeaderText;
 
                     // Grid row r goes to sheet row r + 2. With all 61 rows, the data fills sheet
                     // rows 2 to 62. FormattedValue copies the text exactly as the grid displays
                     // it, and a null value becomes an empty cell.
-                    for (int r = 0; r < gridControl1.Rows.Count; r++)
-                        for (int c = 0; c < gridControl1.Columns.Count; c++)
-                            ws.Cell(r + 2, c + 1).Value = gridControl1.Rows[r].Cells[c].FormattedValue?.ToString() ?? "";
+                    for (int r = 0; r < gridLayout.Rows.Count; r++)
+                        for (int c = 0; c < gridLayout.Columns.Count; c++)
+                            ws.Cell(r + 2, c + 1).Value = gridLayout.Rows[r].Cells[c].FormattedValue?.ToString() ?? "";
 
                     // If the target file is open in another program, saving fails. The exception
                     // is caught below and reported as a message, and no file is written.

@@ -28,56 +28,56 @@ namespace Document_Import
         /// </summary>
         private void InitializeComponent()
         {
-            this.groupControl1 = new System.Windows.Forms.GroupBox();
+            this.grpImportFile = new System.Windows.Forms.GroupBox();
             this.cmbFromWarehouseCode = new System.Windows.Forms.ComboBox();
-            this.labelControl3 = new System.Windows.Forms.Label();
-            this.labelControl1 = new System.Windows.Forms.Label();
+            this.lblFromWarehouseCode = new System.Windows.Forms.Label();
+            this.lblFileName = new System.Windows.Forms.Label();
             this.txtFileName = new System.Windows.Forms.TextBox();
             this.btnBrowseFile = new System.Windows.Forms.Button();
-            this.groupControl2 = new System.Windows.Forms.GroupBox();
-            this.labelControl2 = new System.Windows.Forms.Label();
+            this.grpDelimiters = new System.Windows.Forms.GroupBox();
+            this.lblFieldDelimiter = new System.Windows.Forms.Label();
             this.cmbFieldDelimiter = new System.Windows.Forms.ComboBox();
-            this.groupControl3 = new System.Windows.Forms.GroupBox();
+            this.grpDateFormat = new System.Windows.Forms.GroupBox();
             this.lblDateFormatPreview = new System.Windows.Forms.Label();
             this.txtCustomDateFormat = new System.Windows.Forms.TextBox();
-            this.rdgDateFormats_0 = new System.Windows.Forms.RadioButton();
-            this.rdgDateFormats_1 = new System.Windows.Forms.RadioButton();
-            this.groupControl5 = new System.Windows.Forms.GroupBox();
+            this.rdbDefaultDateFormat = new System.Windows.Forms.RadioButton();
+            this.rdbCustomDateFormat = new System.Windows.Forms.RadioButton();
+            this.grpAutoCreate = new System.Windows.Forms.GroupBox();
             this.chkAutoCreateMissingProjectCodes = new System.Windows.Forms.CheckBox();
             this.chkCashCustomer = new System.Windows.Forms.CheckBox();
-            this.rgServiceItem_0 = new System.Windows.Forms.RadioButton();
-            this.rgServiceItem_1 = new System.Windows.Forms.RadioButton();
+            this.rdbCreateServiceItems = new System.Windows.Forms.RadioButton();
+            this.rdbAllowNegativeStock = new System.Windows.Forms.RadioButton();
             this.chkAutoCreateSalesRep = new System.Windows.Forms.CheckBox();
             this.chkAutoCreateMissingCustomersAndInventoryItems = new System.Windows.Forms.CheckBox();
-            this.groupControl4 = new System.Windows.Forms.GroupBox();
+            this.grpForeignCurrency = new System.Windows.Forms.GroupBox();
             this.rdbUseForeignUnitCost = new System.Windows.Forms.RadioButton();
             this.rdbUseExchangeRate = new System.Windows.Forms.RadioButton();
-            this.cmbOK = new System.Windows.Forms.Button();
-            this.cmbCancel = new System.Windows.Forms.Button();
-            this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
-            this.groupControl6 = new System.Windows.Forms.GroupBox();
+            this.cmdOK = new System.Windows.Forms.Button();
+            this.cmdCancel = new System.Windows.Forms.Button();
+            this.openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            this.grpFileOptions = new System.Windows.Forms.GroupBox();
             this.chkProcessSupplierDocuments = new System.Windows.Forms.CheckBox();
             this.chkHeaderRecord = new System.Windows.Forms.CheckBox();
-            this.groupControl1.SuspendLayout();
-            this.groupControl2.SuspendLayout();
-            this.groupControl3.SuspendLayout();
-            this.groupControl4.SuspendLayout();
-            this.groupControl5.SuspendLayout();
-            this.groupControl6.SuspendLayout();
+            this.grpImportFile.SuspendLayout();
+            this.grpDelimiters.SuspendLayout();
+            this.grpDateFormat.SuspendLayout();
+            this.grpForeignCurrency.SuspendLayout();
+            this.grpAutoCreate.SuspendLayout();
+            this.grpFileOptions.SuspendLayout();
             this.SuspendLayout();
             // 
-            // groupControl1
+            // grpImportFile
             // 
-            this.groupControl1.Controls.Add(this.cmbFromWarehouseCode);
-            this.groupControl1.Controls.Add(this.labelControl3);
-            this.groupControl1.Controls.Add(this.labelControl1);
-            this.groupControl1.Controls.Add(this.txtFileName);
-            this.groupControl1.Controls.Add(this.btnBrowseFile);
-            this.groupControl1.Location = new System.Drawing.Point(9, 6);
-            this.groupControl1.Name = "groupControl1";
-            this.groupControl1.Size = new System.Drawing.Size(410, 152);
-            this.groupControl1.TabIndex = 0;
-            this.groupControl1.Text = "Import File From";
+            this.grpImportFile.Controls.Add(this.cmbFromWarehouseCode);
+            this.grpImportFile.Controls.Add(this.lblFromWarehouseCode);
+            this.grpImportFile.Controls.Add(this.lblFileName);
+            this.grpImportFile.Controls.Add(this.txtFileName);
+            this.grpImportFile.Controls.Add(this.btnBrowseFile);
+            this.grpImportFile.Location = new System.Drawing.Point(9, 6);
+            this.grpImportFile.Name = "grpImportFile";
+            this.grpImportFile.Size = new System.Drawing.Size(410, 152);
+            this.grpImportFile.TabIndex = 0;
+            this.grpImportFile.Text = "Import File From";
             // 
             // cmbFromWarehouseCode
             // 
@@ -86,24 +86,24 @@ namespace Document_Import
             this.cmbFromWarehouseCode.Name = "cmbFromWarehouseCode";
             this.cmbFromWarehouseCode.Size = new System.Drawing.Size(277, 21);
             this.cmbFromWarehouseCode.TabIndex = 5;
-            this.cmbFromWarehouseCode.TextChanged += new System.EventHandler(this.cmbFromWarehouseCode_EditValueChanged);
+            this.cmbFromWarehouseCode.TextChanged += new System.EventHandler(this.cmbFromWarehouseCode_TextChanged);
             // 
-            // labelControl3
+            // lblFromWarehouseCode
             // 
-            this.labelControl3.AutoSize = true;
-            this.labelControl3.Enabled = false;
-            this.labelControl3.Location = new System.Drawing.Point(10, 56);
-            this.labelControl3.Name = "labelControl3";
-            this.labelControl3.TabIndex = 4;
-            this.labelControl3.Text = "From Warehouse Code";
+            this.lblFromWarehouseCode.AutoSize = true;
+            this.lblFromWarehouseCode.Enabled = false;
+            this.lblFromWarehouseCode.Location = new System.Drawing.Point(10, 56);
+            this.lblFromWarehouseCode.Name = "lblFromWarehouseCode";
+            this.lblFromWarehouseCode.TabIndex = 4;
+            this.lblFromWarehouseCode.Text = "From Warehouse Code";
             // 
-            // labelControl1
+            // lblFileName
             // 
-            this.labelControl1.AutoSize = true;
-            this.labelControl1.Location = new System.Drawing.Point(10, 86);
-            this.labelControl1.Name = "labelControl1";
-            this.labelControl1.TabIndex = 1;
-            this.labelControl1.Text = "File Name";
+            this.lblFileName.AutoSize = true;
+            this.lblFileName.Location = new System.Drawing.Point(10, 86);
+            this.lblFileName.Name = "lblFileName";
+            this.lblFileName.TabIndex = 1;
+            this.lblFileName.Text = "File Name";
             // 
             // txtFileName
             // 
@@ -121,25 +121,25 @@ namespace Document_Import
             this.btnBrowseFile.TabIndex = 2;
             this.btnBrowseFile.Text = "...";
             this.btnBrowseFile.UseVisualStyleBackColor = true;
-            this.btnBrowseFile.Click += new System.EventHandler(this.txtFileName_ButtonClick);
+            this.btnBrowseFile.Click += new System.EventHandler(this.btnBrowseFile_Click);
             // 
-            // groupControl2
+            // grpDelimiters
             // 
-            this.groupControl2.Controls.Add(this.labelControl2);
-            this.groupControl2.Controls.Add(this.cmbFieldDelimiter);
-            this.groupControl2.Location = new System.Drawing.Point(9, 164);
-            this.groupControl2.Name = "groupControl2";
-            this.groupControl2.Size = new System.Drawing.Size(410, 48);
-            this.groupControl2.TabIndex = 3;
-            this.groupControl2.Text = "Delimiters";
+            this.grpDelimiters.Controls.Add(this.lblFieldDelimiter);
+            this.grpDelimiters.Controls.Add(this.cmbFieldDelimiter);
+            this.grpDelimiters.Location = new System.Drawing.Point(9, 164);
+            this.grpDelimiters.Name = "grpDelimiters";
+            this.grpDelimiters.Size = new System.Drawing.Size(410, 48);
+            this.grpDelimiters.TabIndex = 3;
+            this.grpDelimiters.Text = "Delimiters";
             // 
-            // labelControl2
+            // lblFieldDelimiter
             // 
-            this.labelControl2.AutoSize = true;
-            this.labelControl2.Location = new System.Drawing.Point(10, 22);
-            this.labelControl2.Name = "labelControl2";
-            this.labelControl2.TabIndex = 3;
-            this.labelControl2.Text = "Field Delimiter";
+            this.lblFieldDelimiter.AutoSize = true;
+            this.lblFieldDelimiter.Location = new System.Drawing.Point(10, 22);
+            this.lblFieldDelimiter.Name = "lblFieldDelimiter";
+            this.lblFieldDelimiter.TabIndex = 3;
+            this.lblFieldDelimiter.Text = "Field Delimiter";
             // 
             // cmbFieldDelimiter
             // 
@@ -154,39 +154,39 @@ namespace Document_Import
             this.cmbFieldDelimiter.TabIndex = 4;
             this.cmbFieldDelimiter.Text = ",";
             // 
-            // groupControl3
+            // grpDateFormat
             // 
-            this.groupControl3.Controls.Add(this.lblDateFormatPreview);
-            this.groupControl3.Controls.Add(this.txtCustomDateFormat);
-            this.groupControl3.Controls.Add(this.rdgDateFormats_0);
-            this.groupControl3.Controls.Add(this.rdgDateFormats_1);
-            this.groupControl3.Location = new System.Drawing.Point(9, 219);
-            this.groupControl3.Name = "groupControl3";
-            this.groupControl3.Size = new System.Drawing.Size(410, 72);
-            this.groupControl3.TabIndex = 6;
-            this.groupControl3.Text = "Date Format";
+            this.grpDateFormat.Controls.Add(this.lblDateFormatPreview);
+            this.grpDateFormat.Controls.Add(this.txtCustomDateFormat);
+            this.grpDateFormat.Controls.Add(this.rdbDefaultDateFormat);
+            this.grpDateFormat.Controls.Add(this.rdbCustomDateFormat);
+            this.grpDateFormat.Location = new System.Drawing.Point(9, 219);
+            this.grpDateFormat.Name = "grpDateFormat";
+            this.grpDateFormat.Size = new System.Drawing.Size(410, 72);
+            this.grpDateFormat.TabIndex = 6;
+            this.grpDateFormat.Text = "Date Format";
             // 
-            // rdgDateFormats_0
+            // rdbDefaultDateFormat
             // 
-            this.rdgDateFormats_0.AutoSize = true;
-            this.rdgDateFormats_0.Location = new System.Drawing.Point(6, 21);
-            this.rdgDateFormats_0.Name = "rdgDateFormats_0";
-            this.rdgDateFormats_0.Size = new System.Drawing.Size(105, 17);
-            this.rdgDateFormats_0.TabIndex = 0;
-            this.rdgDateFormats_0.Text = "Default Format";
-            this.rdgDateFormats_0.UseVisualStyleBackColor = true;
-            this.rdgDateFormats_0.CheckedChanged += new System.EventHandler(this.radioGroup1_SelectedIndexChanged);
+            this.rdbDefaultDateFormat.AutoSize = true;
+            this.rdbDefaultDateFormat.Location = new System.Drawing.Point(6, 21);
+            this.rdbDefaultDateFormat.Name = "rdbDefaultDateFormat";
+            this.rdbDefaultDateFormat.Size = new System.Drawing.Size(105, 17);
+            this.rdbDefaultDateFormat.TabIndex = 0;
+            this.rdbDefaultDateFormat.Text = "Default Format";
+            this.rdbDefaultDateFormat.UseVisualStyleBackColor = true;
+            this.rdbDefaultDateFormat.CheckedChanged += new System.EventHandler(this.rdbDateFormat_CheckedChanged);
             // 
-            // rdgDateFormats_1
+            // rdbCustomDateFormat
             // 
-            this.rdgDateFormats_1.AutoSize = true;
-            this.rdgDateFormats_1.Location = new System.Drawing.Point(120, 21);
-            this.rdgDateFormats_1.Name = "rdgDateFormats_1";
-            this.rdgDateFormats_1.Size = new System.Drawing.Size(100, 17);
-            this.rdgDateFormats_1.TabIndex = 1;
-            this.rdgDateFormats_1.Text = "Custom Format";
-            this.rdgDateFormats_1.UseVisualStyleBackColor = true;
-            this.rdgDateFormats_1.CheckedChanged += new System.EventHandler(this.radioGroup1_SelectedIndexChanged);
+            this.rdbCustomDateFormat.AutoSize = true;
+            this.rdbCustomDateFormat.Location = new System.Drawing.Point(120, 21);
+            this.rdbCustomDateFormat.Name = "rdbCustomDateFormat";
+            this.rdbCustomDateFormat.Size = new System.Drawing.Size(100, 17);
+            this.rdbCustomDateFormat.TabIndex = 1;
+            this.rdbCustomDateFormat.Text = "Custom Format";
+            this.rdbCustomDateFormat.UseVisualStyleBackColor = true;
+            this.rdbCustomDateFormat.CheckedChanged += new System.EventHandler(this.rdbDateFormat_CheckedChanged);
             // 
             // txtCustomDateFormat
             // 
@@ -196,7 +196,7 @@ namespace Document_Import
             this.txtCustomDateFormat.Size = new System.Drawing.Size(95, 21);
             this.txtCustomDateFormat.TabIndex = 8;
             this.txtCustomDateFormat.Text = "dd/MM/yyyy";
-            this.txtCustomDateFormat.TextChanged += new System.EventHandler(this.txtCustomDateFormat_EditValueChanged);
+            this.txtCustomDateFormat.TextChanged += new System.EventHandler(this.txtCustomDateFormat_TextChanged);
             // 
             // lblDateFormatPreview
             // 
@@ -207,18 +207,18 @@ namespace Document_Import
             this.lblDateFormatPreview.TabIndex = 9;
             this.lblDateFormatPreview.Text = "Preview: 29/07/2026 (day / month / year)";
             // 
-            // groupControl5
+            // grpAutoCreate
             // 
-            this.groupControl5.Controls.Add(this.chkAutoCreateMissingProjectCodes);
-            this.groupControl5.Controls.Add(this.chkCashCustomer);
-            this.groupControl5.Controls.Add(this.rgServiceItem_0);
-            this.groupControl5.Controls.Add(this.rgServiceItem_1);
-            this.groupControl5.Controls.Add(this.chkAutoCreateSalesRep);
-            this.groupControl5.Controls.Add(this.chkAutoCreateMissingCustomersAndInventoryItems);
-            this.groupControl5.Location = new System.Drawing.Point(425, 6);
-            this.groupControl5.Name = "groupControl5";
-            this.groupControl5.Size = new System.Drawing.Size(410, 152);
-            this.groupControl5.TabIndex = 8;
+            this.grpAutoCreate.Controls.Add(this.chkAutoCreateMissingProjectCodes);
+            this.grpAutoCreate.Controls.Add(this.chkCashCustomer);
+            this.grpAutoCreate.Controls.Add(this.rdbCreateServiceItems);
+            this.grpAutoCreate.Controls.Add(this.rdbAllowNegativeStock);
+            this.grpAutoCreate.Controls.Add(this.chkAutoCreateSalesRep);
+            this.grpAutoCreate.Controls.Add(this.chkAutoCreateMissingCustomersAndInventoryItems);
+            this.grpAutoCreate.Location = new System.Drawing.Point(425, 6);
+            this.grpAutoCreate.Name = "grpAutoCreate";
+            this.grpAutoCreate.Size = new System.Drawing.Size(410, 152);
+            this.grpAutoCreate.TabIndex = 8;
             // 
             // chkAutoCreateMissingCustomersAndInventoryItems
             // 
@@ -230,27 +230,27 @@ namespace Document_Import
             this.chkAutoCreateMissingCustomersAndInventoryItems.UseVisualStyleBackColor = true;
             this.chkAutoCreateMissingCustomersAndInventoryItems.CheckedChanged += new System.EventHandler(this.chkAutoCreateMissingCustomersAndInventoryItems_CheckedChanged);
             // 
-            // rgServiceItem_0
+            // rdbCreateServiceItems
             // 
-            this.rgServiceItem_0.AutoSize = true;
-            this.rgServiceItem_0.Location = new System.Drawing.Point(6, 42);
-            this.rgServiceItem_0.Name = "rgServiceItem_0";
-            this.rgServiceItem_0.Size = new System.Drawing.Size(200, 17);
-            this.rgServiceItem_0.TabIndex = 7;
-            this.rgServiceItem_0.Text = "Create new items as service Item";
-            this.rgServiceItem_0.UseVisualStyleBackColor = true;
-            this.rgServiceItem_0.CheckedChanged += new System.EventHandler(this.rgServiceItem_SelectedIndexChanged);
+            this.rdbCreateServiceItems.AutoSize = true;
+            this.rdbCreateServiceItems.Location = new System.Drawing.Point(6, 42);
+            this.rdbCreateServiceItems.Name = "rdbCreateServiceItems";
+            this.rdbCreateServiceItems.Size = new System.Drawing.Size(200, 17);
+            this.rdbCreateServiceItems.TabIndex = 7;
+            this.rdbCreateServiceItems.Text = "Create new items as service Item";
+            this.rdbCreateServiceItems.UseVisualStyleBackColor = true;
+            this.rdbCreateServiceItems.CheckedChanged += new System.EventHandler(this.rdbServiceItem_CheckedChanged);
             // 
-            // rgServiceItem_1
+            // rdbAllowNegativeStock
             // 
-            this.rgServiceItem_1.AutoSize = true;
-            this.rgServiceItem_1.Location = new System.Drawing.Point(215, 42);
-            this.rgServiceItem_1.Name = "rgServiceItem_1";
-            this.rgServiceItem_1.Size = new System.Drawing.Size(145, 17);
-            this.rgServiceItem_1.TabIndex = 8;
-            this.rgServiceItem_1.Text = "Allow Negative Stock";
-            this.rgServiceItem_1.UseVisualStyleBackColor = true;
-            this.rgServiceItem_1.CheckedChanged += new System.EventHandler(this.rgServiceItem_SelectedIndexChanged);
+            this.rdbAllowNegativeStock.AutoSize = true;
+            this.rdbAllowNegativeStock.Location = new System.Drawing.Point(215, 42);
+            this.rdbAllowNegativeStock.Name = "rdbAllowNegativeStock";
+            this.rdbAllowNegativeStock.Size = new System.Drawing.Size(145, 17);
+            this.rdbAllowNegativeStock.TabIndex = 8;
+            this.rdbAllowNegativeStock.Text = "Allow Negative Stock";
+            this.rdbAllowNegativeStock.UseVisualStyleBackColor = true;
+            this.rdbAllowNegativeStock.CheckedChanged += new System.EventHandler(this.rdbServiceItem_CheckedChanged);
             // 
             // chkCashCustomer
             // 
@@ -282,15 +282,15 @@ namespace Document_Import
             this.chkAutoCreateMissingProjectCodes.UseVisualStyleBackColor = true;
             this.chkAutoCreateMissingProjectCodes.CheckedChanged += new System.EventHandler(this.chkAutoCreateMissingProjectCodes_CheckedChanged);
             // 
-            // groupControl4
+            // grpForeignCurrency
             // 
-            this.groupControl4.Controls.Add(this.rdbUseForeignUnitCost);
-            this.groupControl4.Controls.Add(this.rdbUseExchangeRate);
-            this.groupControl4.Location = new System.Drawing.Point(9, 293);
-            this.groupControl4.Name = "groupControl4";
-            this.groupControl4.Size = new System.Drawing.Size(410, 68);
-            this.groupControl4.TabIndex = 7;
-            this.groupControl4.Text = "Foreign Currency Calculations";
+            this.grpForeignCurrency.Controls.Add(this.rdbUseForeignUnitCost);
+            this.grpForeignCurrency.Controls.Add(this.rdbUseExchangeRate);
+            this.grpForeignCurrency.Location = new System.Drawing.Point(9, 293);
+            this.grpForeignCurrency.Name = "grpForeignCurrency";
+            this.grpForeignCurrency.Size = new System.Drawing.Size(410, 68);
+            this.grpForeignCurrency.TabIndex = 7;
+            this.grpForeignCurrency.Text = "Foreign Currency Calculations";
             // 
             // rdbUseForeignUnitCost
             // 
@@ -316,39 +316,39 @@ namespace Document_Import
             this.rdbUseExchangeRate.UseVisualStyleBackColor = true;
             this.rdbUseExchangeRate.CheckedChanged += new System.EventHandler(this.rdbUseExchangeRate_CheckedChanged);
             // 
-            // cmbOK
+            // cmdOK
             // 
-            this.cmbOK.Enabled = false;
-            this.cmbOK.Location = new System.Drawing.Point(656, 367);
-            this.cmbOK.Name = "cmbOK";
-            this.cmbOK.Size = new System.Drawing.Size(75, 25);
-            this.cmbOK.TabIndex = 8;
-            this.cmbOK.Text = "OK";
-            this.cmbOK.UseVisualStyleBackColor = true;
-            this.cmbOK.Click += new System.EventHandler(this.cmbOK_Click);
+            this.cmdOK.Enabled = false;
+            this.cmdOK.Location = new System.Drawing.Point(656, 367);
+            this.cmdOK.Name = "cmdOK";
+            this.cmdOK.Size = new System.Drawing.Size(75, 25);
+            this.cmdOK.TabIndex = 8;
+            this.cmdOK.Text = "OK";
+            this.cmdOK.UseVisualStyleBackColor = true;
+            this.cmdOK.Click += new System.EventHandler(this.cmdOK_Click);
             // 
-            // cmbCancel
+            // cmdCancel
             // 
-            this.cmbCancel.Location = new System.Drawing.Point(740, 367);
-            this.cmbCancel.Name = "cmbCancel";
-            this.cmbCancel.Size = new System.Drawing.Size(76, 25);
-            this.cmbCancel.TabIndex = 9;
-            this.cmbCancel.Text = "Cancel";
-            this.cmbCancel.UseVisualStyleBackColor = true;
-            this.cmbCancel.Click += new System.EventHandler(this.cmbCancel_Click);
+            this.cmdCancel.Location = new System.Drawing.Point(740, 367);
+            this.cmdCancel.Name = "cmdCancel";
+            this.cmdCancel.Size = new System.Drawing.Size(76, 25);
+            this.cmdCancel.TabIndex = 9;
+            this.cmdCancel.Text = "Cancel";
+            this.cmdCancel.UseVisualStyleBackColor = true;
+            this.cmdCancel.Click += new System.EventHandler(this.cmdCancel_Click);
             // 
-            // openFileDialog1
+            // openFileDialog
             // 
-            this.openFileDialog1.FileName = "openFileDialog1";
+            this.openFileDialog.FileName = "openFileDialog1";
             // 
-            // groupControl6
+            // grpFileOptions
             // 
-            this.groupControl6.Controls.Add(this.chkProcessSupplierDocuments);
-            this.groupControl6.Controls.Add(this.chkHeaderRecord);
-            this.groupControl6.Location = new System.Drawing.Point(425, 164);
-            this.groupControl6.Name = "groupControl6";
-            this.groupControl6.Size = new System.Drawing.Size(410, 176);
-            this.groupControl6.TabIndex = 10;
+            this.grpFileOptions.Controls.Add(this.chkProcessSupplierDocuments);
+            this.grpFileOptions.Controls.Add(this.chkHeaderRecord);
+            this.grpFileOptions.Location = new System.Drawing.Point(425, 164);
+            this.grpFileOptions.Name = "grpFileOptions";
+            this.grpFileOptions.Size = new System.Drawing.Size(410, 176);
+            this.grpFileOptions.TabIndex = 10;
             // 
             // chkHeaderRecord
             // 
@@ -372,70 +372,70 @@ namespace Document_Import
             // 
             // frmSelectCSVFile
             // 
-            this.AcceptButton = this.cmbOK;
+            this.AcceptButton = this.cmdOK;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(845, 403);
-            this.Controls.Add(this.groupControl6);
-            this.Controls.Add(this.groupControl2);
-            this.Controls.Add(this.cmbCancel);
-            this.Controls.Add(this.groupControl5);
-            this.Controls.Add(this.groupControl4);
-            this.Controls.Add(this.cmbOK);
-            this.Controls.Add(this.groupControl3);
-            this.Controls.Add(this.groupControl1);
+            this.Controls.Add(this.grpFileOptions);
+            this.Controls.Add(this.grpDelimiters);
+            this.Controls.Add(this.cmdCancel);
+            this.Controls.Add(this.grpAutoCreate);
+            this.Controls.Add(this.grpForeignCurrency);
+            this.Controls.Add(this.cmdOK);
+            this.Controls.Add(this.grpDateFormat);
+            this.Controls.Add(this.grpImportFile);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "frmSelectCSVFile";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Select a CSV file to open";
             this.Load += new System.EventHandler(this.frmSelectCSVFile_Load);
-            this.groupControl1.ResumeLayout(false);
-            this.groupControl1.PerformLayout();
-            this.groupControl2.ResumeLayout(false);
-            this.groupControl2.PerformLayout();
-            this.groupControl3.ResumeLayout(false);
-            this.groupControl3.PerformLayout();
-            this.groupControl4.ResumeLayout(false);
-            this.groupControl4.PerformLayout();
-            this.groupControl5.ResumeLayout(false);
-            this.groupControl5.PerformLayout();
-            this.groupControl6.ResumeLayout(false);
-            this.groupControl6.PerformLayout();
+            this.grpImportFile.ResumeLayout(false);
+            this.grpImportFile.PerformLayout();
+            this.grpDelimiters.ResumeLayout(false);
+            this.grpDelimiters.PerformLayout();
+            this.grpDateFormat.ResumeLayout(false);
+            this.grpDateFormat.PerformLayout();
+            this.grpForeignCurrency.ResumeLayout(false);
+            this.grpForeignCurrency.PerformLayout();
+            this.grpAutoCreate.ResumeLayout(false);
+            this.grpAutoCreate.PerformLayout();
+            this.grpFileOptions.ResumeLayout(false);
+            this.grpFileOptions.PerformLayout();
             this.ResumeLayout(false);
 
         }
 
         #endregion
 
-        private System.Windows.Forms.GroupBox groupControl1;
-        private System.Windows.Forms.Label labelControl1;
+        private System.Windows.Forms.GroupBox grpImportFile;
+        private System.Windows.Forms.Label lblFileName;
         private System.Windows.Forms.TextBox txtFileName;
         private System.Windows.Forms.Button btnBrowseFile;
-        private System.Windows.Forms.GroupBox groupControl2;
-        private System.Windows.Forms.Label labelControl2;
+        private System.Windows.Forms.GroupBox grpDelimiters;
+        private System.Windows.Forms.Label lblFieldDelimiter;
         private System.Windows.Forms.ComboBox cmbFieldDelimiter;
-        private System.Windows.Forms.GroupBox groupControl3;
+        private System.Windows.Forms.GroupBox grpDateFormat;
         private System.Windows.Forms.Label lblDateFormatPreview;
         private System.Windows.Forms.TextBox txtCustomDateFormat;
-        private System.Windows.Forms.RadioButton rdgDateFormats_0;
-        private System.Windows.Forms.RadioButton rdgDateFormats_1;
-        private System.Windows.Forms.GroupBox groupControl5;
+        private System.Windows.Forms.RadioButton rdbDefaultDateFormat;
+        private System.Windows.Forms.RadioButton rdbCustomDateFormat;
+        private System.Windows.Forms.GroupBox grpAutoCreate;
         private System.Windows.Forms.CheckBox chkAutoCreateMissingProjectCodes;
         private System.Windows.Forms.CheckBox chkCashCustomer;
-        private System.Windows.Forms.RadioButton rgServiceItem_0;
-        private System.Windows.Forms.RadioButton rgServiceItem_1;
+        private System.Windows.Forms.RadioButton rdbCreateServiceItems;
+        private System.Windows.Forms.RadioButton rdbAllowNegativeStock;
         private System.Windows.Forms.CheckBox chkAutoCreateSalesRep;
         private System.Windows.Forms.CheckBox chkAutoCreateMissingCustomersAndInventoryItems;
-        private System.Windows.Forms.GroupBox groupControl4;
+        private System.Windows.Forms.GroupBox grpForeignCurrency;
         private System.Windows.Forms.RadioButton rdbUseForeignUnitCost;
         private System.Windows.Forms.RadioButton rdbUseExchangeRate;
-        private System.Windows.Forms.Button cmbOK;
-        private System.Windows.Forms.Button cmbCancel;
-        private System.Windows.Forms.OpenFileDialog openFileDialog1;
+        private System.Windows.Forms.Button cmdOK;
+        private System.Windows.Forms.Button cmdCancel;
+        private System.Windows.Forms.OpenFileDialog openFileDialog;
         private System.Windows.Forms.ComboBox cmbFromWarehouseCode;
-        private System.Windows.Forms.Label labelControl3;
-        private System.Windows.Forms.GroupBox groupControl6;
+        private System.Windows.Forms.Label lblFromWarehouseCode;
+        private System.Windows.Forms.GroupBox grpFileOptions;
         private System.Windows.Forms.CheckBox chkProcessSupplierDocuments;
         private System.Windows.Forms.CheckBox chkHeaderRecord;
     }

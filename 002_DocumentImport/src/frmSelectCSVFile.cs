@@ -12,18 +12,18 @@ namespace Document_Import
     public partial class frmSelectCSVFile : Form
     {
         #region Global Variables
-        private readonly frmMain f;
+        private readonly frmMain mainForm;
         private readonly ConfigFile configFile;
         #endregion
 
         #region Constructors
         /// <summary>
         /// Every option writes to the "Open File" section of configFile as soon as it changes, so
-        /// Cancel keeps those choices. Only OK passes the file, header flag and warehouse to f.
+        /// Cancel keeps those choices. Only OK passes the file, header flag and warehouse to mainForm.
         /// </summary>
-        public frmSelectCSVFile(frmMain f, ConfigFile config)
+        public frmSelectCSVFile(frmMain mainForm, ConfigFile config)
         {
-            this.f = f;
+            this.mainForm = mainForm;
             configFile = config;
             InitializeComponent();
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
@@ -53,7 +53,7 @@ namespace Document_Import
                 chkHeaderRecord.Checked = true;
             }
             else
-                chkHeaderRecord.Checked = headings == "true" ? true : false;
+                chkHeaderRecord.Checked = headings == "true";
 
             String createMissing = configFile.ReadValue("Open File", "Create Missing");
             if (createMissing.Trim() == string.Empty)
@@ -62,7 +62,7 @@ namespace Document_Import
                 chkAutoCreateMissingCustomersAndInventoryItems.Checked = false;
             }
             else
-                chkAutoCreateMissingCustomersAndInventoryItems.Checked = createMissing == "true" ? true : false;
+                chkAutoCreateMissingCustomersAndInventoryItems.Checked = createMissing == "true";
 
             String createProjectCodes = configFile.ReadValue("Open File", "Create Project Codes");
             if (createProjectCodes == string.Empty)
@@ -71,7 +71,7 @@ namespace Document_Import
                 chkAutoCreateMissingProjectCodes.Checked = false;
             }
             else
-                chkAutoCreateMissingProjectCodes.Checked = createProjectCodes == "true" ? true : false;
+                chkAutoCreateMissingProjectCodes.Checked = createProjectCodes == "true";
 
             // Setting Checked to the value it already holds raises no CheckedChanged, so the
             // handler is called here to set chkCashCustomer.Enabled from the loaded state.
@@ -84,7 +84,7 @@ namespace Document_Import
                 chkAutoCreateSalesRep.Checked = false;
             }
             else
-                chkAutoCreateSalesRep.Checked = createSalesRep == "true" ? true : false;
+                chkAutoCreateSalesRep.Checked = createSalesRep == "true";
 
             String cashCustomer = configFile.ReadValue("Open File", "Cash Customer");
             if (cashCustomer.Trim() == string.Empty)
@@ -93,20 +93,20 @@ namespace Document_Import
                 chkCashCustomer.Checked = true;
             }
             else
-                chkCashCustomer.Checked = cashCustomer == "true" ? true : false;
+                chkCashCustomer.Checked = cashCustomer == "true";
 
             // Any failure reading or converting the value falls back to the first option.
             try
             {
                 Int32 serviceItem = configFile.ReadValue<Int32>("Open File", "Service Item");
 
-                rgServiceItem_0.Checked = serviceItem == 0;
-                rgServiceItem_1.Checked = serviceItem != 0;
+                rdbCreateServiceItems.Checked = serviceItem == 0;
+                rdbAllowNegativeStock.Checked = serviceItem != 0;
             }
             catch
             {
-                rgServiceItem_0.Checked = true;
-                rgServiceItem_1.Checked = false;
+                rdbCreateServiceItems.Checked = true;
+                rdbAllowNegativeStock.Checked = false;
             }
 
             string rateCalculation = configFile.ReadValue("Open File", "Use Exchange Rate");
@@ -126,17 +126,17 @@ namespace Document_Import
             // An empty value or exactly "dd/MM/yyyy" selects the default option. Any other saved
             // string is shown as a custom format.
             if (configFile.ReadValue("Open File", "Date Format") == "" || configFile.ReadValue("Open File", "Date Format") == "dd/MM/yyyy")
-                rdgDateFormats_0.Checked = true;
+                rdbDefaultDateFormat.Checked = true;
             else
             {
-                rdgDateFormats_1.Checked = true;
+                rdbCustomDateFormat.Checked = true;
                 txtCustomDateFormat.Text = configFile.ReadValue("Open File", "Date Format");
             }
             // These run after the date settings are loaded so the enabled state and preview match
             // them. With the default option selected, the first call resets the text to dd/MM/yyyy
             // and the second returns early.
-            radioGroup1_SelectedIndexChanged(null, null);
-            txtCustomDateFormat_EditValueChanged(null, null);
+            rdbDateFormat_CheckedChanged(null, null);
+            txtCustomDateFormat_TextChanged(null, null);
 
             // Code is both the shown text and the value. OK is enabled only while this combo has
             // text.
@@ -151,15 +151,15 @@ namespace Document_Import
         #endregion
         #region Control Events
 
-        private void radioGroup1_SelectedIndexChanged(object sender, EventArgs e)
+        private void rdbDateFormat_CheckedChanged(object sender, EventArgs e)
         {
-            txtCustomDateFormat.Enabled = rdgDateFormats_1.Checked;
-            lblDateFormatPreview.Enabled = rdgDateFormats_1.Checked;
+            txtCustomDateFormat.Enabled = rdbCustomDateFormat.Checked;
+            lblDateFormatPreview.Enabled = rdbCustomDateFormat.Checked;
             if (!txtCustomDateFormat.Enabled)
                 txtCustomDateFormat.Text = "dd/MM/yyyy";
         }
 
-        private void txtCustomDateFormat_EditValueChanged(object sender, EventArgs e)
+        private void txtCustomDateFormat_TextChanged(object sender, EventArgs e)
         {
             if (!txtCustomDateFormat.Enabled)
                 return;
@@ -247,7 +247,7 @@ namespace Document_Import
             return parts.Count > 0 ? string.Join(" / ", parts) : "unknown";
         }
 
-        private void cmbOK_Click(object sender, EventArgs e)
+        private void cmdOK_Click(object sender, EventArgs e)
         {
             if (!rdbUseExchangeRate.Checked && !rdbUseForeignUnitCost.Checked)
             {
@@ -260,7 +260,7 @@ namespace Document_Import
                 return;
 
             // Validate custom date format only allows date parts and separators
-            if (rdgDateFormats_1.Checked)
+            if (rdbCustomDateFormat.Checked)
             {
                 string invalidChars = GetInvalidDateFormatChars(txtCustomDateFormat.Text.Trim());
                 if (invalidChars.Length > 0)
@@ -282,11 +282,11 @@ namespace Document_Import
                 }
             }
 
-            f.intImportFileFormat = 0;
-            f.file = txtFileName.Text;
-            f.containsHeaderLine = chkHeaderRecord.Checked;
+            mainForm.intImportFileFormat = 0;
+            mainForm.file = txtFileName.Text;
+            mainForm.containsHeaderLine = chkHeaderRecord.Checked;
             // The warehouse is taken from the combo text, which holds the Code column.
-            f.FromWarehouseCode = cmbFromWarehouseCode.Text;
+            mainForm.FromWarehouseCode = cmbFromWarehouseCode.Text;
             // With the default option selected, the text box holds "dd/MM/yyyy", so the saved
             // value reloads as the default option.
             configFile.WriteValue("Open File", "Date Format", txtCustomDateFormat.Text);
@@ -294,27 +294,27 @@ namespace Document_Import
             Close();
         }
 
-        private void txtFileName_ButtonClick(object sender, EventArgs e)
+        private void btnBrowseFile_Click(object sender, EventArgs e)
         {
-            openFileDialog1.Filter = "csv files (*.csv)|*.csv";
+            openFileDialog.Filter = "csv files (*.csv)|*.csv";
             // The dialog reopens in the last file's folder with that file preselected.
             string lastFile = configFile.ReadValue("Open File", "Last File");
             if (!String.IsNullOrWhiteSpace(lastFile))
             {
-                openFileDialog1.InitialDirectory = Path.GetDirectoryName(lastFile);
-                openFileDialog1.FileName = Path.GetFileName(lastFile);
+                openFileDialog.InitialDirectory = Path.GetDirectoryName(lastFile);
+                openFileDialog.FileName = Path.GetFileName(lastFile);
             }
 
-            if (openFileDialog1.ShowDialog() == DialogResult.OK)
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
-                txtFileName.Text = openFileDialog1.FileName;
+                txtFileName.Text = openFileDialog.FileName;
 
                 // Last File is saved when a file is picked, before OK is pressed.
-                configFile.WriteValue("Open File", "Last File", openFileDialog1.FileName);
+                configFile.WriteValue("Open File", "Last File", openFileDialog.FileName);
             }
         }
 
-        private void cmbCancel_Click(object sender, EventArgs e)
+        private void cmdCancel_Click(object sender, EventArgs e)
         {
             Close();
         }
@@ -343,9 +343,9 @@ namespace Document_Import
             configFile.WriteValue("Open File", "Use Exchange Rate", (!rdbUseForeignUnitCost.Checked).ToString());
         }
 
-        private void cmbFromWarehouseCode_EditValueChanged(object sender, EventArgs e)
+        private void cmbFromWarehouseCode_TextChanged(object sender, EventArgs e)
         {
-            cmbOK.Enabled = cmbFromWarehouseCode.Text != "";
+            cmdOK.Enabled = cmbFromWarehouseCode.Text != "";
         }
 
         private void chkAutoCreateMissingCustomersAndInventoryItems_CheckedChanged(object sender, EventArgs e)
@@ -355,10 +355,10 @@ namespace Document_Import
             chkCashCustomer.Enabled = chkAutoCreateMissingCustomersAndInventoryItems.Checked;
         }
 
-        private void rgServiceItem_SelectedIndexChanged(object sender, EventArgs e)
+        private void rdbServiceItem_CheckedChanged(object sender, EventArgs e)
         {
             // "0" means the first option. On load any non-zero value selects the second.
-            configFile.WriteValue("Open File", "Service Item", rgServiceItem_0.Checked ? "0" : "1");
+            configFile.WriteValue("Open File", "Service Item", rdbCreateServiceItems.Checked ? "0" : "1");
         }
 
         private void chkCashCustomer_CheckedChanged(object sender, EventArgs e)
