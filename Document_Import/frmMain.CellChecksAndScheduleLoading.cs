@@ -209,14 +209,14 @@ namespace Document_Import
 
         private void CheckGLAccount(RowCellStyleEventArgs e)
         {
-            var ga = GLAccount.GetByCode(GetCellValue(e.RowHandle, "30"));
-            if (ga == null)
+            var glAccount = GLAccount.GetByCode(GetCellValue(e.RowHandle, "30"));
+            if (glAccount == null)
             {
                 ErrorFunction("Invalid GL Item Code; ", e);
                 return;
             }
 
-            if (!ga.AllowOnSalesDocuments || !ga.AllowOnPurchasesDocuments)
+            if (!glAccount.AllowOnSalesDocuments || !glAccount.AllowOnPurchasesDocuments)
                 ErrorFunction("GL Item Not Permitted for use on Sales/Purchase Documents; ", e);
         }
 
@@ -235,11 +235,10 @@ namespace Document_Import
                 }
                 else
                 {
-                    var numberOfSerialNos = serialNos.Split(';');
-                    string ss = numberOfSerialNos.Length.ToString();
+                    var serialNumbers = serialNos.Split(';');
                     // The count is compared as text against the quantity cell. "A;B;C" gives "3",
                     // which only matches a quantity of exactly "3", not "3.0".
-                    if (ss != GetCellValue(e.RowHandle, "32"))
+                    if (serialNumbers.Length.ToString() != GetCellValue(e.RowHandle, "32"))
                     {
                         ErrorFunction("Incorrect number of serial number(s) were specified for item; ", e);
                     }
@@ -249,11 +248,11 @@ namespace Document_Import
                         if (warehouseCode.Trim() == "")
                             whse = 0;
 
-                        for (int x = 0; x < numberOfSerialNos.Length; x++)
+                        for (int x = 0; x < serialNumbers.Length; x++)
                         {
                             // Quotes are doubled because the serial is placed inside a quoted
                             // filter string.
-                            var escapedSerialNo = numberOfSerialNos[x].Replace("'", "''");
+                            var escapedSerialNo = serialNumbers[x].Replace("'", "''");
                             string preWhereClause;
                             if (docType == ((int)DocumentType.Invoice).ToString()
                                 || docType == ((int)DocumentType.SalesOrder).ToString()
@@ -286,7 +285,7 @@ namespace Document_Import
                                     int serialCount = 0;
                                     for (int s = 0; s < usedSerialNumbersInThisImportDocument.Count; s++)
                                     {
-                                        if (usedSerialNumbersInThisImportDocument[s].ToString() == numberOfSerialNos[x])
+                                        if (usedSerialNumbersInThisImportDocument[s].ToString() == serialNumbers[x])
                                             serialCount++;
                                     }
                                     if (serialCount > 1)
@@ -298,9 +297,9 @@ namespace Document_Import
                                 // On the first pass a serial already in the list is a repeat
                                 // within this import. It is still added, so later passes can count
                                 // it.
-                                if (i == -1 || usedSerialNumbersInThisImportDocument.Contains(numberOfSerialNos[x]))
+                                if (i == -1 || usedSerialNumbersInThisImportDocument.Contains(serialNumbers[x]))
                                     ErrorFunction("Incorrect/Duplicated serial number(s) specified for the current item; ", e);
-                                usedSerialNumbersInThisImportDocument.Add(numberOfSerialNos[x]);
+                                usedSerialNumbersInThisImportDocument.Add(serialNumbers[x]);
                             }
                         }
                     }

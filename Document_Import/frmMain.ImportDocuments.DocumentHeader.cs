@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using OleDbConnection = System.Data.SqlClient.SqlConnection;
-using OleDbCommand = System.Data.SqlClient.SqlCommand;
-using OleDbDataAdapter = System.Data.SqlClient.SqlDataAdapter;
-using OleDbDataReader = System.Data.SqlClient.SqlDataReader;
 using System.Windows.Forms;
 using System.Data;
 using Pastel.Evolution;

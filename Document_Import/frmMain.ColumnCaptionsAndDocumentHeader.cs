@@ -1,5 +1,5 @@
 using ClosedXML.Excel;
-using Evolution;
+using Pastel.Evolution;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -356,7 +356,7 @@ namespace Document_Import
                     string Process = row["Process"].ToString();
                     string StartTime = row["StartTime"].ToString();
                     string EndTime = row["EndTime"].ToString();
-                    int Interval = int.Parse(row["Interval"].ToString());
+                    int intervalMinutes = int.Parse(row["Interval"].ToString());
                     string ConfirmMaximumQuantities = row["ConfirmMaximumQuantities"].ToString();
 
                     if (DateTime.Now.TimeOfDay >= DateTime.Parse(StartTime).TimeOfDay)
@@ -366,7 +366,7 @@ namespace Document_Import
                             // Whole minutes since the schedule start must be a multiple of
                             // Interval. For example, with start 08:00, interval 15 and now 08:30,
                             // the difference is 30, and 30 % 15 = 0, so the schedule fires.
-                            if (int.Parse((DateTime.Now.TimeOfDay.TotalMinutes - DateTime.Parse(StartTime).TimeOfDay.TotalMinutes).ToString("0")) % Interval == 0)
+                            if (int.Parse((DateTime.Now.TimeOfDay.TotalMinutes - DateTime.Parse(StartTime).TimeOfDay.TotalMinutes).ToString("0")) % intervalMinutes == 0)
                             {
                                 // The schedule fires only during second zero. Extra ticks within
                                 // that second reach Run, but blnRunning turns them away while a
@@ -662,7 +662,7 @@ function applyFilters(){
                     : $"{(int)wait.TotalSeconds}s";
                 // Any result other than the two named ones is styled as an error. The filter
                 // drop-down in the header lists exactly the three result strings used here.
-                string cls = result == "Processed" ? "processed" : result == "Invalid Column Count" ? "invalid" : "error";
+                string cssClass = result == "Processed" ? "processed" : result == "Invalid Column Count" ? "invalid" : "error";
                 string fileName   = fi.Name.Replace("&","&amp;").Replace("<","&lt;").Replace(">","&gt;");
                 string folderName = fi.DirectoryName.Replace("&","&amp;").Replace("<","&lt;").Replace(">","&gt;");
 
@@ -673,7 +673,7 @@ function applyFilters(){
                     $"<td>{arrived:yyyy-MM-dd HH:mm:ss}</td>" +
                     $"<td>{processedAt:yyyy-MM-dd HH:mm:ss}</td>" +
                     $"<td>{waitStr}</td>" +
-                    $"<td class='{cls}'>{result}</td>" +
+                    $"<td class='{cssClass}'>{result}</td>" +
                     $"</tr>\r\n";
 
                 // Insert new row before the placeholder comment

@@ -351,9 +351,9 @@ namespace Document_Import
                     // Header reps (column 21) and line reps (column 53) are merged, and Union
                     // drops duplicates. Null and blank codes are skipped. FindByCode returns -1
                     // when the code is not found.
-                    var repColumn1 = GetDistinctValuesInColumn("21");
-                    var repColumn2 = GetDistinctValuesInColumn("53");
-                    var repColumns = repColumn1.Union(repColumn2);
+                    var headerReps = GetDistinctValuesInColumn("21");
+                    var lineReps = GetDistinctValuesInColumn("53");
+                    var repColumns = headerReps.Union(lineReps);
 
                     Log("Auto create missing sales reps selected, auto create being used", Color.Black);
 
@@ -384,9 +384,9 @@ namespace Document_Import
                     Log("Auto create missing project codes selected, auto create being used", Color.Black);
                     // Header projects (column 22) and line projects (column 54) are merged in the
                     // same way as the reps.
-                    var projectColumn1 = GetDistinctValuesInColumn("22");
-                    var projectColumn2 = GetDistinctValuesInColumn("54");
-                    var projectColumns = projectColumn1.Union(projectColumn2);
+                    var headerProjects = GetDistinctValuesInColumn("22");
+                    var lineProjects = GetDistinctValuesInColumn("54");
+                    var projectColumns = headerProjects.Union(lineProjects);
                     foreach (var row in projectColumns)
                     {
                         if (row != null && row.Trim() != "")
